@@ -350,6 +350,26 @@ public sealed partial class KDicomDS : IDisposable, IKDicomValueContext
     private static bool KnownVR(string vr) => KDicomQuery.ParseVR(vr) is not KD_VR_ENUM.UN and not KD_VR_ENUM.NF || vr == "UN" || vr is "OD" or "OF" or "OL" or "OV" or "SV" or "UV" or "UR";
     private static bool LongVR(string vr) => vr is "OB" or "OD" or "OF" or "OL" or "OV" or "SV" or "UV" or "OW" or "SQ" or "UC" or "UN" or "UR" or "UT";
 
+    /// <summary>
+    /// True when every byte from the current position to end is zero: such bytes after a top-level
+    /// dataset are file padding, not elements. The position is left unchanged.
+    /// </summary>
+    private static bool HasZeroFilePadding(Stream input, long end)
+    {
+        long start = input.Position;
+        try
+        {
+            Span<byte> bytes = stackalloc byte[4096];
+            while (input.Position < end)
+            {
+                int read = input.Read(bytes[..(int)Math.Min(bytes.Length, end - input.Position)]);
+                if (read == 0 || bytes[..read].ContainsAnyExcept((byte)0)) return false;
+            }
+            return true;
+        }
+        finally { input.Position = start; }
+    }
+
     private static KD_TAG ReadTag(Stream input, bool big) => new(ReadUS(input, big), ReadUS(input, big));
     public static ushort ReadUS(Stream input, bool bigEndian = false)
     { Span<byte> bytes = stackalloc byte[2]; input.ReadExactly(bytes); return bigEndian ? BinaryPrimitives.ReadUInt16BigEndian(bytes) : BinaryPrimitives.ReadUInt16LittleEndian(bytes); }

@@ -43,6 +43,9 @@ public sealed class KDicomQuery {
    if(compare==0)return item;
    if(compare<0)right=middle-1;else left=middle+1;
   }
+  // Repeating groups and elements (overlays 60xx, curves 50xx) are listed once with a mask of the
+  // bits that must match, e.g. 6000-60FF as 6000 with mask FF00.
+  foreach(var item in attributes)if(item.mask!=new KD_TAG(0xffff,0xffff)&&(tag.group&item.mask.group)==item.tag.group&&(tag.element&item.mask.element)==item.tag.element)return item;
   return Unknown("Unknown");
  }
  /// <summary>

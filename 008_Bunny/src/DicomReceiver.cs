@@ -8,7 +8,8 @@ namespace Bunny;
 public sealed class DicomReceiver : IAsyncDisposable
 {
     private static readonly Logger Log = LogManager.GetCurrentClassLogger();
-    private readonly KDicomSM manager;
+    // Every Called AE is accepted and at most 3 peers are served at once, as Start logs.
+    private readonly KDicomSM manager = new() { ValidateCalledAE = false, MaximumConnections = 3 };
 
     /// <summary>Directory where received images are saved.</summary>
     public string StorageDirectory { get; } = Path.Combine(Environment.GetFolderPath(
@@ -77,7 +78,7 @@ public sealed class DicomReceiver : IAsyncDisposable
     async Task HandleAsync(KDicomSocket socket, KDicomSOP request, CancellationToken token)
     {
         // A cancel request gets no response.
-        if (request.Command == KD_DIMSE.CANCEL) return;
+        if (request.Command == KD_DIMSE.C_CANCEL_RQ) return;
         // Print requests can carry the class in either UID field, so the affected UID is used when
         // present and the requested UID otherwise.
         if (PrintServer.IsPrintClass(request.AffectedClassUid.Length > 0
@@ -86,15 +87,15 @@ public sealed class DicomReceiver : IAsyncDisposable
             await Printer.HandleAsync(socket, request, token).ConfigureAwait(false);
             return; // PrintServer sends its own responses.
         }
-        if (request.Command == KD_DIMSE.CFIND && request.AffectedClassUid == "1.2.840.10008.5.1.4.31")
+        if (request.Command == KD_DIMSE.C_FIND_RQ && request.AffectedClassUid == "1.2.840.10008.5.1.4.31")
         {
             await WorklistService.FindAsync(socket, request, WorklistProvider, token).ConfigureAwait(false);
             return; // WorklistService sends its own responses.
         }
         // Any command not handled below is answered with this status, never left unanswered.
         ushort status = 0x0211; // Unrecognized operation.
-        if (request.Command == KD_DIMSE.CECHO) status = 0;
-        else if (request.Command == KD_DIMSE.CSTORE)
+        if (request.Command == KD_DIMSE.C_ECHO_RQ) status = 0;
+        else if (request.Command == KD_DIMSE.C_STORE_RQ)
         {
             status = 0xC000; // Processing failure until the dataset has been saved.
             var dataset = request.Dataset;

@@ -74,11 +74,11 @@ public sealed class NetworkMonitor
 
             // Only outgoing messages count: a successful C-STORE response is one stored image, and
             // each pending C-FIND response on this class is one worklist entry sent.
-            if (message.Command == KDicomMessageCommand.CStoreResponse && message.Status == KDicomStatus.Success)
+            if (message.Command == KD_DIMSE.C_STORE_RP && message.Status == 0)
             {
                 Update(row => row with { ImageCount = row.ImageCount + 1 });
             }
-            else if (message.Command == KDicomMessageCommand.CFindResponse && message.AffectedClassUid == "1.2.840.10008.5.1.4.31" && message.IsPending)
+            else if (message.Command == KD_DIMSE.C_FIND_RP && message.AffectedClassUid == "1.2.840.10008.5.1.4.31" && message.IsPending)
             {
                 Update(row => row with { WorklistCount = row.WorklistCount + 1 });
             }

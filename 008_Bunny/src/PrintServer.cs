@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
+using System.IO;
 using System.Runtime.CompilerServices;
 using System.Windows.Media.Imaging;
 using PrineNia.KDicom;
@@ -29,7 +30,7 @@ public sealed class PrintServer : IDisposable
     {
         using var response = KDicomSOP.Response(request, 0x0000);
         var clientUid = request.AffectedClassUid.Length > 0 ? request.AffectedClassUid : request.RequestedClassUid;
-        var uid = request.Command == KD_DIMSE.NCREATE_RQ ? request.AffectedInstanceUid : request.RequestedInstanceUid;
+        var uid = request.Command == KD_DIMSE.N_CREATE_RQ ? request.AffectedInstanceUid : request.RequestedInstanceUid;
         // Per-connection state is tied to the socket. It is dropped when the socket reports it is
         // closed, and the weak table also releases it once the socket is collected.
         var session = connections.GetValue(socket, s =>
@@ -43,7 +44,7 @@ public sealed class PrintServer : IDisposable
             token.ThrowIfCancellationRequested();
             switch (request.Command)
             {
-                case KD_DIMSE.NGET_RQ:
+                case KD_DIMSE.N_GET_RQ:
                     if (clientUid == "1.2.840.10008.5.1.1.16")
                     {
                         if (uid != "1.2.840.10008.5.1.1.17") throw new PrintError(0x0112, "Unknown printer instance.");
@@ -54,7 +55,7 @@ public sealed class PrintServer : IDisposable
                     }
                     else throw new PrintError(0x0211, "Unsupported print operation.");
                     break;
-                case KD_DIMSE.NCREATE_RQ:
+                case KD_DIMSE.N_CREATE_RQ:
                     if (clientUid == "1.2.840.10008.5.1.1.1")
                     {
                         // Caps sessions per connection at 8 and film boxes at 32, so the state one
@@ -91,7 +92,7 @@ public sealed class PrintServer : IDisposable
                     }
                     else throw new PrintError(0x0211, "Unsupported print operation.");
                     break;
-                case KD_DIMSE.NSET_RQ:
+                case KD_DIMSE.N_SET_RQ:
                     if (clientUid == "1.2.840.10008.5.1.1.4")
                     {
                         var film = session.Films.Values.FirstOrDefault(f => f.Images.Contains(uid)) ?? throw new PrintError(0x0112, "Unknown image box.");
@@ -108,7 +109,7 @@ public sealed class PrintServer : IDisposable
                     }
                     else throw new PrintError(0x0211, "Unsupported print operation.");
                     break;
-                case KD_DIMSE.NACTION_RQ:
+                case KD_DIMSE.N_ACTION_RQ:
                     if (clientUid is "1.2.840.10008.5.1.1.2" or "1.2.840.10008.5.1.1.1")
                     {
                         if (request.ActionType != 1) throw new PrintError(0x0123, "Unsupported print action.");
@@ -132,7 +133,7 @@ public sealed class PrintServer : IDisposable
                     }
                     else throw new PrintError(0x0211, "Unsupported print operation.");
                     break;
-                case KD_DIMSE.NDELETE_RQ:
+                case KD_DIMSE.N_DELETE_RQ:
                     if (clientUid == "1.2.840.10008.5.1.1.2")
                     {
                         if (!session.Films.Remove(uid)) throw new PrintError(0x0112, "Unknown film box.");

@@ -317,6 +317,39 @@ public partial class StorageView : UserControl, IDisposable
         SetImageLayout(1, 1);
     }
 
+    private void SetImageLayout(int rows, int columns)
+    {
+        // The first slots keep their images and paths; slots past the new count are dropped with
+        // their images, and missing ones are built from ImageSlotTemplate.
+        foreach (var slot in slots.Skip(rows * columns).ToArray())
+        {
+            slot.View.SetImage(null);
+            slot.Image?.Dispose();
+            ImageSlots.Children.Remove(slot.Root);
+            slots.Remove(slot);
+        }
+        while (slots.Count < rows * columns)
+        {
+            var root = (Border)((DataTemplate)Resources["ImageSlotTemplate"]).LoadContent();
+            var grid = (Grid)root.Child;
+            var slot = new ImageSlot { Root = root, View = grid.Children.OfType<ImageView>().Single(), Hint = grid.Children.OfType<TextBlock>().Single() };
+            root.Tag = slot;
+            slots.Add(slot);
+            ImageSlots.Children.Add(root);
+        }
+        savedRows = rows;
+        savedColumns = columns;
+        if (!imageMaximized)
+        {
+            ImageSlots.Rows = rows;
+            ImageSlots.Columns = columns;
+        }
+        LayoutLabel.Text = $"{rows} × {columns}";
+        if (!slots.Contains(selected)) SelectSlot(slots[0]);
+        UpdateMaximizedSlots();
+        UpdateSelectionBorders();
+    }
+
     private async Task SetImageLayoutAsync(int rows, int columns)
     {
         await imageGate.WaitAsync();

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using PrineNia.KDicom;
@@ -20,18 +21,18 @@ public static class WorklistService
 
     private static readonly Field[] PatientFields =
     [
-        new(0x0008, 0x0050, KD_VR_ENUM.vr_SH, i => i.AccessionNumber),
-        new(0x0008, 0x0090, KD_VR_ENUM.vr_PN, i => i.Physician),
-        new(0x0010, 0x0010, KD_VR_ENUM.vr_PN, i => i.Name),
-        new(0x0010, 0x0020, KD_VR_ENUM.vr_LO, i => i.PatientId),
-        new(0x0010, 0x0030, KD_VR_ENUM.vr_DA, i => i.BirthDate?.ToString("yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture) ?? ""),
-        new(0x0010, 0x0040, KD_VR_ENUM.vr_CS, i => i.Sex),
-        new(0x0020, 0x000d, KD_VR_ENUM.vr_UI, i => i.StudyInstanceUid),
-        new(0x0032, 0x1060, KD_VR_ENUM.vr_LO, i => i.ProcedureDescription),
-        new(0x0038, 0x0300, KD_VR_ENUM.vr_LO, i => i.PatientLocation),
-        new(0x0038, 0x0400, KD_VR_ENUM.vr_LO, i => i.InstitutionResidence),
-        new(0x0040, 0x1001, KD_VR_ENUM.vr_SH, _ => ProcedureId(_)),
-        new(0x0040, 0x1400, KD_VR_ENUM.vr_LT, i => i.ProcedureComments),
+        new(0x0008, 0x0050, KD_VR_ENUM.SH, i => i.AccessionNumber),
+        new(0x0008, 0x0090, KD_VR_ENUM.PN, i => i.Physician),
+        new(0x0010, 0x0010, KD_VR_ENUM.PN, i => i.Name),
+        new(0x0010, 0x0020, KD_VR_ENUM.LO, i => i.PatientId),
+        new(0x0010, 0x0030, KD_VR_ENUM.DA, i => i.BirthDate?.ToString("yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture) ?? ""),
+        new(0x0010, 0x0040, KD_VR_ENUM.CS, i => i.Sex),
+        new(0x0020, 0x000d, KD_VR_ENUM.UI, i => i.StudyInstanceUid),
+        new(0x0032, 0x1060, KD_VR_ENUM.LO, i => i.ProcedureDescription),
+        new(0x0038, 0x0300, KD_VR_ENUM.LO, i => i.PatientLocation),
+        new(0x0038, 0x0400, KD_VR_ENUM.LO, i => i.InstitutionResidence),
+        new(0x0040, 0x1001, KD_VR_ENUM.SH, _ => ProcedureId(_)),
+        new(0x0040, 0x1400, KD_VR_ENUM.LT, i => i.ProcedureComments),
     ];
 
     private static string ProcedureId(WorklistItem item)
@@ -44,13 +45,13 @@ public static class WorklistService
 
     private static readonly Field[] StepFields =
     [
-        new(0x0008, 0x0060, KD_VR_ENUM.vr_CS, i => i.Modality),
-        new(0x0040, 0x0001, KD_VR_ENUM.vr_AE, i => i.StationAE),
-        new(0x0040, 0x0002, KD_VR_ENUM.vr_DA, i => i.StudyDate.ToString("yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture)),
-        new(0x0040, 0x0003, KD_VR_ENUM.vr_TM, i => i.StudyDate.ToString("HHmmss", System.Globalization.CultureInfo.InvariantCulture)),
-        new(0x0040, 0x0007, KD_VR_ENUM.vr_LO, i => i.StepDescription),
-        new(0x0040, 0x0009, KD_VR_ENUM.vr_SH, _ => ProcedureId(_)),
-        new(0x0040, 0x0010, KD_VR_ENUM.vr_SH, i => i.StationName),
+        new(0x0008, 0x0060, KD_VR_ENUM.CS, i => i.Modality),
+        new(0x0040, 0x0001, KD_VR_ENUM.AE, i => i.StationAE),
+        new(0x0040, 0x0002, KD_VR_ENUM.DA, i => i.StudyDate.ToString("yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture)),
+        new(0x0040, 0x0003, KD_VR_ENUM.TM, i => i.StudyDate.ToString("HHmmss", System.Globalization.CultureInfo.InvariantCulture)),
+        new(0x0040, 0x0007, KD_VR_ENUM.LO, i => i.StepDescription),
+        new(0x0040, 0x0009, KD_VR_ENUM.SH, _ => ProcedureId(_)),
+        new(0x0040, 0x0010, KD_VR_ENUM.SH, i => i.StationName),
     ];
 
     public static async Task FindAsync(KDicomSocket socket, KDicomSOP request, Func<IReadOnlyList<WorklistItem>> provider, CancellationToken token)
@@ -158,7 +159,7 @@ public static class WorklistService
         pattern = pattern.Trim();
         // An empty or blank key matches every item.
         if (pattern.Length == 0) return true;
-        if (vr is KD_VR_ENUM.vr_DA or KD_VR_ENUM.vr_TM) // DICOM の日付／時刻の範囲指定を、値全体の判断で確認する
+        if (vr is KD_VR_ENUM.DA or KD_VR_ENUM.TM) // DICOM の日付／時刻の範囲指定を、値全体の判断で確認する
         {
             var bounds = pattern.Split('-');
             // Range check: a missing lower or upper bound leaves that end open. The upper bound is
@@ -179,7 +180,7 @@ public static class WorklistService
         WorklistEncoding.Apply(ds, codePage);
         foreach (var f in PatientFields) add(f, null);
         var step = ds.AddElement(0x0040, 0x0100);
-        step.SetVR(KD_VR_ENUM.vr_SQ);
+        step.SetVR(KD_VR_ENUM.SQ);
         // The one sequence item that holds the step fields.
         var dataset = ds.AddElement(0xfffe, 0xe000, step);
         foreach (var f in StepFields) add(f, dataset);

@@ -267,6 +267,10 @@ public partial class PaperPrintDialog : Peldevio.UI.DialogWindow
     private readonly IReadOnlyList<PrintImage> images;
     private readonly PaperPrintOptions options;
     private readonly Rect imageable;
+    public PaperPaginator(IReadOnlyList<PrintImage> images, PaperPrintOptions options, Size paper, Rect imageable)
+    {
+      this.images = images; this.options = options; PageSize = paper; this.imageable = imageable;
+    }
     public string PatientId => images.FirstOrDefault()?.Image.Series.Study.PatientId ?? "";
     public override bool IsPageCountValid => true;
     public override int PageCount => options.PageCount(images.Count);

@@ -1,4 +1,3 @@
-using KDicom;
 using PrineNia.ApplicationServices;
 using PrineNia.Imaging;
 using Microsoft.Win32;

@@ -264,5 +264,141 @@ namespace PrineNia.Controls
      }
     private void ClipboardTimingFrame(object sender,EventArgs e)
      { long now = Stopwatch.GetTimestamp(); clipboardMaxFrameMs = Math.Max(clipboardMaxFrameMs, Stopwatch.GetElapsedTime(clipboardFrameTime, now).TotalMilliseconds); clipboardFrameTime = now; clipboardFrames++; }
+    /// <summary>
+    /// Ends a timing run started by StartClipboardTiming and writes one trace line with the moves,
+    /// frames and render work it counted. Does nothing when no run is active.
+    /// </summary>
+    private void StopClipboardTiming()
+     {
+      if (!clipboardTiming) return;
+      clipboardTiming = false;
+      CompositionTarget.Rendering -= ClipboardTimingFrame;
+      double total = Stopwatch.GetElapsedTime(clipboardStarted).TotalMilliseconds;
+      string render = "";
+      if (PixelImage is Peldevio.Imaging.IppImage ipp)
+       {
+        ipp.MeasureRendering = false;
+        render = $", renders {ipp.MeasuredRenderCount}, resamples {ipp.MeasuredResampleCount}, render {ipp.MeasuredRenderMilliseconds:0.0} ms";
+       }
+      // The move time is averaged over the moves; a run without moves reports 0.
+      Trace.TraceInformation($"{selectionTimingKind} timing: {total:0} ms, moves {clipboardMoves} ({(clipboardMoves == 0 ? 0 : clipboardMoveMs / clipboardMoves):0.00} ms each), frames {clipboardFrames}, longest frame {clipboardMaxFrameMs:0.0} ms{render}");
+     }
+    private bool DrawingCobb => (bool)GetValue(IsCobbDrawingEnabledProperty);
+    /// <summary>
+    /// Draws the Cobb construction for a measured line: from the middle of the line and of its
+    /// baseline, dotted perpendiculars run to the point where they meet. A baseline draws nothing
+    /// here, and neither do parallel lines, whose perpendiculars never meet.
+    /// </summary>
+    private void DrawCobb(LineAnnotation line, Brush brush)
+     {
+      if (line.IsBaseline || display is null) return;
+      LineAnnotation baseline = display.Annotations.Select(PreviewAnnotation).FirstOrDefault(a => a.Id == line.BaselineId && a.IsCobb);
+      if (baseline is null) return;
+      Point a0 = ImageToViewport(baseline.Start), a1 = ImageToViewport(baseline.End), b0 = ImageToViewport(line.Start), b1 = ImageToViewport(line.End);
+      Point a = a0 + (a1 - a0) / 2, b = b0 + (b1 - b0) / 2;
+      Vector u = a1 - a0, v = b1 - b0;
+      if (CobbMeasurement.Cross(a, new Vector(-u.Y, u.X), b, new Vector(-v.Y, v.X)) is not { } meet) return;
+      if(!annotationCanvas.Children.Contains(ctrCanvas))annotationCanvas.Children.Add(ctrCanvas);
+      foreach (Point from in new[] { a, b })
+        ctrCanvas.Children.Add(new Line { X1 = from.X, Y1 = from.Y, X2 = meet.X, Y2 = meet.Y, Stroke = brush, StrokeThickness = line.Thickness, StrokeDashArray = AnnotationDots });
+     }
+    internal static DoubleCollection FrozenDashes(double dash, double gap)
+     {
+      DoubleCollection dashes = new() { dash, gap };
+      dashes.Freeze();
+      return dashes;
+     }
+    /// <summary>
+    /// Replaces each selected annotation of the shown image with the result of update, then
+    /// redraws. An update that returns the same instance leaves that annotation untouched.
+    /// </summary>
+    private void UpdateSelectedAnnotations(Func<LineAnnotation, LineAnnotation> update)
+     {
+      if (display is null || selectedAnnotations.Count == 0) return;
+      for (int i = 0; i < display.Annotations.Count; i++)
+       {
+        LineAnnotation current = display.Annotations[i];
+        if (!selectedAnnotations.Contains(current.Id)) continue;
+        LineAnnotation updated = update(current);
+        if (!ReferenceEquals(updated, current)) display.Annotations[i] = updated;
+       }
+      DrawAnnotations();
+     }
+    internal void SetSelectedMeasurementColor(Color color) => UpdateSelectedAnnotations(a => a.IsText || a.IsMarking ? a : a with { Color = color });
+    internal void SetSelectedMarkingColor(Color color) => UpdateSelectedAnnotations(a => a.IsMarking ? a with { Color = color } : a);
+    // Text keeps its frame and letters in one colour, as CreateText makes them.
+    internal void SetSelectedTextColor(Color color) => UpdateSelectedAnnotations(a => a.IsText ? a with { Color = color, TextColor = color } : a);
+    /// <summary>
+    /// Copies the selected annotations to the clipboard shared by all views.
+    /// </summary>
+    internal void CopySelectedAnnotations()
+     {
+      if (display is null || selectedAnnotations.Count == 0) return;
+      annotationClipboard = display.Annotations.Where(a => selectedAnnotations.Contains(a.Id)).ToArray();
+     }
+    /// <summary>
+    /// Adds copies of the clipboard annotations to the shown image and selects them. Each copy gets
+    /// a new id; a baseline link between copied annotations is moved over to the copies.
+    /// </summary>
+    internal void PasteAnnotations()
+     {
+      if (display is null || annotationClipboard.Length == 0) return;
+      CancelLine();
+      CancelAnnotationSelection();
+      Dictionary<Guid, LineAnnotation> copies = annotationClipboard.ToDictionary(a => a.Id, a => new LineAnnotation(a.Start, a.End)
+       {
+        IsText = a.IsText, HasTextArrow = a.HasTextArrow, Text = a.Text, TextSize = a.TextSize, TextColor = a.TextColor,
+        Marking = a.Marking, AreaShape = a.AreaShape, Color = a.Color, Thickness = a.Thickness, Style = a.Style, LabelOffset = a.LabelOffset,
+        IsProfile = a.IsProfile, IsCenter = a.IsCenter, IsCe = a.IsCe, IsCeBaseline = a.IsCeBaseline, IsSva = a.IsSva, IsCobb = a.IsCobb,
+        IsCtr = a.IsCtr, IsRoi = a.IsRoi, IsRelativeAngle = a.IsRelativeAngle, IsAngle = a.IsAngle, IsPolyline = a.IsPolyline,
+        GaugeNumber = a.GaugeNumber, BaselineId = a.BaselineId, IntermediatePoints = a.IntermediatePoints.ToArray()
+       });
+      selectedAnnotations.Clear();
+      selectedLabelId = null;
+      foreach (LineAnnotation copy in copies.Values)
+       {
+        LineAnnotation added = copy.BaselineId is { } link && copies.TryGetValue(link, out LineAnnotation linked) ? copy with { BaselineId = linked.Id } : copy;
+        display.Annotations.Add(added);
+        selectedAnnotations.Add(added.Id);
+       }
+      DrawAnnotations();
+     }
+    /// <summary>
+    /// A right click that would open the viewport menu opens the annotation menu instead when it
+    /// lands on an annotation. The menu is built anew each time, so its check marks show the
+    /// current line style and width of the selection.
+    /// </summary>
+    private void InitializeAnnotationMenu()
+     {
+      AddHandler(ShortcutMenuRequestedEvent, new RoutedEventHandler((_, e) =>
+       {
+        if (display is null || !(bool)GetValue(IsAnnotationVisibleProperty)) return;
+        Point mouse = Mouse.GetPosition(this);
+        LineAnnotation hit = display.Annotations.Reverse().FirstOrDefault(a => HitsAnnotation(a, mouse));
+        if (hit is null) return;
+        e.Handled = true;
+        if (!selectedAnnotations.Contains(hit.Id))
+         {
+          selectedAnnotations.Clear(); selectedAnnotations.Add(hit.Id); selectedLabelId = null; DrawAnnotations();
+         }
+        LineAnnotation[] Selected() => display?.Annotations.Where(a => selectedAnnotations.Contains(a.Id)).ToArray() ?? [];
+        // Menu index 0 is solid, 1 dotted and 2 dashed.
+        AnnotationLineStyle[] styles = [AnnotationLineStyle.Solid, AnnotationLineStyle.Dotted, AnnotationLineStyle.Dashed];
+        annotationMenu = Peldevio.UI.Controls.MeasurementMenu.Create(this, key => Localization.Text(key), DeleteSelectedAnnotations,
+          hit.IsRoi ? () => ShowRoiProperties(hit) : null, RotateSelectedAnnotations, CopySelectedAnnotations,
+          index => Selected().All(a => a.Style == styles[index]), index => UpdateSelectedAnnotations(a => a with { Style = styles[index] }),
+          width => Selected().All(a => a.Thickness == width), width => UpdateSelectedAnnotations(a => a with { Thickness = width }));
+        annotationMenu.PlacementTarget = this;
+        annotationMenu.IsOpen = true;
+       }));
+     }
+    private void ShowRoiProperties(LineAnnotation roi)
+     {
+      if (display is null) return;
+      IReadOnlyList<double> spacing = display.Metadata?.Frames.ElementAtOrDefault(display.FrameNumber)?.PixelSpacing ?? Array.Empty<double>();
+      RoiPropertiesWindow window = new() { Owner = Window.GetWindow(this) };
+      window.ShowStatistics(display.CalculateRoi(PreviewAnnotation(roi)), spacing);
+      window.ShowDialog();
+     }
  }
 }

@@ -51,6 +51,80 @@ namespace PrineNia.Controls
             }
         }
 
+        internal void SetScoutLines(IReadOnlyList<ScoutSegment> segments, Brush color, Brush selected, double width)
+        {
+            scoutSegments = segments;
+            scoutColor = color;
+            selectedScoutColor = selected;
+            scoutWidth = width;
+            DrawScoutLines();
+        }
+
+        /// <summary>
+        /// Overrides the overlay font that SetImage otherwise takes from the settings. The shown
+        /// image is set again, so its overlay takes the font at once.
+        /// </summary>
+        public void SetOverlayFont(FontFamily family, double size)
+        {
+            overlayFontOverride = family;
+            overlayFontSizeOverride = size;
+            if (display != null)
+                SetImage(display, 0);
+        }
+
+        /// <summary>
+        /// Draws a vertical scale bar at the right edge from the image's pixel spacing: the longest
+        /// round length (1, 2 or 5 times a power of ten millimetres) that fits in half the view
+        /// height, with ten ticks and its length written beside it. Nothing is drawn while the
+        /// ruler is hidden or when the image has no usable spacing.
+        /// </summary>
+        private void DrawRuler()
+        {
+            rulerCanvas.Children.Clear();
+            if (!(bool)GetValue(IsRulerVisibleProperty) || display == null || ActualWidth <= 0 || ActualHeight <= 0)
+                return;
+            IReadOnlyList<double>? spacing = display.Metadata?.Frames.ElementAtOrDefault(display.FrameNumber)?.PixelSpacing
+                ?? (display.Metadata is { ImagerPixelSpacingX: > 0, ImagerPixelSpacingY: > 0 } m ? new[] { m.ImagerPixelSpacingY!.Value, m.ImagerPixelSpacingX!.Value } : null);
+            if (spacing is not { Count: >= 2 } || spacing.Any(v => !double.IsFinite(v) || v <= 0))
+                return;
+            // Screen length of one millimetre along each image axis. The axis that runs more
+            // upright on screen sets the scale, so a turned image is still measured along the bar.
+            var origin = ImageToViewport(new Point());
+            var alongX = ImageToViewport(new Point(1 / spacing[1], 0)) - origin;
+            var alongY = ImageToViewport(new Point(0, 1 / spacing[0])) - origin;
+            double perMillimetre = Math.Abs(alongY.Y) >= Math.Abs(alongX.Y) ? alongY.Length : alongX.Length;
+            if (!(perMillimetre > 0) || !double.IsFinite(perMillimetre))
+                return;
+            // For example, 73 mm fitting gives a power of 10 and a bar of 50 mm.
+            double limit = ActualHeight / 2 / perMillimetre;
+            if (limit < 0.1)
+                return;
+            double power = Math.Pow(10, Math.Floor(Math.Log10(limit)));
+            double millimetres = limit >= 5 * power ? 5 * power : limit >= 2 * power ? 2 * power : power;
+            double length = millimetres * perMillimetre;
+            double x = ActualWidth - 12, top = (ActualHeight - length) / 2;
+            rulerCanvas.Children.Add(new Line { X1 = x, Y1 = top, X2 = x, Y2 = top + length, Stroke = Foreground, StrokeThickness = 1 });
+            for (int i = 0; i <= 10; i++)
+            {
+                double y = top + length * i / 10;
+                // The ends and the middle get long ticks.
+                double tick = i % 5 == 0 ? 8 : 4;
+                rulerCanvas.Children.Add(new Line { X1 = x - tick, Y1 = y, X2 = x, Y2 = y, Stroke = Foreground, StrokeThickness = 1 });
+            }
+            var label = new TextBlock
+            {
+                Text = millimetres >= 10
+                    ? (millimetres / 10).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + " cm"
+                    : millimetres.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + " mm",
+                Foreground = Foreground
+            };
+            Localization.BindImageFontSize(label, TextBlock.FontSizeProperty);
+            label.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
+            Canvas.SetLeft(label, x - 10 - label.DesiredSize.Width);
+            Canvas.SetTop(label, top + (length - label.DesiredSize.Height) / 2);
+            rulerCanvas.Children.Add(label);
+        }
+
         public ImageView()
         {
             annotationCanvas = new Canvas { Name = "AnnotationCanvas", IsHitTestVisible = false };

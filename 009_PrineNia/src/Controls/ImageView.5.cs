@@ -43,10 +43,10 @@ public sealed partial class ImageView : UserControl
         // A chord needs both buttons held and a configured chord drag in slot 3 of the drag table.
         // A chord suppresses the per-button click action, so releasing either button ends the
         // gesture.
-        bool chord = Mouse.LeftButton == MouseButtonState.Pressed && Mouse.RightButton == MouseButtonState.Pressed && bindings.Drag[3] != MouseDragAction.Default;
+        bool chord = Mouse.LeftButton == MouseButtonState.Pressed && Mouse.RightButton == MouseButtonState.Pressed && (MouseDragAction)bindings.Drag[3] != MouseDragAction.Default;
         MouseDragAction drag = bindings.Resolve(button, Mouse.LeftButton == MouseButtonState.Pressed,
             Mouse.RightButton == MouseButtonState.Pressed, Keyboard.Modifiers.HasFlag(ModifierKeys.Shift), Keyboard.Modifiers.HasFlag(ModifierKeys.Control));
-        MouseClickAction click = chord ? MouseClickAction.Default : bindings.Click[button];
+        MouseClickAction click = chord ? MouseClickAction.Default : (MouseClickAction)bindings.Click[button];
         if (drag == MouseDragAction.Default && click == MouseClickAction.Default) return;
         e.Handled = true;
         // A new press while a gesture is active first finishes it as a non-click, so its

@@ -38,8 +38,8 @@ public sealed partial class ImageView : UserControl
         };
         using var source = DicomImageLoader.OpenImage(
             item.Image, item.Frame, window, item.Metadata,
-            width: size.Width * dpi / 96,
-            height: size.Height * dpi / 96);
+            targetWidth: size.Width * dpi / 96,
+            targetHeight: size.Height * dpi / 96);
         source.SourceImage = item.Image;
         var state = source.TransformState;
         state.CopyOrientationFrom(item.Transform);
@@ -222,6 +222,7 @@ public sealed partial class ImageView : UserControl
         probeCanvas.Children.Clear();
     }
 
+#if OLDER_PIXEL_API // ProbeMouse (ImageView.11) is the current form of this repeat.
     internal async Task SampleProbe(Point mouse)
     {
         if (display == null || display.FrameCount <= 0)
@@ -267,6 +268,7 @@ public sealed partial class ImageView : UserControl
         probeText = $"X: {x}, Y: {y}, {Localization.Text("Message.Pixelvalue")}: {value}";
         DrawProbe();
     }
+#endif
 
     private void DrawProbe()
     {
@@ -423,10 +425,11 @@ public sealed partial class ImageView : UserControl
         // Only one calculation runs at a time and previews never start one; the dash shows until
         // the result arrives and a redraw picks it up.
         if (!preview && !calculatingRoi && display != null)
-            CalculateRoiLabel(display, annotation);
+            CalculateRoiAsync(display, annotation);
         return "—";
     }
 
+#if OLDER_PIXEL_API // CalculateRoiAsync (ImageView.11) is the current form of this repeat.
     private async void CalculateRoiLabel(DicomDisplayImage source, LineAnnotation annotation)
     {
         calculatingRoi = true;
@@ -450,6 +453,7 @@ public sealed partial class ImageView : UserControl
         calculatingRoi = false;
         DrawAnnotations();
     }
+#endif
 
     internal IReadOnlyCollection<Guid> SelectedAnnotationIds => selectedAnnotations;
 

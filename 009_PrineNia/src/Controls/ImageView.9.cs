@@ -138,7 +138,7 @@ public sealed partial class ImageView : UserControl
                     else
                     {
                         // Turning gamma off discards the adjustment in progress.
-                        view.EndGamma(apply: false);
+                        view.EndGamma(complete: false);
                     }
                 }));
     public static readonly DependencyProperty IsMagnifyEnabledProperty =
@@ -280,6 +280,43 @@ public sealed partial class ImageView : UserControl
                         view.CancelAnnotationEditing();
                     }
                 }));
+
+    // CLR wrappers of the properties above. IsWindowLevelEnabled is read through the method of that
+    // name.
+    public bool IsAnnotationVisible { get => (bool)GetValue(IsAnnotationVisibleProperty); set => SetValue(IsAnnotationVisibleProperty, value); }
+    public Color MeasurementColor { get => (Color)GetValue(MeasurementColorProperty); set => SetValue(MeasurementColorProperty, value); }
+    public bool IsLineDrawingEnabled { get => (bool)GetValue(IsLineDrawingEnabledProperty); set => SetValue(IsLineDrawingEnabledProperty, value); }
+    public AreaShape AreaShape { get => (AreaShape)GetValue(AreaShapeProperty); set => SetValue(AreaShapeProperty, value); }
+    public bool IsCeDrawingEnabled { get => (bool)GetValue(IsCeDrawingEnabledProperty); set => SetValue(IsCeDrawingEnabledProperty, value); }
+    public bool IsCenterDrawingEnabled { get => (bool)GetValue(IsCenterDrawingEnabledProperty); set => SetValue(IsCenterDrawingEnabledProperty, value); }
+    public bool IsCobbDrawingEnabled { get => (bool)GetValue(IsCobbDrawingEnabledProperty); set => SetValue(IsCobbDrawingEnabledProperty, value); }
+    public bool IsRulerVisible { get => (bool)GetValue(IsRulerVisibleProperty); set => SetValue(IsRulerVisibleProperty, value); }
+    public bool IsTextOverlayVisible { get => (bool)GetValue(IsTextOverlayVisibleProperty); set => SetValue(IsTextOverlayVisibleProperty, value); }
+    public bool IsZoomEnabled { get => (bool)GetValue(IsZoomEnabledProperty); set => SetValue(IsZoomEnabledProperty, value); }
+    public bool IsPanEnabled { get => (bool)GetValue(IsPanEnabledProperty); set => SetValue(IsPanEnabledProperty, value); }
+    public bool IsCtrDrawingEnabled { get => (bool)GetValue(IsCtrDrawingEnabledProperty); set => SetValue(IsCtrDrawingEnabledProperty, value); }
+    public bool IsGammaEnabled { get => (bool)GetValue(IsGammaEnabledProperty); set => SetValue(IsGammaEnabledProperty, value); }
+    public bool IsMagnifyEnabled { get => (bool)GetValue(IsMagnifyEnabledProperty); set => SetValue(IsMagnifyEnabledProperty, value); }
+    public MarkingKind MarkingKind { get => (MarkingKind)GetValue(MarkingKindProperty); set => SetValue(MarkingKindProperty, value); }
+    public Color MarkingColor { get => (Color)GetValue(MarkingColorProperty); set => SetValue(MarkingColorProperty, value); }
+    public bool IsFastPagingEnabled { get => (bool)GetValue(IsFastPagingEnabledProperty); set => SetValue(IsFastPagingEnabledProperty, value); }
+    public PrineNiaSettings? MouseSettings { get => (PrineNiaSettings?)GetValue(MouseSettingsProperty); set => SetValue(MouseSettingsProperty, value); }
+    public bool IsPolylineDrawingEnabled { get => (bool)GetValue(IsPolylineDrawingEnabledProperty); set => SetValue(IsPolylineDrawingEnabledProperty, value); }
+    public bool IsRelativeDistanceEnabled { get => (bool)GetValue(IsRelativeDistanceEnabledProperty); set => SetValue(IsRelativeDistanceEnabledProperty, value); }
+    public bool IsAngleDrawingEnabled { get => (bool)GetValue(IsAngleDrawingEnabledProperty); set => SetValue(IsAngleDrawingEnabledProperty, value); }
+    public bool IsRelativeAngleEnabled { get => (bool)GetValue(IsRelativeAngleEnabledProperty); set => SetValue(IsRelativeAngleEnabledProperty, value); }
+    public bool IsProbeEnabled { get => (bool)GetValue(IsProbeEnabledProperty); set => SetValue(IsProbeEnabledProperty, value); }
+    public bool IsProfileDrawingEnabled { get => (bool)GetValue(IsProfileDrawingEnabledProperty); set => SetValue(IsProfileDrawingEnabledProperty, value); }
+    public bool IsRoiDrawingEnabled { get => (bool)GetValue(IsRoiDrawingEnabledProperty); set => SetValue(IsRoiDrawingEnabledProperty, value); }
+    public bool IsShutterVisible { get => (bool)GetValue(IsShutterVisibleProperty); set => SetValue(IsShutterVisibleProperty, value); }
+    public bool IsSvaDrawingEnabled { get => (bool)GetValue(IsSvaDrawingEnabledProperty); set => SetValue(IsSvaDrawingEnabledProperty, value); }
+    public TextAnnotationKind TextKind { get => (TextAnnotationKind)GetValue(TextKindProperty); set => SetValue(TextKindProperty, value); }
+    public Color TextColor { get => (Color)GetValue(TextColorProperty); set => SetValue(TextColorProperty, value); }
+    public bool IsWindowRoiEnabled { get => (bool)GetValue(IsWindowRoiEnabledProperty); set => SetValue(IsWindowRoiEnabledProperty, value); }
+
+    public event RoutedEventHandler MeasurementCompleted { add => AddHandler(MeasurementCompletedEvent, value); remove => RemoveHandler(MeasurementCompletedEvent, value); }
+    public event RoutedEventHandler ShortcutMenuRequested { add => AddHandler(ShortcutMenuRequestedEvent, value); remove => RemoveHandler(ShortcutMenuRequestedEvent, value); }
+    public event RoutedEventHandler MouseActionRequested { add => AddHandler(MouseActionRequestedEvent, value); remove => RemoveHandler(MouseActionRequestedEvent, value); }
 
     private void RaiseWindowLevelCompleted(DicomDisplayImage image)
     {
@@ -451,22 +488,21 @@ public sealed partial class ImageView : UserControl
         UpdateZoom();
     }
 
-    private StackPanel CreateCornerPanel(HorizontalAlignment horizontal, VerticalAlignment vertical,
-        ref OverlayUpdate update)
+    private StackPanel AddPanel(HorizontalAlignment horizontal, VerticalAlignment vertical)
     {
         StackPanel panel = new() { HorizontalAlignment = horizontal, VerticalAlignment = vertical };
         overlay.Children.Add(panel);
         return panel;
     }
 
-    private void AddOverlayText(StackPanel panel, string text, ref OverlayUpdate update)
+    private void AddText(StackPanel panel, string text)
     {
         // Empty text adds no TextBlock, so a blank corner takes no space.
         if (text.Length == 0)
         {
             return;
         }
-        MammographyInfo? mammography = update.value.Metadata?.Mammography;
+        MammographyInfo? mammography = display?.Metadata?.Mammography;
         // The labels go only in the top corner opposite the breast side: top-right for a left
         // breast and top-left for a right one.
         bool mammogram = mammography is not null && panel.VerticalAlignment == VerticalAlignment.Top

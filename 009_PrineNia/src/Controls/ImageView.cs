@@ -120,7 +120,7 @@ public sealed partial class ImageView : System.Windows.Controls.UserControl
     private PrineNia.Imaging.DicomDisplayImage probePreparingSource;
     private System.Threading.Tasks.Task probePreparation;
     private bool profileOpen;
-    private readonly System.Collections.Generic.Dictionary<System.Guid, (PrineNia.Imaging.LineAnnotation, string)> roiLabels;
+    private readonly System.Collections.Generic.Dictionary<System.Guid, (PrineNia.Imaging.LineAnnotation Geometry, string Text)> roiLabels;
     private PrineNia.Imaging.DicomDisplayImage roiSource;
     private bool calculatingRoi;
     private int selectedVertex;
@@ -145,6 +145,15 @@ public sealed partial class ImageView : System.Windows.Controls.UserControl
     private readonly ShutterOverlay shutter;
     private System.Windows.Controls.TextBox textEditor;
     private System.Windows.Controls.Canvas textEditorLayer;
+    internal Peldevio.Imaging.IppImage PixelImage { get; }
+
+    /// <summary>The image shown, or null when the view is empty.</summary>
+    public PrineNia.Imaging.DicomDisplayImage? Display => display;
+
+    public event System.Action<PrineNia.Imaging.DicomDisplayImage?>? ImageSelected;
+    public event System.Action<PrineNia.Imaging.DicomDisplayImage?>? WindowLevelCompleted;
+    /// <summary>The flag is true for a pan and false for a zoom.</summary>
+    public event System.Action<PrineNia.Imaging.DicomDisplayImage?, bool>? TransformCompleted;
     private PrineNia.Imaging.LineAnnotation editingText;
     private PrineNia.Imaging.DicomDisplayImage textSource;
     private bool newText;
@@ -185,7 +194,7 @@ public sealed partial class ImageView : System.Windows.Controls.UserControl
                 ImageSelected?.Invoke(display);
                 // Sampling keeps running on mouse move only if the mouse capture succeeded.
                 probeDragging = CaptureMouse();
-                await SampleProbe(e.GetPosition(this));
+                await ProbeMouse(e.GetPosition(this));
                 return;
             }
             // While the text editor is open, a click outside it commits the text and is consumed.
@@ -264,7 +273,7 @@ public sealed partial class ImageView : System.Windows.Controls.UserControl
                 e.Handled = true;
                 // A move that arrives with the button already up ends the probe drag, because the
                 // release was missed.
-                if (e.LeftButton != System.Windows.Input.MouseButtonState.Pressed) EndProbeDrag(); else await SampleProbe(e.GetPosition(this));
+                if (e.LeftButton != System.Windows.Input.MouseButtonState.Pressed) EndProbeDrag(); else await ProbeMouse(e.GetPosition(this));
                 return;
             }
             if (polylinePoints.Count > 0)
@@ -305,7 +314,7 @@ public sealed partial class ImageView : System.Windows.Controls.UserControl
                 e.Handled = true;
                 // The final sample is started before the drag ends, so the release position is
                 // still sampled. It is awaited only after the capture is released.
-                var sampling = SampleProbe(e.GetPosition(this));
+                var sampling = ProbeMouse(e.GetPosition(this));
                 EndProbeDrag();
                 await sampling;
             }
@@ -396,7 +405,7 @@ public sealed partial class ImageView : System.Windows.Controls.UserControl
         return PixelImage.TranslatePoint(new((PixelImage.ActualWidth - display.PixelWidth * scale) / 2 + point.X * scale, (PixelImage.ActualHeight - display.PixelHeight * scale) / 2 + point.Y * scale), this);
     }
 
-    System.Nullable<System.Windows.Point> ViewportToImage(System.Windows.Point point, bool clamp, bool allowOutside = false)
+    System.Nullable<System.Windows.Point> ViewportToImage(System.Windows.Point point, bool clamp = false, bool allowOutside = false)
     {
         if (display is null) return null;
         var scale = System.Math.Min(PixelImage.ActualWidth / display.PixelWidth, PixelImage.ActualHeight / display.PixelHeight);

@@ -177,9 +177,9 @@ public partial class ImageWnd : UserControl
 				LocalStudiesOpened?.Invoke(loaded.Select(series => series.Study).Distinct().ToArray());
 				var first = loaded[0].Study.Series;
 				var size = StartupLayout.Resolve(0, 0, first.Count);
-				var assignments = first.Take(size.rows * size.columns).Select((series, index) =>
+				var assignments = first.Take(size.Rows * size.Columns).Select((series, index) =>
 					new ViewAssignment(index, 1, 1, series.Images.ToArray()) { Study = series.Study }).ToArray();
-				await OpenLayoutAsync(new StartupLayout(size.rows, size.columns, assignments), lifetimeToken);
+				await OpenLayoutAsync(new StartupLayout(size.Rows, size.Columns, assignments), lifetimeToken);
 				return;
 			}
 			var images = await Task.Run(() => LocalDicomDrop.CreateImages(paths, lifetimeToken), lifetimeToken);
@@ -262,7 +262,7 @@ public partial class ImageWnd : UserControl
 	{
 		if (GetLayoutTarget() is not { } target || !viewStudies.TryGetValue(target, out var study)) return;
 		var size = StartupLayout.Resolve(0, 0, study.Series.Count);
-		SetViewLayout(size.rows, size.columns);
+		SetViewLayout(size.Rows, size.Columns);
 	}
 
 	public event Action? CineStateChanged;

@@ -2,7 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using PrineNia.Annotations;
+using System.Diagnostics.CodeAnalysis;
 using PrineNia.ApplicationServices;
 using PrineNia.Imaging;
 
@@ -129,7 +129,7 @@ public partial class ThumbWnd : UserControl
         loading = current;
 
         // PreviousPage and NextPage are enabled from ThumbnailViewport.ScrollChanged
-        using var completion = study == null ? null : StudyLoadCompletion.Shared.Begin(study);
+        using var completion = study == null ? null : StudyLoadCompletion.Shared.Begin([study]);
         ClearSelection();
         Thumbnails.Children.Clear();
         ThumbnailViewport.ScrollToTop();

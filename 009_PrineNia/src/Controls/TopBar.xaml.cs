@@ -245,7 +245,7 @@ public partial class TopBar : UserControl
             MainMenu.Items.Add(item);
         }
         // Registered after the items exist so these two commands become enabled immediately.
-        RegisterCommand("ID_APP_EXIT", () => Window.GetWindow(this)?.Close());
+        RegisterCommand("ID_APP_EXIT", () => Exit_Click(this, new RoutedEventArgs()));
         RegisterCommand("ID_APP_ABOUT", () => About_Click(this, new RoutedEventArgs()));
     }
 

@@ -110,6 +110,14 @@ public partial class ViewWnd : UserControl
     private bool allImagesSelected;
     private bool hideIncomingFrames;
 
+    public ViewWnd()
+    {
+        InitializeComponent();
+        InitializeCine();
+        InitializeConfiguredScroll();
+        MouseWheel += OnMouseWheel;
+    }
+
     internal event Action? CineStateChanged;
     internal event Action? CineFramePresented;
     internal bool CineExpanded { get; set; }
@@ -820,7 +828,7 @@ public partial class ViewWnd : UserControl
         UpdateScrollBarVisibility();
     }
 
-    internal SyncScrollMode SyncMode { get; private set; } = SyncScrollMode.No;
+    internal SyncScrollMode SyncMode { get; private set; } = SyncScrollMode.Off;
     internal int SyncOffset { get; set; }
     internal int SyncGroup { get; set; } = -1;
     internal event Action<ViewWnd, int, int, int, DicomMetadata, int>? SyncRequested;
@@ -835,7 +843,7 @@ public partial class ViewWnd : UserControl
         syncSearchRequests.Next();
         syncStart = page;
         scrollOffset = 0;
-        SyncButton.IsChecked = mode != SyncScrollMode.No;
+        SyncButton.IsChecked = mode != SyncScrollMode.Off;
     }
 
     /// <summary>
@@ -846,7 +854,7 @@ public partial class ViewWnd : UserControl
     {
         // Any manual or synchronised step ends a pending source search from another viewer.
         syncSearchRequests.Next();
-        if (SyncMode == SyncScrollMode.No || SyncButton.IsChecked != true) return;
+        if (SyncMode == SyncScrollMode.Off || SyncButton.IsChecked != true) return;
         var frame = page < visibleFrames.Length ? visibleFrames[page] : null;
         // Only these modalities take part in scroll sync.
         if (frame == null || frame.Metadata.Modality is not ("CT" or "MR" or "PT" or "CR" or "RF"))
@@ -878,7 +886,7 @@ public partial class ViewWnd : UserControl
         DicomMetadata metadata, int frameNumber, bool excludeMultiPlane, string stations)
     {
         if (mammographyMode || Visibility != Visibility.Visible || loading == null ||
-            SyncMode == SyncScrollMode.No || SyncButton.IsChecked != true ||
+            SyncMode == SyncScrollMode.Off || SyncButton.IsChecked != true ||
             imageColumns != columns || pageSize != size) return;
         // Taking a new search id cancels any older search still running in the background.
         long search = syncSearchRequests.Next();
@@ -980,8 +988,8 @@ public partial class ViewWnd : UserControl
                 new XAttribute("zoom", transform.Zoom),
                 new XAttribute("pan_x", transform.X / Math.Max(1, ImageGrid.ActualWidth / imageColumns)),
                 new XAttribute("pan_y", transform.Y / Math.Max(1, ImageGrid.ActualHeight / Math.Max(1, pageSize / imageColumns))),
-                new XAttribute("geo_org", orientation.Org),
-                new XAttribute("geo_dir", orientation.Dir),
+                new XAttribute("geo_org", orientation.turns),
+                new XAttribute("geo_dir", orientation.flipped),
                 new XAttribute("inverse", frame.Window.Inverted ? 1 : 0),
                 new XAttribute("wpf_rotation", transform.Rotation),
                 new XAttribute("wpf_flipx", transform.FlipScaleX),

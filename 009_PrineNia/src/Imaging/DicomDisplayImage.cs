@@ -117,7 +117,7 @@ public sealed class DicomDisplayImage : INotifyPropertyChanged, IDisposable
                                 return double.IsFinite(value) && value >= int.MinValue && value <= int.MaxValue
                                     ? (int)value
                                     : null;
-                            }, token), throwIfNative: true);
+                            }, token), probe: true);
     }
     public double OriginalCenter { get; }
     public double OriginalWidth { get; }

@@ -191,7 +191,7 @@ public static class DicomImageLoader
 				Metadata = metadata,
 				ProbePixels = new Lazy<Func<int, int, double>>(() => (int x, int y) => dicom.Value(x, y, overlays: true)),
 				RoiPixels = (dicom.IsMonochrome ? new Lazy<Func<int, int, double>>(() => (int x, int y) => dicom.Value(x, y, overlays: false)) : null),
-				WindowRoiDefault = (file.Dataset.TransferSyntax == KD_TRANSFER_SYNTAX.KD_TS_JPEG2000Lossless || !dicom.IsMonochrome),
+				WindowRoiDefault = (file.Dataset.TransferSyntax == KD_TRANSFER_SYNTAX.JPEG_2000_IMAGE_COMPRESSON_LOSSLESS_ONLY || !dicom.IsMonochrome),
 				Overlay = (options.Enabled ? (tags.MammographyOverlay ?? options.Definition.Build(tags.Values, options.ShowPatientIdentity)) : OverlayText.Empty),
 				OverlayRefresh = () => tags.MammographyOverlay ?? options.Definition.Build(tags.Values, options.ShowPatientIdentity),
 				OverlayOptions = options

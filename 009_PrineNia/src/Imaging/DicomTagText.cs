@@ -23,7 +23,7 @@ namespace PrineNia.Imaging
             return Format(file, token);
         }
 
-        public static string Read(string path, CancellationToken token)
+        public static string Read(string path, CancellationToken token = default)
         {
             using var file = DicomImageLoader.ReadFile(path);
             return Format(file, token);

@@ -47,7 +47,7 @@ namespace PrineNia.Imaging
 
         public static bool IsPreferred(object owner) => scheduler.IsPreferred(owner);
 
-        public static async Task<T> RunAsync<T>(Func<T> work, CancellationToken token, bool isBackground = false, object? owner = null)
+        public static async Task<T> RunAsync<T>(Func<T> work, CancellationToken token = default, bool isBackground = false, object? owner = null)
         {
             // The slot is held until the work finishes and is released on dispose even if the work
             // throws. Cancelling while waiting for a slot throws before any work starts.

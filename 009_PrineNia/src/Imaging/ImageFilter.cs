@@ -2,25 +2,6 @@ using System.Windows.Media.Imaging;
 
 namespace PrineNia.Imaging;
 
-public enum ImageFilterKind
-{
-	Normal,
-	EdgeDetection,
-	HighPass,
-	LowPass,
-	Crisping,
-	Smoothing,
-	Embossing,
-	Greyscale,
-	Phosphor,
-	Sepia,
-	Noise,
-	Reverse,
-	Zebra,
-	Sketch,
-	Hyper,
-}
-
 public sealed record ImageFilterStep(ImageFilterKind Kind, ImageFilterStep? Previous);
 
 internal static class ImageFilter

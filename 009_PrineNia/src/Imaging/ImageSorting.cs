@@ -2,14 +2,6 @@ using System;
 
 namespace PrineNia.Imaging;
 
-public enum ImageSortOrder
-{
-	Unsorted = 0,
-	SeriesImageAcquisition = 1, SeriesAcquisitionImage = 2,
-	InstanceTime = 3, EchoTime = 4, SopInstanceUid = 5,
-	SlicePosition = 6
-}
-
 public static class ImageSorting
 {
 	public static int Compare(DicomMetadata left, int leftFrame, DicomMetadata right, int rightFrame, ImageSortOrder order)
@@ -20,7 +12,7 @@ public static class ImageSorting
 		// Slice order compares only the third position component; a frame with no position sorts
 		// as 0 and ignores series number.
 		if (order == ImageSortOrder.SlicePosition) return (left.Frames[leftFrame].Position?[2] ?? 0d).CompareTo(right.Frames[rightFrame].Position?[2] ?? 0d);
-		// Every other order groups by series number first; Unsorted and unknown orders then tie at
+		// Every other order groups by series number first; unknown orders then tie at
 		// 0.
 		int comparison = left.SeriesNumber.CompareTo(right.SeriesNumber);
 		if (comparison != 0) return comparison;

@@ -51,7 +51,7 @@ public static class ProgressiveImageLoader
             {
                 token.ThrowIfCancellationRequested();
                 // Take the next sequential position.
-                await series.NextAsync(token, url: false);
+                await series.NextAsync(token, previewComplete: false);
                 var image = batch[loaded.Count];
                 var metadata = await read(image, firstPublished, token);
                 token.ThrowIfCancellationRequested();
@@ -72,7 +72,7 @@ public static class ProgressiveImageLoader
             // Once the first page is out, the series takes another step of the other kind before
             // the remaining images.
             if (showFirst && index < images.Count)
-                await series.NextAsync(token, url: true);
+                await series.NextAsync(token, previewComplete: true);
             // In raw mode, remaining frames of multi-frame images load in the background after
             // their batch is published.
             if (cacheRaw) foreach (var item in loaded.Where(item => item.Metadata?.FrameCount > 1))
@@ -80,7 +80,7 @@ public static class ProgressiveImageLoader
                     {
                         DicomImageLoader.LoadRemainingFrames(item.Image, token);
                         return true;
-                    }, token, background: true, owner);
+                    }, token, isBackground: true, owner);
         }
     }
 }

@@ -3,7 +3,6 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using PrineNia.ApplicationServices;
-using PrineNia.Imaging.Dicom;
 
 namespace PrineNia.Integration;
 
@@ -73,6 +72,30 @@ internal static class PacsReport
 
         T NativeExport<T>(string name) where T : Delegate
             => Marshal.GetDelegateForFunctionPointer<T>(NativeLibrary.GetExport(loaded, name));
+    }
+
+    /// <summary>
+    /// Opens the plugin's report window for the study. The plugin is asked for the study by its
+    /// UID; false means it holds no report for it.
+    /// </summary>
+    internal static unsafe bool Show(EnStudy study)
+    {
+        EnsureLoaded();
+        StudyFilter filter = default;
+        filter.LimitCount = 1;
+        var uid = System.Text.Encoding.ASCII.GetBytes(study.StudyUid);
+        // The fixed buffers are zero-terminated strings, so at most 127 bytes of the UID are copied.
+        for (var i = 0; i < Math.Min(uid.Length, 127); i++) filter.StudyUid[i] = uid[i];
+        nint list = find!(&filter);
+        if (list == 0) return false;
+        try
+        {
+            for (var item = (StudyData*)list; item != null; item = (StudyData*)item->Next)
+                if (item->ExistReport != 0 && Marshal.PtrToStringAnsi((nint)item->StudyUid) == study.StudyUid)
+                    return show!(item->ReportId) != 0;
+            return false;
+        }
+        finally { close!(list); }
     }
 
     [UnmanagedFunctionPointer(CallingConvention.Winapi)]

@@ -133,8 +133,8 @@ internal sealed class KDicomRasterImage : IDisposable
         // arithmetically.
         return signed ? (long)(raw << (64 - stored)) >> (64 - stored) : raw;
     }
-    internal double Value(int x, int y, bool probe = false) { lock (gate) try { return ReadValue(x, y, probe); } finally { pixels.Unmap(); } }
-    internal T WithReader<T>(Func<Func<int, int, double>, T> action, bool probe = false) { lock (gate) try { return action((x, y) => ReadValue(x, y, probe)); } finally { pixels.Unmap(); } }
+    internal double Value(int x, int y, bool overlays = false) { lock (gate) try { return ReadValue(x, y, overlays); } finally { pixels.Unmap(); } }
+    internal T WithReader<T>(Func<Func<int, int, double>, T> action, bool throwIfNative = false) { lock (gate) try { return action((x, y) => ReadValue(x, y, throwIfNative)); } finally { pixels.Unmap(); } }
     private double ReadValue(int x, int y, bool probe)
     {
         if ((uint)x >= Width || (uint)y >= Height) throw new ArgumentOutOfRangeException();
@@ -238,7 +238,7 @@ internal sealed class KDicomRasterImage : IDisposable
         var descriptor = ds.Find(tag) ?? throw new InvalidDataException("Missing palette descriptor."); if (descriptor.GetLength() != 6) throw new InvalidDataException("Invalid palette descriptor.");
         // An entry count of 0 means 65536; the first mapped value is signed when the descriptor's
         // VR is SS.
-        var entries = descriptor.GetValueUS(0); var entryCount = entries == 0 ? 65536 : entries; var first = descriptor.GetVR() == KD_VR_ENUM.KD_VR_SS ? descriptor.GetValueSS(1) : descriptor.GetValueUS(1); var bits = descriptor.GetValueUS(2);
+        var entries = descriptor.GetValueUS(0); var entryCount = entries == 0 ? 65536 : entries; var first = descriptor.GetVR() == KD_VR_ENUM.SS ? (int)descriptor.GetValueSS(1) : descriptor.GetValueUS(1); var bits = descriptor.GetValueUS(2);
         return (entryCount, first, bits);
     }
     private static byte[] ReadPalette(KDicomDataset ds, KDicomTag descriptor, KDicomTag data, KDicomTag segmented)

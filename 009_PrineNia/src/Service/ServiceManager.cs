@@ -57,7 +57,7 @@ public sealed class ServiceManager : IAsyncDisposable
             // cancel.
             string message = ex is OperationCanceledException && !cancel ? "Network timeout" : ex.Message;
             WriteLog(endpoint.CallingAE, id, message);
-            Report(cancel ? ServiceState.Cancelled : ServiceState.Faulted, message);
+            Report(cancel ? ServiceState.Cancelled : ServiceState.Failed, message);
             // Rethrown with the linked token so callers can tell a cancel from a fault; any other
             // error keeps its original stack via throw.
             if (cancel) throw new OperationCanceledException("Service cancelled", ex, source.Token);

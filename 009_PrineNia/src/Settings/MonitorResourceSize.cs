@@ -13,4 +13,6 @@ public enum MonitorResourceSize
     ThreeMegapixel,
 
     FiveMegapixel,
+
+    FourKDisplay,
 }

@@ -352,7 +352,7 @@ namespace PrineNia.Settings
         }
 
         // (string)로 표시자료형용, (int)는 정수형
-        public string GetValueString(string group, string element, string defaultValue, bool isUser = true)
+        public string GetValueString(string group, string element, string defaultValue = "", bool isUser = true)
         {
             // Root is never null: both documents start with a Setting root, and Read only keeps
             // documents whose root is Setting.
@@ -463,6 +463,7 @@ namespace PrineNia.Settings
                 "LARGE" => MonitorResourceSize.Large,
                 "3M" => MonitorResourceSize.ThreeMegapixel,
                 "5M" => MonitorResourceSize.FiveMegapixel,
+                "4K" => MonitorResourceSize.FourKDisplay,
                 _ => MonitorResourceSize.Default,
             };
         }

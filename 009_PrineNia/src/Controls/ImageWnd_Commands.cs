@@ -1,0 +1,125 @@
+using System;
+using System.IO;
+using System.Threading.Tasks;
+using System.Windows;
+using PrineNia.Imaging;
+namespace PrineNia.Controls;
+
+/// <summary>
+/// The menu and toolbar commands of the main window, each joined to the member that does the work.
+/// </summary>
+public partial class ImageWnd
+{
+    public int RowCount => LayoutRows;
+    public int ColumnCount => LayoutColumns;
+
+    /// <summary>
+    /// Runs a command's work from a menu click, which cannot await it. A cancelled command ends
+    /// quietly; any other failure is shown to the user.
+    /// </summary>
+    private async void RunCommand(Func<Task> command)
+    {
+        try { await command(); }
+        catch (OperationCanceledException) { }
+        catch (Exception exception)
+        {
+            MessageBox.Show(Window.GetWindow(this), exception.Message, "PrineNia", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
+    }
+
+    public void SetImageLayoutRect(int rows, int columns) => RunCommand(() => SetActiveImageLayoutAsync(rows, columns));
+
+    /// <summary>
+    /// Applies the colour table of a .lut file, given by its path below the program folder with or
+    /// without the extension. An empty name takes the colour table off.
+    /// </summary>
+    public void SetColorLutFile(string file) => RunCommand(() =>
+    {
+        ColorLookupTable? lut = null;
+        if (file.Length > 0 && Application.Current is App app)
+        {
+            string path = Path.Combine(app.Settings.ApplicationDirectory, file);
+            if (!path.EndsWith(".lut", StringComparison.OrdinalIgnoreCase)) path += ".lut";
+            lut = ColorLookupTable.Read(path);
+        }
+        return SetColorLutAsync(lut!);
+    });
+
+    public void ApplyImageFilter(ImageFilterKind filter) => RunCommand(() => ApplyFilterAsync(filter));
+
+    /// <summary>Takes the last filter step off again.</summary>
+    public void Undo() => RunCommand(() => ApplyFilterAsync(null));
+
+    public bool InvertColors => ActiveImage?.WindowState.Inverted ?? false;
+
+    /// <summary>
+    /// Inverting toggles, so the images are inverted only when their state differs from the one
+    /// asked for.
+    /// </summary>
+    public void SetInvertColors(bool inverted)
+    {
+        if (inverted != InvertColors) RunCommand(InvertImagesAsync);
+    }
+
+    /// <summary>
+    /// NaN shows the images at their real size; any other scale shows one image pixel per screen
+    /// pixel.
+    /// </summary>
+    public void SetImageScale(double scale) => SetImageSizing(double.IsNaN(scale) ? ImageSizingMode.Physical : ImageSizingMode.Pixel);
+    public void FitToWindow() => SetImageSizing(ImageSizingMode.Fit);
+
+    /// <summary>Positive degrees turn clockwise, negative counter-clockwise, a quarter turn each.</summary>
+    public void RotateImage(int degrees) => RotateImages(degrees > 0);
+
+    public void FlipImage(bool vertical, bool horizontal)
+    {
+        if (vertical) FlipImages(true);
+        if (horizontal) FlipImages(false);
+    }
+
+    public void SelectAll() => SelectAllImages(true);
+    public void DeselectAll() => SelectAllImages(false);
+
+    public void SetActiveImageSortOrder(ImageSortOrder order) => RunCommand(() => SortImagesAsync(order));
+    public void SetActiveImageSortDirection(bool ascending) => RunCommand(() => SortImagesAsync(null, !ascending));
+
+    public Task CopyActiveSeries() => CopySeriesAsync();
+
+    /// <summary>A negative direction goes to the previous series, any other to the next.</summary>
+    public Task ChangeSeries(int direction) => direction < 0 ? PreviousSeriesAsync() : NextSeriesAsync();
+
+    /// <summary>Hides the selected images.</summary>
+    public void SetSelectedImageVisible() => RunCommand(() => SetImagesHiddenAsync(true));
+    public void ResetHiddenImages() => RunCommand(() => SetImagesHiddenAsync(false));
+
+    public bool FastPaging => (bool)GetValue(ImageView.IsFastPagingEnabledProperty);
+    public void SetFastPaging(bool enabled) => SetValue(ImageView.IsFastPagingEnabledProperty, enabled);
+
+    /// <summary>
+    /// The main window keeps the settings of every tool; these commands hand the choice to it.
+    /// </summary>
+    private MainWindow? ToolHost => Window.GetWindow(this) as MainWindow;
+
+    public void SetActiveMouseAction(MouseAction action) => ToolHost?.ApplyImageTool(this, action);
+
+    public void AddAreaAnnotation(AreaShape shape) => ToolHost?.ApplyImageTool(this, shape, false);
+    public void StartRoiAnnotation(AreaShape shape) => ToolHost?.ApplyImageTool(this, shape, true);
+
+    /// <summary>
+    /// The text kind sets the letter size of new text: large is a title, medium a description and
+    /// small plain text.
+    /// </summary>
+    public void AddTextAnnotation(TextSize size) => ToolHost?.ApplyImageTool(this, size switch
+    {
+        TextSize.Large => TextAnnotationKind.Title,
+        TextSize.Medium => TextAnnotationKind.Description,
+        _ => TextAnnotationKind.Text
+    });
+    public void AddTextArrowAnnotation() => ToolHost?.ApplyImageTool(this, TextAnnotationKind.Arrow);
+
+    public void AddLineMarking() => ToolHost?.ApplyImageTool(this, MarkingKind.Line);
+    public void AddArrowMarking() => ToolHost?.ApplyImageTool(this, MarkingKind.Arrow);
+    public void AddCrossMarking() => ToolHost?.ApplyImageTool(this, MarkingKind.Cross);
+    public void AddRectangleMarking() => ToolHost?.ApplyImageTool(this, MarkingKind.Rectangle);
+    public void AddEllipseMarking() => ToolHost?.ApplyImageTool(this, MarkingKind.Ellipse);
+}
