@@ -45,12 +45,12 @@ public sealed class BunnyTests : IDisposable
     }
 
     /// <summary>Writes a dcmdump-style text and turns it into a DICOM file with dump2dcm.</summary>
-    string Dicom(string name, string dump, bool file = true)
+    string Dicom(string name, string dump)
     {
         var text = Path.Combine(work, name + ".txt");
         var path = Path.Combine(work, name + ".dcm");
         File.WriteAllText(text, dump);
-        var result = Run("dump2dcm", file ? [text, path] : ["-F", text, path]);
+        var result = Run("dump2dcm", text, path);
         Assert.True(result.Exit == 0, result.Output);
         return path;
     }

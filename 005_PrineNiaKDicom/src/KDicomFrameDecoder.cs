@@ -67,11 +67,14 @@ public static class KDicomFrameDecoder
 
     /// <summary>
     /// Native frames follow each other without padding; big-endian values are swapped to little
-    /// endian in units of the element's VR.
+    /// endian in units of the element's VR. A 4:2:2 frame stores two bytes per pixel.
     /// </summary>
     private static void Native(KDicomDataset ds, KDicomElement pixels, int frame, Span<byte> target)
     {
-        long bits = FrameBits(ds), start = bits * frame;
+        long bits = FrameBits(ds);
+        if (ds.GetSingleValueOrDefault(KDicomTag.PhotometricInterpretation, "") is "YBR_FULL_422" or "YBR_PARTIAL_422") bits = bits / 3 * 2;
+        long start = bits * frame;
+        target = target[..(int)((bits + 7) / 8)];
         if (start % 8 == 0)
         {
             if (start / 8 + target.Length > pixels.GetLength()) throw new InvalidDataException("Pixel data is shorter than its frames.");
@@ -187,8 +190,9 @@ public static class KDicomFrameDecoder
     }
 
     /// <summary>
-    /// The JPEG processes that JpegLibrary decodes: baseline, extended, progressive and arithmetic;
-    /// lossless frames too. Colour 4:2:2 photometrics are packed back to Y0 Y1 Cb Cr as the native layout has them.
+    /// The JPEG processes: JpegLibrary decodes baseline, extended, progressive and arithmetic frames,
+    /// KDicomLosslessJpeg the Huffman lossless ones. Colour 4:2:2 photometrics are packed back to
+    /// Y0 Y1 Cb Cr as the native layout has them.
     /// </summary>
     private static void Jpeg(KDicomDataset ds, byte[] data, Span<byte> target)
     {

@@ -4,9 +4,9 @@ namespace PrineNia.KDicom;
 
 /// <summary>
 /// Huffman lossless JPEG (ITU T.81 annex H, SOF3), the processes 14 and 15 of DICOM. The served
-/// managed decoders get predictors 2 to 7 wrong, so this one follows the standard: predictor 1 on the
-/// first line of the image and of each restart interval, 2^(P-Pt-1) for its first sample, Rb at the
-/// start of every other line, and modulo 2^16 differences.
+/// managed decoders give wrong samples for some predictors, so this one follows the standard:
+/// predictor 1 on the first line of the image and of each restart interval, 2^(P-Pt-1) for its
+/// first sample, Rb at the start of every other line, and modulo 2^16 differences.
 /// </summary>
 internal static class KDicomLosslessJpeg
 {

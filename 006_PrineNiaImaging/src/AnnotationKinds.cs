@@ -1,12 +1,9 @@
 namespace PrineNia.Imaging;
 
-/// <summary>Which marking a line annotation draws (ImageView's MarkingKind property).</summary>
+/// <summary>Which marking a drawn line becomes (ImageView's MarkingKind); None draws no marking.</summary>
 public enum MarkingKind
 {
     None,
-    Default,
-    Individual,
-    L,
     Line,
     Arrow,
     Cross,
@@ -20,12 +17,10 @@ public enum MarkingKind
     OneImageRulerV,
 }
 
-/// <summary>The outline of an area annotation (ImageView's AreaShape property).</summary>
+/// <summary>The outline of an area annotation (ImageView's AreaShape); None is a plain line.</summary>
 public enum AreaShape
 {
     None,
-    Square,
-    PerpendicularLines,
     Rectangle,
     Ellipse,
     Circle,
@@ -33,24 +28,21 @@ public enum AreaShape
     Polyline,
 }
 
-/// <summary>How an annotation's line is stroked.</summary>
+/// <summary>
+/// How an annotation's line is stroked. Stored numbers are mapped explicitly by their users
+/// (AnnotationXml LineType 0 solid, 1 dashed, 2 dotted; the measurement menu 0 solid, 1 dot, 2 dash).
+/// </summary>
 public enum AnnotationLineStyle
 {
     Solid,
     Dashed,
     Dotted,
-    Dash = Dashed,
-    Dot = Dotted,
-    Dashes = Dashed,
-    Dots = Dotted,
 }
 
-/// <summary>Which text annotation the text tool places (ImageView's TextKind property).</summary>
+/// <summary>Which text annotation the text tool places (ImageView's TextKind); None places no text.</summary>
 public enum TextAnnotationKind
 {
     None,
-    Default,
-    Individual,
     Text,
     Title,
     Description,

@@ -330,17 +330,17 @@ public partial class MainWindow : Window
     {
         // 各モードを固定に
         ImageWndControl.SetValue(ImageView.IsLineDrawingEnabledProperty, false);
-        // Every drawing and operation mode is set explicitly, with the area shape back to Square
-        // and the text and marking kinds back to Default. This way no mode left over from an
+        // Every drawing and operation mode is set explicitly, with the area shape back to None
+        // and the text and marking kinds back to None. This way no mode left over from an
         // earlier tool stays active.
         ImageWndControl.SetValue(ImageView.IsRoiDrawingEnabledProperty, false);
         ImageWndControl.SetValue(ImageView.IsRelativeAngleEnabledProperty, false);
         ImageWndControl.SetValue(ImageView.IsAngleDrawingEnabledProperty, false);
-        ImageWndControl.SetValue(ImageView.AreaShapeProperty, AreaShape.Square);
+        ImageWndControl.SetValue(ImageView.AreaShapeProperty, AreaShape.None);
         ImageWndControl.SetValue(ImageView.IsRelativeDistanceEnabledProperty, false);
         ImageWndControl.SetValue(ImageView.IsPolylineDrawingEnabledProperty, false);
-        ImageWndControl.SetValue(ImageView.TextKindProperty, TextAnnotationKind.Default);
-        ImageWndControl.SetValue(ImageView.MarkingKindProperty, MarkingKind.Default);
+        ImageWndControl.SetValue(ImageView.TextKindProperty, TextAnnotationKind.None);
+        ImageWndControl.SetValue(ImageView.MarkingKindProperty, MarkingKind.None);
         ImageWndControl.SetValue(ImageView.IsProfileDrawingEnabledProperty, false);
         ImageWndControl.SetValue(ImageView.IsCenterDrawingEnabledProperty, false);
         ImageWndControl.SetValue(ImageView.IsCeDrawingEnabledProperty, false);
@@ -381,11 +381,11 @@ public partial class MainWindow : Window
         ImageWndControl.SetValue(ImageView.IsRoiDrawingEnabledProperty, false);
         ImageWndControl.SetValue(ImageView.IsRelativeAngleEnabledProperty, false);
         ImageWndControl.SetValue(ImageView.IsAngleDrawingEnabledProperty, false);
-        ImageWndControl.SetValue(ImageView.AreaShapeProperty, AreaShape.Square);
+        ImageWndControl.SetValue(ImageView.AreaShapeProperty, AreaShape.None);
         ImageWndControl.SetValue(ImageView.IsRelativeDistanceEnabledProperty, false);
         ImageWndControl.SetValue(ImageView.IsPolylineDrawingEnabledProperty, false);
-        ImageWndControl.SetValue(ImageView.TextKindProperty, TextAnnotationKind.Default);
-        ImageWndControl.SetValue(ImageView.MarkingKindProperty, MarkingKind.Default);
+        ImageWndControl.SetValue(ImageView.TextKindProperty, TextAnnotationKind.None);
+        ImageWndControl.SetValue(ImageView.MarkingKindProperty, MarkingKind.None);
         ImageWndControl.SetValue(ImageView.IsProfileDrawingEnabledProperty, false);
         ImageWndControl.SetValue(ImageView.IsCenterDrawingEnabledProperty, false);
         ImageWndControl.SetValue(ImageView.IsCeDrawingEnabledProperty, false);
@@ -408,11 +408,11 @@ public partial class MainWindow : Window
         ImageWndControl.SetValue(ImageView.IsRoiDrawingEnabledProperty, false);
         ImageWndControl.SetValue(ImageView.IsRelativeAngleEnabledProperty, false);
         ImageWndControl.SetValue(ImageView.IsAngleDrawingEnabledProperty, false);
-        ImageWndControl.SetValue(ImageView.AreaShapeProperty, AreaShape.Square);
+        ImageWndControl.SetValue(ImageView.AreaShapeProperty, AreaShape.None);
         ImageWndControl.SetValue(ImageView.IsRelativeDistanceEnabledProperty, false);
         ImageWndControl.SetValue(ImageView.IsPolylineDrawingEnabledProperty, false);
-        ImageWndControl.SetValue(ImageView.TextKindProperty, TextAnnotationKind.Default);
-        ImageWndControl.SetValue(ImageView.MarkingKindProperty, MarkingKind.Default);
+        ImageWndControl.SetValue(ImageView.TextKindProperty, TextAnnotationKind.None);
+        ImageWndControl.SetValue(ImageView.MarkingKindProperty, MarkingKind.None);
         ImageWndControl.SetValue(ImageView.IsProfileDrawingEnabledProperty, false);
         ImageWndControl.SetValue(ImageView.IsCenterDrawingEnabledProperty, false);
         ImageWndControl.SetValue(ImageView.IsCeDrawingEnabledProperty, false);
@@ -478,11 +478,11 @@ public partial class MainWindow : Window
         ImageWndControl.SetValue(ImageView.IsRoiDrawingEnabledProperty, false);
         ImageWndControl.SetValue(ImageView.IsRelativeAngleEnabledProperty, false);
         ImageWndControl.SetValue(ImageView.IsAngleDrawingEnabledProperty, false);
-        ImageWndControl.SetValue(ImageView.AreaShapeProperty, AreaShape.Square);
+        ImageWndControl.SetValue(ImageView.AreaShapeProperty, AreaShape.None);
         ImageWndControl.SetValue(ImageView.IsRelativeDistanceEnabledProperty, false);
         ImageWndControl.SetValue(ImageView.IsPolylineDrawingEnabledProperty, false);
-        ImageWndControl.SetValue(ImageView.TextKindProperty, TextAnnotationKind.Default);
-        ImageWndControl.SetValue(ImageView.MarkingKindProperty, MarkingKind.Default);
+        ImageWndControl.SetValue(ImageView.TextKindProperty, TextAnnotationKind.None);
+        ImageWndControl.SetValue(ImageView.MarkingKindProperty, MarkingKind.None);
         ImageWndControl.SetValue(ImageView.IsProfileDrawingEnabledProperty, false);
         ImageWndControl.SetValue(ImageView.IsCenterDrawingEnabledProperty, false);
         ImageWndControl.SetValue(ImageView.IsCeDrawingEnabledProperty, false);
@@ -513,11 +513,11 @@ public partial class MainWindow : Window
         ImageWndControl.SetValue(ImageView.IsRoiDrawingEnabledProperty, false);
         ImageWndControl.SetValue(ImageView.IsRelativeAngleEnabledProperty, false);
         ImageWndControl.SetValue(ImageView.IsAngleDrawingEnabledProperty, false);
-        ImageWndControl.SetValue(ImageView.AreaShapeProperty, AreaShape.Square);
+        ImageWndControl.SetValue(ImageView.AreaShapeProperty, AreaShape.None);
         ImageWndControl.SetValue(ImageView.IsRelativeDistanceEnabledProperty, false);
         ImageWndControl.SetValue(ImageView.IsPolylineDrawingEnabledProperty, false);
-        ImageWndControl.SetValue(ImageView.TextKindProperty, TextAnnotationKind.Default);
-        ImageWndControl.SetValue(ImageView.MarkingKindProperty, MarkingKind.Default);
+        ImageWndControl.SetValue(ImageView.TextKindProperty, TextAnnotationKind.None);
+        ImageWndControl.SetValue(ImageView.MarkingKindProperty, MarkingKind.None);
         ImageWndControl.SetValue(ImageView.IsProfileDrawingEnabledProperty, false);
         ImageWndControl.SetValue(ImageView.IsCenterDrawingEnabledProperty, false);
         ImageWndControl.SetValue(ImageView.IsCeDrawingEnabledProperty, false);

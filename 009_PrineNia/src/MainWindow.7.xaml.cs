@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
-using PrineNia.Connections;
 using PrineNia.Controls;
 using PrineNia.Imaging;
 using PrineNia.Settings;
@@ -20,8 +19,8 @@ public partial class MainWindow : Window
     {
         internal void EnableAngleDrawing()
         {
-            ImageWndControl.SetValue(ImageView.TextKindProperty, TextAnnotationKind.Individual);
-            ImageWndControl.SetValue(ImageView.MarkingKindProperty, MarkingKind.Individual);
+            ImageWndControl.SetValue(ImageView.TextKindProperty, TextAnnotationKind.None);
+            ImageWndControl.SetValue(ImageView.MarkingKindProperty, MarkingKind.None);
 
             ImageWndControl.SetValue(ImageView.IsProfileDrawingEnabledProperty, false);
             ImageWndControl.SetValue(ImageView.IsCenterDrawingEnabledProperty, false);
@@ -43,8 +42,8 @@ public partial class MainWindow : Window
 
         internal void ResetDrawingTools()
         {
-            ImageWndControl.SetValue(ImageView.TextKindProperty, TextAnnotationKind.Individual);
-            ImageWndControl.SetValue(ImageView.MarkingKindProperty, MarkingKind.Individual);
+            ImageWndControl.SetValue(ImageView.TextKindProperty, TextAnnotationKind.None);
+            ImageWndControl.SetValue(ImageView.MarkingKindProperty, MarkingKind.None);
 
             ImageWndControl.SetValue(ImageView.IsProfileDrawingEnabledProperty, false);
             ImageWndControl.SetValue(ImageView.IsCenterDrawingEnabledProperty, false);

@@ -284,7 +284,7 @@ namespace PrineNia
                 // File reads run off the UI thread, but LoadAnnotations runs back on it after the
                 // await, because the windows are WPF controls.
                 foreach (var loaded in await Task.Run(() => studies.Select(study =>
-                             (study, AnnotationXml.Read(study.AnnotationInfoFilePath)))
+                             (study, AnnotationXml.Load(study.AnnotationInfoFilePath, study.StudyUid)))
                          .ToArray()))
                     foreach (ImageWnd window in windows)
                         window.LoadAnnotations(loaded.study, loaded.Item2);

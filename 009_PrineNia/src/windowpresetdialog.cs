@@ -78,7 +78,7 @@ public sealed partial class WindowPresetDialog : DialogWindow
         node.SetAttributeValue("name", dialog.PresetName); node.SetAttributeValue("center", dialog.PresetCenter); node.SetAttributeValue("width", dialog.PresetWidth);
         // A shortcut belongs to at most one preset per station: any other preset holding the same
         // key has it cleared by writing an empty shortcut. An empty shortcut never clears others.
-        if (dialog.Shortcut.Key is not Key.None) foreach (var other in Station.Elements("Preset").Where(n => !ReferenceEquals(n, node) && MenuShortcut.Read(n) == dialog.Shortcut)) new MenuShortcut().Write(other);
+        if (dialog.Shortcut.Key is not 0) foreach (var other in Station.Elements("Preset").Where(n => !ReferenceEquals(n, node) && MenuShortcut.Read(n) == dialog.Shortcut)) new MenuShortcut().Write(other);
         dialog.Shortcut.Write(node);
         // A new node is attached only after its attributes are set; an edited node is already in
         // the tree.

@@ -71,7 +71,7 @@ namespace PrineNia.Controls
         Point anchor = ImageToViewport(annotation.LabelAnchor);
         AnnotationStroke stroke = annotationLines[i];
         stroke.StrokeThickness = annotation.Thickness;
-        stroke.StrokeDashArray = annotation.Style switch { AnnotationLineStyle.Dot => AnnotationDots, AnnotationLineStyle.Dash => AnnotationDashes, _ => null };
+        stroke.StrokeDashArray = annotation.Style switch { AnnotationLineStyle.Dotted => AnnotationDots, AnnotationLineStyle.Dashed => AnnotationDashes, _ => null };
         Color color = preview ? (annotation.IsMarking ? (Color)GetValue(MarkingColorProperty) : (Color)GetValue(MeasurementColorProperty)) : display!.Annotations[i].Color;
         // A new frozen brush is made only when the colour changes, so an unchanged stroke keeps
         // its brush across redraws.
@@ -186,7 +186,7 @@ namespace PrineNia.Controls
       CeMeasurement.Result geometry=CeGeometry(line);
       if (geometry is null) return;
       if(!annotationCanvas.Children.Contains(ctrCanvas))annotationCanvas.Children.Add(ctrCanvas);
-      var dashes=line.Style switch{AnnotationLineStyle.Dot=>new DoubleCollection{1,2},AnnotationLineStyle.Dash=>new DoubleCollection{4,2},_=>null};
+      var dashes=line.Style switch{AnnotationLineStyle.Dotted=>new DoubleCollection{1,2},AnnotationLineStyle.Dashed=>new DoubleCollection{4,2},_=>null};
       ctrCanvas.Children.Add(new Line { X1 = geometry.Vertex.X, Y1 = geometry.Vertex.Y, X2 = geometry.Target.X, Y2 = geometry.Target.Y, Stroke = brush, StrokeThickness = line.Thickness, StrokeDashArray = dashes });
       Vector a=geometry.Other-geometry.Vertex, b=geometry.Target-geometry.Vertex;
       // The arc radius is a quarter of the vertex-to-other distance; the sweep is wrapped into the
@@ -212,7 +212,7 @@ namespace PrineNia.Controls
       CenterMeasurement.Circle geometry=CenterGeometry(line);
       if(geometry is null)return;
       Circle(geometry.Center,geometry.Radius);
-      var dashes=line.Style switch{AnnotationLineStyle.Dot=>new DoubleCollection{1,2},AnnotationLineStyle.Dash=>new DoubleCollection{4,2},_=>null};
+      var dashes=line.Style switch{AnnotationLineStyle.Dotted=>new DoubleCollection{1,2},AnnotationLineStyle.Dashed=>new DoubleCollection{4,2},_=>null};
       ctrCanvas.Children.Add(new Line{X1=geometry.Center.X-10,Y1=geometry.Center.Y,X2=geometry.Center.X+10,Y2=geometry.Center.Y,Stroke=brush,StrokeThickness=line.Thickness,StrokeDashArray=dashes});
       ctrCanvas.Children.Add(new Line{X1=geometry.Center.X,Y1=geometry.Center.Y-10,X2=geometry.Center.X,Y2=geometry.Center.Y+10,Stroke=brush,StrokeThickness=line.Thickness,StrokeDashArray=dashes});
      }

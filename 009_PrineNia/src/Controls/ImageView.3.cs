@@ -511,8 +511,8 @@ namespace PrineNia.Controls
                     StrokeThickness = annotation.Thickness,
                     StrokeDashArray = annotation.Style switch
                     {
-                        AnnotationLineStyle.Dots => AnnotationDots,
-                        AnnotationLineStyle.Dashes => AnnotationDashes,
+                        AnnotationLineStyle.Dotted => AnnotationDots,
+                        AnnotationLineStyle.Dashed => AnnotationDashes,
                         _ => null
                     }
                 });

@@ -32,7 +32,7 @@ public sealed partial class ImageView : UserControl
                 StrokeDashArray = line.Style switch
                 {
                     AnnotationLineStyle.Dotted => [1d, 2d],
-                    AnnotationLineStyle.Dash => [4d, 2d],
+                    AnnotationLineStyle.Dashed => [4d, 2d],
                     _ => null,
                 },
             });

@@ -50,7 +50,7 @@ public sealed partial class ImageView : UserControl
                 }));
     public static readonly DependencyProperty AreaShapeProperty =
         DependencyProperty.RegisterAttached(nameof(AreaShape), typeof(AreaShape), typeof(ImageView),
-            new FrameworkPropertyMetadata(AreaShape.PerpendicularLines, FrameworkPropertyMetadataOptions.Inherits,
+            new FrameworkPropertyMetadata(AreaShape.None, FrameworkPropertyMetadataOptions.Inherits,
                 (d, e) =>
                 {
                     if (d is ImageView view)
@@ -161,7 +161,7 @@ public sealed partial class ImageView : UserControl
                 }));
     public static readonly DependencyProperty MarkingKindProperty =
         DependencyProperty.RegisterAttached(nameof(MarkingKind), typeof(MarkingKind), typeof(ImageView),
-            new FrameworkPropertyMetadata(MarkingKind.L, FrameworkPropertyMetadataOptions.Inherits,
+            new FrameworkPropertyMetadata(MarkingKind.None, FrameworkPropertyMetadataOptions.Inherits,
                 (d, _) => (d as ImageView)?.CancelLine()));
     public static readonly DependencyProperty MarkingColorProperty =
         DependencyProperty.RegisterAttached(nameof(MarkingColor), typeof(Color), typeof(ImageView),

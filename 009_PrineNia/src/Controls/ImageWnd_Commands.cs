@@ -96,7 +96,10 @@ public partial class ImageWnd
     public void SetFastPaging(bool enabled) => SetValue(ImageView.IsFastPagingEnabledProperty, enabled);
 
     /// <summary>
-    /// The main window keeps the settings of every tool; these commands hand the choice to it.
+    /// The main window keeps the settings of every tool (MainWindow.5-8: ImageWndScope.Apply*Mode,
+    /// bv.EnableAngleDrawing, Button*_Click, LineToolAction, RoiToolAction); these commands hand
+    /// the choice to its ApplyImageTool overloads for a MouseAction, an area shape (roi true for
+    /// an ROI), a text kind and a marking kind.
     /// </summary>
     private MainWindow? ToolHost => Window.GetWindow(this) as MainWindow;
 

@@ -51,7 +51,7 @@ public partial class ToolBar : UserControl {
         if (metadata is null)
             return false;
         var preset = presets.Find(metadata.Modality, metadata.StationName)
-            .FirstOrDefault(p => p.Shortcut.Key != Key.None && p.Shortcut == key);
+            .FirstOrDefault(p => p.Shortcut.Key != 0 && p.Shortcut == key);
         if (preset is null)
             return false;
         ApplyPreset(preset);

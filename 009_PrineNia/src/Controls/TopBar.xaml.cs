@@ -278,7 +278,7 @@ public partial class TopBar : UserControl
     public bool ExecuteShortcut(MenuShortcut key)
     {
         var definition = ToolbarConfiguration.Flatten(Definitions)
-            .FirstOrDefault(m => m.Shortcut.Key != Key.None && m.Shortcut == key);
+            .FirstOrDefault(m => m.Shortcut is { Key: not 0 } shortcut && shortcut == key);
         if (definition is null || !CanExecute(definition.CommandId!)) return false;
         Execute(definition.CommandId!);
         return true;

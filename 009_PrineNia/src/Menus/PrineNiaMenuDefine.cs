@@ -1,8 +1,5 @@
 using System.Collections.Generic;
-using KDicom.IO;
-using PrineNia.RenderBody;
 using PrineNia.Settings;
-using PrineNia.Window;
 
 namespace PrineNia.Menus
 {

@@ -124,7 +124,7 @@ namespace PrineNia.Menus
                     parent.Add(node);
                 }
 
-                menu.Shortcut.Write(node);
+                (menu.Shortcut ?? default).Write(node);
                 // A null value removes the attribute, which makes an uncustomized title read back
                 // as the default.
                 node.SetAttributeValue("iconTitle", menu.HasCustomIconTitle ? menu.IconTitle : null);
