@@ -34,6 +34,8 @@ public partial class MainWindow : Window
         TopBarControl = topBar;
         ThumbWndControl = thumbWnd;
         ImageWndControl = imageWnd;
+        // The commands of this pane run on its own controls.
+        var monitor = PaneCommands(pane);
 
         var cineCommands = new[]
         {
@@ -48,19 +50,23 @@ public partial class MainWindow : Window
             "ID_CINE_YOYO"
         };
 
-        topBar.RegisterCommand("ID_VIEW_CINEMODE", UpdateCineCommands);
+        topBar.RegisterCommand("ID_VIEW_CINEMODE", () => TopBar.Run(async () =>
+        {
+            await imageWnd.ToggleCineModeAsync();
+            monitor.aos();
+        }));
         foreach (var id in cineCommands)
         {
             // The loop variable is captured per iteration, so each cine command id runs its own
             // action.
-            topBar.RegisterCommand(id, () => RunCineCommand(id));
+            topBar.RegisterCommand(id, new CineCommand { id = id, monitor = monitor }.Execute);
         }
 
-        imageWnd.CineStateChanged += UpdateCineCommands;
+        imageWnd.CineStateChanged += monitor.aos;
         imageWnd.VisibleStudiesChanged += UpdateLicenseTitle;
-        topBar.CommandMenuOpening += UpdateCineCommands;
+        topBar.CommandMenuOpening += monitor.aos;
         // Sets the initial enabled and checked states before any menu opens or cine state changes.
-        UpdateCineCommands();
+        monitor.aos();
         imageWnd.AddHandler(ImageView.MeasurementCompletedEvent, new RoutedEventHandler(OnMeasurementCompleted));
 
         // Only the first pane initialized becomes the active monitor; later panes leave it
@@ -101,28 +107,31 @@ public partial class MainWindow : Window
             topBar.RegisterCommand($"ID_IMAGELAYOUT_{rows}X{columns}", () => imageWnd.SetImageLayoutRect(rows, columns));
         }
 
-        topBar.CommandMenuOpening += CheckLayoutCommand;
-        topBar.RegisterCommand("ID_COPY_SELECTION", CopySelection);
-        topBar.RegisterCommand("ID_COPY_IMAGE", CopyImage);
-        topBar.RegisterCommand("ID_COPY_IMAGEBOX", CopyImageBox);
-        topBar.RegisterCommand("ID_TOOL_REPORT", ShowReport);
-        topBar.CommandMenuOpening += CheckFloatingCommand;
-        topBar.RegisterCommand("ID_VIEW_FLOATING", ShowFloatingWindow);
+        topBar.CommandMenuOpening += monitor.CheckLayoutCommand;
+        // Selection copies a region the user drags, image copies the image at its pixel size and
+        // image box copies the pane as shown.
+        topBar.RegisterCommand("ID_COPY_SELECTION", () => imageWnd.CopyImageToClipboard(0));
+        topBar.RegisterCommand("ID_COPY_IMAGE", () => imageWnd.CopyImageToClipboard(1));
+        topBar.RegisterCommand("ID_COPY_IMAGEBOX", () => imageWnd.CopyImageToClipboard(2));
+        topBar.RegisterCommand("ID_TOOL_REPORT", monitor.ShowReport);
+        topBar.CommandMenuOpening += monitor.CheckFloatingCommand;
+        topBar.RegisterCommand("ID_VIEW_FLOATING", () => _ = ShowFloatingImageAsync(imageWnd.FloatingSource));
         topBar.CommandMenuOpening += UpdateWindowCommands;
         topBar.RegisterCommand("ID_FILE_CLOSE", CloseAllStudies);
         topBar.RegisterCommand("ID_VIEW_OLDSTUDYWINDOW", ShowThumbnailList);
-        topBar.RegisterCommand("ID_FILE_SAVEANNOTATION", SaveAnnotation);
-        topBar.RegisterCommand("ID_FILE_LOADANNOTATION", LoadAnnotation);
-        topBar.RegisterCommand("ID_FILE_LOADWORKSPACE", LoadWorkspace);
-        topBar.RegisterCommand("ID_FILE_SAVEWORKSPACE", SaveWorkspace);
-        topBar.RegisterCommand("ID_FILE_RESETWORKSPACE", ResetWorkspace);
-        topBar.CommandMenuOpening += UpdateWorkspaceCommands;
+        topBar.RegisterCommand("ID_FILE_SAVEANNOTATION", () => _ = SaveAnnotationsAsync());
+        topBar.RegisterCommand("ID_FILE_LOADANNOTATION", () => _ = LoadAnnotationsAsync());
+        topBar.RegisterCommand("ID_FILE_LOADWORKSPACE", () => _ = WorkspaceCommandAsync("load"));
+        topBar.RegisterCommand("ID_FILE_SAVEWORKSPACE", () => _ = WorkspaceCommandAsync("save"));
+        // Any command other than load or save rebuilds the start layout.
+        topBar.RegisterCommand("ID_FILE_RESETWORKSPACE", () => _ = WorkspaceCommandAsync("reset"));
+        topBar.CommandMenuOpening += monitor.UpdateWorkspaceCommands;
         // Both the reset and the remove-all menu entries run the same annotation reset.
         topBar.RegisterCommand("ID_FILE_RESETANNOTATION", imageWnd.ResetAnnotations);
         topBar.RegisterCommand("ID_EDIT_REMOVEALLANNOTATION", imageWnd.ResetAnnotations);
         topBar.RegisterCommand("ID_MEASURE_COLOR", topBar.OpenMeasurementPalette);
         topBar.MeasurementColorSelected += color => imageWnd.SetValue(ImageView.MeasurementColorProperty, color);
-        topBar.RegisterCommand("ID_MARKING_COLOR", OpenMarkingColorDialog);
+        topBar.RegisterCommand("ID_MARKING_COLOR", topBar.OpenMarkingPalette);
         topBar.MarkingColorSelected += color => imageWnd.SetValue(ImageView.MarkingColorProperty, color);
         topBar.RegisterCommand("ID_TEXT_COLOR", topBar.OpenTextPalette);
         topBar.TextColorSelected += color => imageWnd.SetValue(ImageView.TextColorProperty, color);
@@ -133,14 +142,14 @@ public partial class MainWindow : Window
         topBar.RegisterCommand("ID_COLORLUT_NONE", () => imageWnd.SetColorLutFile(""));
         foreach (var lut in colorLuts)
         {
-            // The command id carries the LUT file name after the colon, and the file is looked up
-            // under the relative "LUTs" folder.
-            topBar.RegisterCommand($"ID_COLORLUT_FILE:{lut}", () => imageWnd.SetColorLutFile($@"LUTs\{lut}"));
+            // The command id carries the LUT name after the colon, and the file is looked up in the
+            // "LUT" folder that the settings list.
+            topBar.RegisterCommand($"ID_COLORLUT_FILE:{lut}", () => imageWnd.SetColorLutFile(System.IO.Path.Combine("LUT", lut + ".lut")));
         }
-        topBar.CommandMenuOpening += UpdateLutCommands;
-        imageWnd.ActiveImageChanged += UpdateLutCommands;
+        topBar.CommandMenuOpening += monitor.UpdateLutCommands;
+        imageWnd.ActiveImageChanged += monitor.UpdateLutCommands;
         // Brings the LUT check marks in line with the active image before the first menu opening.
-        UpdateLutCommands();
+        monitor.UpdateLutCommands();
 
         // Filter menu
         topBar.RegisterCommand("ID_FILTER_BLUR", () => imageWnd.ApplyImageFilter(PrineNia.Imaging.ImageFilters.Blur));
@@ -150,16 +159,16 @@ public partial class MainWindow : Window
         topBar.RegisterCommand("ID_FILTER_MEDIAN", () => imageWnd.ApplyImageFilter(PrineNia.Imaging.ImageFilters.MedianFilter3));
         topBar.RegisterCommand("ID_FILTER_UNDO", imageWnd.Undo);
         topBar.RegisterCommand("ID_IMAGE_AUTOFOV", imageWnd.ApplyAutoFov);
-        topBar.CommandMenuOpening += UpdateUndoCommand;
-        topBar.RegisterCommand("ID_IMAGE_RESET", ResetImageTransform);
-        topBar.RegisterCommand("ID_WINDOW_RESET", ResetWindowTransform);
-        topBar.CommandMenuOpening += ShowWindowPresets;
-        topBar.RegisterCommand("ID_WINDOW_PRESET", OpenWindowPreset);
-        topBar.RegisterCommand("ID_TOOL_DICOMTAG", OpenTagViewWindow);
+        topBar.CommandMenuOpening += monitor.UpdateUndoCommand;
+        topBar.RegisterCommand("ID_IMAGE_RESET", () => TopBar.Run(imageWnd.ResetImageAsync));
+        topBar.RegisterCommand("ID_WINDOW_RESET", () => TopBar.Run(imageWnd.ResetWindowAsync));
+        topBar.CommandMenuOpening += monitor.ShowWindowPresets;
+        topBar.RegisterCommand("ID_WINDOW_PRESET", monitor.OpenWindowPreset);
+        topBar.RegisterCommand("ID_TOOL_DICOMTAG", monitor.OpenTagViewWindow);
         topBar.RegisterCommand("ID_TOOL_WINDOWPRINT", PrintWindow);
         topBar.RegisterCommand("ID_TOOL_DICOMPRINT", PrintDicom);
         topBar.CommandMenuOpening += UpdateDicomPrintCommand;
-        topBar.CommandMenuOpening += UpdateMirroredCommand;
+        topBar.CommandMenuOpening += monitor.UpdateMirroredCommand;
         topBar.RegisterCommand("ID_IMAGE_INVERSE", () => imageWnd.SetInvertColors(!imageWnd.InvertColors));
         topBar.RegisterCommand("ID_ZOOM_ZOOMIN", imageWnd.ZoomIn);
         topBar.RegisterCommand("ID_ZOOM_ZOOMOUT", imageWnd.ZoomOut);
@@ -175,7 +184,7 @@ public partial class MainWindow : Window
         // The first flag flips vertically and the second horizontally.
         topBar.RegisterCommand("ID_IMAGE_FLIPVERTICALLY", () => imageWnd.FlipImage(true, false));
         topBar.RegisterCommand("ID_IMAGE_FLIPHORIZONTALLY", () => imageWnd.FlipImage(false, true));
-        topBar.RegisterCommand("ID_VIEW_FULLSCREEN", () => SetImageFullScreen(!IsImageFullScreen()));
+        topBar.RegisterCommand("ID_VIEW_FULLSCREEN", () => SetImageFullScreen(!imageFullScreen));
         topBar.RegisterCommand("ID_EDIT_SELECTALL", imageWnd.SelectAll);
 
         // Sort menu mapping
@@ -223,18 +232,18 @@ public partial class MainWindow : Window
         topBar.RegisterCommand("ID_EDIT_RESETHIDE", imageWnd.ResetHiddenImages);
         topBar.RegisterCommand("ID_IMAGE_POINTER", () => imageWnd.SetActiveMouseAction(MouseAction.Pointer));
         topBar.RegisterCommand("ID_DISPLAY_FASTPAGING", () => imageWnd.SetFastPaging(!imageWnd.FastPaging));
-        topBar.CommandStateChanged += UpdateChangeCommand;
+        topBar.CommandStateChanged += () => UpdateChangeCommand(topBar, imageWnd);
         topBar.RegisterCommand("ID_IMAGE_ZOOM", () => imageWnd.SetActiveMouseAction(MouseAction.Zoom));
         topBar.RegisterCommand("ID_IMAGE_MAGNIFY", () => imageWnd.SetActiveMouseAction(MouseAction.Magnify));
         topBar.RegisterCommand("ID_IMAGE_ROTATEFREE", () => imageWnd.SetActiveMouseAction(MouseAction.Rotate));
-        topBar.CommandStateChanged += UpdateFreeRotateCommand;
+        topBar.CommandStateChanged += () => UpdateFreeRotateCommand(topBar, imageWnd);
         topBar.RegisterCommand("ID_IMAGE_GAMMA", () => imageWnd.SetActiveMouseAction(MouseAction.GammaCorrection));
-        topBar.CommandStateChanged += UpdateGammaCommand;
+        topBar.CommandStateChanged += () => UpdateGammaCommand(topBar, imageWnd);
         topBar.RegisterCommand("ID_IMAGE_WINDOW", () => imageWnd.SetActiveMouseAction(MouseAction.WindowLevel));
         topBar.RegisterCommand("ID_WINDOW_ROI", () => imageWnd.SetActiveMouseAction(MouseAction.RoiWindowing));
-        topBar.CommandStateChanged += UpdateWindowCommand;
-        topBar.CommandStateChanged += UpdateRoiWindowCommand;
-        topBar.CommandStateChanged += UpdateCtWindowCommand;
+        topBar.CommandStateChanged += () => UpdateWindowCommand(topBar, imageWnd);
+        topBar.CommandStateChanged += () => UpdateRoiWindowCommand(topBar, imageWnd);
+        topBar.CommandStateChanged += () => UpdateCtWindowCommand(topBar, imageWnd);
         topBar.RegisterCommand("ID_IMAGE_PAN", () => imageWnd.SetActiveMouseAction(MouseAction.Pan));
         topBar.RegisterCommand("ID_MEASURE_2POINTDISTANCE", () => imageWnd.SetActiveMouseAction(MouseAction.Distance));
         topBar.RegisterCommand("ID_MEASURE_BASEDISTANCE", () => imageWnd.SetActiveMouseAction(MouseAction.Parallel));
@@ -272,12 +281,14 @@ public partial class MainWindow : Window
         app = application as App;
         if (app is not null)
         {
+            // The study loading of this pane: thumbnails, opening and the first open at start.
+            var load = new StudyLoadContext { parameter = app.StartParameter, monitor = monitor };
             UpdateLicenseTitle();
             var parameter = app.StartParameter;
             // The start series comes from the first pane of this monitor that has a study, then
             // from the parameter's main study, then from the first study in the list; it can still
             // be null if none exist.
-            var startMonitor = parameter.Monitors.FirstOrDefault(item => item.MonitorIndex == monitorIndex);
+            var startMonitor = parameter.Monitors.FirstOrDefault(monitor.IsMonitor);
             var mainStudy = startMonitor?.Panes.Select(static p => p.Study).FirstOrDefault(static s => s is not null)
                 ?? parameter.MainStudy
                 ?? parameter.Studies.FirstOrDefault();
@@ -290,10 +301,10 @@ public partial class MainWindow : Window
             // from settings.
             imageWnd.SetValue(ViewWnd.PageModeProperty, app.Settings.GetDisplayPageMode() && !app.Settings.GetDisplayStack());
 
-            topBar.RegisterCommand("ID_DISPLAY_STACK", SetStackMode);
+            topBar.RegisterCommand("ID_DISPLAY_STACK", monitor.ToggleDisplayStack);
             topBar.SetCommandState("ID_DISPLAY_STACK", true, app.Settings.GetDisplayStack());
 
-            topBar.RegisterCommand("ID_DISPLAY_PAGEMODE", SetPageMode);
+            topBar.RegisterCommand("ID_DISPLAY_PAGEMODE", monitor.TogglePageMode);
             // The menu check state follows the same rule as the property above, so menu and view
             // stay in line.
             topBar.SetCommandState("ID_DISPLAY_PAGEMODE", true, app.Settings.GetDisplayPageMode() && !app.Settings.GetDisplayStack());
@@ -308,66 +319,67 @@ public partial class MainWindow : Window
                 // The id is built from the enum name, for example SlicePosition gives
                 // "ID_SYNCSCROLL_SLICEPOSITION", so renaming an enum member changes the menu id.
                 var command = $"ID_SYNCSCROLL_{mode.ToString().ToUpperInvariant()}";
-                topBar.RegisterCommand(command, () => imageWnd.SetSyncScrollMode(mode));
+                // Unchecking the mode's item turns synchronised scrolling off; the choice is saved.
+                topBar.RegisterCommand(command, new SyncCommand { mode = mode, command = command, load = load }.Apply);
             }
 
             topBar.RegisterCommand("ID_SYNCSCROLL_RESET", imageWnd.ResetSyncScroll);
 
             imageWnd.SetSplitBarsVisible(app.Settings.GetShowSplitBar());
-            topBar.RegisterCommand("ID_VIEW_SPLITBAR", ToggleSplitBars);
+            topBar.RegisterCommand("ID_VIEW_SPLITBAR", monitor.ToggleSplitBar);
 
             imageWnd.SetScrollBarsVisible(app.Settings.GetShowScrollV());
-            topBar.RegisterCommand("ID_VIEW_SCROLLBAR", ToggleScrollBars);
+            topBar.RegisterCommand("ID_VIEW_SCROLLBAR", monitor.ToggleScrollBar);
 
             foreach (var scope in new[] { ApplyType.Active, ApplyType.Select, ApplyType.Series, ApplyType.Study, ApplyType.All })
             {
                 // The id is built from the scope name, for example Series gives "ID_APPLY_SERIES".
-                topBar.RegisterCommand($"ID_APPLY_{scope.ToString().ToUpperInvariant()}", () => ApplyImageSettings(scope));
+                topBar.RegisterCommand($"ID_APPLY_{scope.ToString().ToUpperInvariant()}", new ApplyScopeCommand { scope = scope, load = load }.Apply);
             }
 
             imageWnd.ScoutEnabled = app.Settings.GetOverlayScout();
 
             imageWnd.SetValue(ImageView.IsRulerVisibleProperty, app.Settings.GetOverlayRuler());
-            topBar.RegisterCommand("ID_DISPLAY_RULER", ToggleRuler);
+            topBar.RegisterCommand("ID_DISPLAY_RULER", monitor.ToggleRuler);
 
             imageWnd.SetValue(ImageView.IsAnnotationVisibleProperty, app.Settings.GetOverlayAnno());
-            topBar.RegisterCommand("ID_DISPLAY_MEASURE", ToggleMeasurements);
+            topBar.RegisterCommand("ID_DISPLAY_MEASURE", monitor.ToggleMeasure);
 
             imageWnd.SetValue(ImageView.IsTextOverlayVisibleProperty, app.Settings.GetOverlayText());
-            topBar.RegisterCommand("ID_DISPLAY_IMAGEINFORMATION", ToggleTextOverlay);
+            topBar.RegisterCommand("ID_DISPLAY_IMAGEINFORMATION", monitor.ToggleImageInformation);
 
             imageWnd.ScoutSimple = app.Settings.GetScoutSimple();
 
             imageWnd.SetValue(ImageView.IsShutterVisibleProperty, app.Settings.GetOverlayShutter());
-            topBar.RegisterCommand("ID_DISPLAY_SHUTTER", ToggleShutter);
+            topBar.RegisterCommand("ID_DISPLAY_SHUTTER", monitor.ToggleShutter);
 
             // Colour 2 is used for ordinary scout lines and colour 1 for the selected one.
             imageWnd.ScoutColor = new SolidColorBrush(app.Settings.GetPrefCrossLineColor2());
             imageWnd.SelectedScoutColor = new SolidColorBrush(app.Settings.GetPrefCrossLineColor1());
             imageWnd.ScoutWidth = app.Settings.GetPrefCrossLineSize();
-            topBar.RegisterCommand("ID_DISPLAY_SCOUTLINE", ToggleScout);
+            topBar.RegisterCommand("ID_DISPLAY_SCOUTLINE", monitor.ToggleScoutLine);
 
             UpdatePatientInfo(pane, mainStudy, parameter.AtPatientMask);
             patInfo.FontFamily = new(app.Settings.GetFontFace());
 
-            oldStudy.StudySelected += OnStudySelected;
-            oldStudy.StudyOpenRequested += OnStudyOpenRequested;
+            oldStudy.StudySelected += load.LoadThumbnails;
+            oldStudy.StudyOpenRequested += load.OpenStudy;
             // The study list takes the patient-info font set just above, so it must run after that
             // assignment.
             oldStudy.FontFamily = patInfo.FontFamily;
-            imageWnd.LocalStudiesOpened += OnLocalStudiesOpened;
+            imageWnd.LocalStudiesOpened += load.MergeStudies;
             // The toolbar is initialized after all top-bar commands are registered, so it can bind
             // to them.
             toolBar.Initialize(topBar, imageWnd, app.Settings);
             oldStudy.LoadStudies(parameter.Studies, app.Settings, mainStudy);
 
             // Takes the lifetime token and resets the opened flag before queuing the load, so
-            // OnOpenDicom starts from a fresh state.
-            initialLoadToken = lifetime.Token;
-            opened = false;
+            // the first open starts from a fresh state.
+            load.initialLoadToken = lifetime.Token;
+            load.opened = false;
             // Runs at Loaded priority, after layout, so the image window has its size before the
             // studies open.
-            pane.Dispatcher.BeginInvoke(new Action(OnOpenDicom), System.Windows.Threading.DispatcherPriority.Loaded);
+            pane.Dispatcher.BeginInvoke(new Action(load.OpenInitial), System.Windows.Threading.DispatcherPriority.Loaded);
         }
     }
 

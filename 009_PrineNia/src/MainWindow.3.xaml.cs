@@ -13,6 +13,7 @@ using PrineNia.Controls;
 using PrineNia.Imaging;
 using PrineNia.Integration;
 using PrineNia.Menus;
+using PrineNia.Settings;
 using PrineNia.ViewModels;
 using NLog;
 using Color = System.Windows.Media.Color;

@@ -5,6 +5,8 @@ using System.Windows.Media;
 using PrineNia.Controls;
 using PrineNia.Imaging;
 using PrineNia.ApplicationServices;
+using PrineNia.Settings;
+using System.Windows.Controls;
 using Peldevio.Startup;
 
 namespace PrineNia;
@@ -15,7 +17,7 @@ namespace PrineNia;
 public partial class MainWindow : Window
 {
 
-    private void OnPrintWindowTopClick(object sender, RoutedEventArgs e)
+    private void PrintWindow()
     {
         // Without an active image nothing is printed. The update handlers disable both print
         // buttons under the same condition.
@@ -45,7 +47,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private void OnPrintDicomTopClick(object sender, RoutedEventArgs e)
+    private void PrintDicom()
     {
         if (ImageWndControl.ActiveImage is null)
         {
@@ -71,14 +73,14 @@ public partial class MainWindow : Window
     }
 
     // DicomPrintボタン無効化細工
-    private void OnPrintDicomTopUpdate(object sender, EventArgs e)
+    private void UpdateDicomPrintCommand()
     {
         // The button is enabled only while an active image exists.
         TopBarControl.SetCommandState("ID_TOOL_DICOMPRINT", ImageWndControl.ActiveImage != null);
     }
 
     // WindowPrintボタン無効化細工
-    private void OnPrintWindowTopUpdate(object sender, EventArgs e)
+    private void OnPrintWindowTopUpdate()
     {
         TopBarControl.SetCommandState("ID_TOOL_WINDOWPRINT", ImageWndControl.ActiveImage != null);
     }
@@ -117,13 +119,23 @@ public partial class MainWindow : Window
     /// <summary>
     /// 設定ウィンドウを開きます。
     /// </summary>
-    private void OnSettingsOptionTopClick(object sender, RoutedEventArgs e)
+    private void OpenSettingsWindow(PrefArea area)
     {
         var app = Application.Current as App;
         // Taken before the dialog opens, so a change to the preset toolbar alone can be detected
         // after it closes.
         var presetBefore = app?.Settings.GetPrefGeneralPresetToolbar();
         var dlg = new SettingsWindow() { Owner = this };
+        // The tab of the requested area is shown first; the general tab is the default one.
+        FrameworkElement? page = area switch
+        {
+            PrefArea.Measurement => dlg.ImageSettingsTab,
+            PrefArea.Toolbar => dlg.ToolbarSettingsTab,
+            PrefArea.Overlay => dlg.OverlaySettingsTab,
+            PrefArea.Mouse => dlg.MouseSettingsTab,
+            _ => null
+        };
+        if (page?.Parent is TabItem tab) tab.IsSelected = true;
         dlg.ShowDialog();
 
         // 表示設定の変更反映
@@ -229,7 +241,7 @@ public partial class MainWindow : Window
         ImageWndControl.SelectAllImages(true);
     }
 
-    private void OnImageSortCommandTopUpdate(object sender, EventArgs e)
+    private void UpdateSortCommands()
     {
         // Each sort key button is enabled when sorting is possible. It is shown checked only when
         // it matches the current sort order.
@@ -272,28 +284,28 @@ public partial class MainWindow : Window
         await ImageWndControl.NextSeriesAsync();
     }
 
-    private void OnDisplayNextSeriesTopUpdate(object sender, EventArgs e)
+    private void OnDisplayNextSeriesTopUpdate()
     {
         this.TopBarControl.SetCommandState("ID_DISPLAY_NEXTSERIES", ImageWndControl.CanNextSeries);
     }
 
-    private void OnDisplayPreviousSeriesTopUpdate(object sender, EventArgs e)
+    private void OnDisplayPreviousSeriesTopUpdate()
     {
         this.TopBarControl.SetCommandState("ID_DISPLAY_PREVIOUSSERIES", ImageWndControl.CanPreviousSeries);
     }
 
-    private void OnDisplayShiftRightTopUpdate(object sender, EventArgs e)
+    private void OnDisplayShiftRightTopUpdate()
     {
         this.TopBarControl.SetCommandState("ID_DISPLAY_SHIFTRIGHT", ImageWndControl.CanShiftViews);
     }
 
 
-    private void OnDisplayShiftLeftTopUpdate(object sender, EventArgs e)
+    private void OnDisplayShiftLeftTopUpdate()
     {
         this.TopBarControl.SetCommandState("ID_DISPLAY_SHIFTLEFT", ImageWndControl.CanShiftViews);
     }
 
-    private void OnDisplayCopySeriesTopUpdate(object sender, EventArgs e)
+    private void OnDisplayCopySeriesTopUpdate()
     {
         this.TopBarControl.SetCommandState("ID_DISPLAY_COPYSERIES", ImageWndControl.CanCopySeries);
     }
@@ -326,7 +338,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// 描画・操作モードをすべて解除
     /// </summary>
-    private void OnImagePointerTopUnchecked(object sender, RoutedEventArgs e)
+    private void OnImagePointerTopUnchecked(ImageWnd ImageWndControl)
     {
         // 各モードを固定に
         ImageWndControl.SetValue(ImageView.IsLineDrawingEnabledProperty, false);
@@ -364,17 +376,17 @@ public partial class MainWindow : Window
         this.TopBarControl.SetCommandState("ID_DISPLAY_FASTPAGING", true, true);
     }
 
-    private void OnDisplayFastPagingTopClick(object sender, RoutedEventArgs e)
+    private void OnDisplayFastPagingTopClick(TopBar TopBarControl, ImageWnd ImageWndControl)
     {
         // The property is set from the toolbar's checked state instead of being toggled, so view
         // and button cannot drift apart on repeated clicks.
-        ImageWndControl.SetValue(ImageView.IsFastPagingEnabledProperty, this.TopBarControl.IsChecked("ID_DISPLAY_FASTPAGING"));
+        ImageWndControl.SetValue(ImageView.IsFastPagingEnabledProperty, TopBarControl.IsChecked("ID_DISPLAY_FASTPAGING"));
     }
 
     /// <summary>
     /// 画像拡大モードにします。
     /// </summary>
-    private void OnImageZoomTopChecked(object sender, RoutedEventArgs e)
+    private void OnImageZoomTopChecked(ImageWnd ImageWndControl)
     {
         // 各モードを固定に
         ImageWndControl.SetValue(ImageView.IsLineDrawingEnabledProperty, false);
@@ -428,11 +440,11 @@ public partial class MainWindow : Window
     /// <summary>
     /// 自由回転を開始
     /// </summary>
-    private void OnImagePointerTopUnchecked2(object sender, RoutedEventArgs e)
+    private void OnImagePointerTopUnchecked2(TopBar TopBarControl, ImageWnd ImageWndControl)
     {
         // Pointer is executed before the active-image check. This clears the other modes and
         // resets the toolbar even when there is no image to rotate.
-        this.TopBarControl.Execute("ID_IMAGE_POINTER");
+        TopBarControl.Execute("ID_IMAGE_POINTER");
 
         if (ImageWndControl.ActiveImage is null)
         {
@@ -441,15 +453,15 @@ public partial class MainWindow : Window
 
         // Pointer is shown unchecked and rotate-free checked while the rotation runs, so the end
         // callback can tell from the toolbar whether it is still active.
-        this.TopBarControl.SetCommandState("ID_IMAGE_POINTER", true, false);
-        this.TopBarControl.SetCommandState("ID_IMAGE_ROTATEFREE", true, true);
+        TopBarControl.SetCommandState("ID_IMAGE_POINTER", true, false);
+        TopBarControl.SetCommandState("ID_IMAGE_ROTATEFREE", true, true);
         // Runs when the free rotation ends. It switches back to the pointer only if rotate-free is
         // still checked, so a tool the user picked in the meantime is not overridden.
         ImageWndControl.BeginFreeRotation(this, () =>
         {
             if (TopBarControl.IsChecked("ID_IMAGE_ROTATEFREE"))
             {
-                this.TopBarControl.Execute("ID_IMAGE_POINTER");
+                TopBarControl.Execute("ID_IMAGE_POINTER");
             }
         });
     }
@@ -457,7 +469,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// 自由回転を解除
     /// </summary>
-    private void OnImagePointerTopClick(object sender, RoutedEventArgs e)
+    private void UpdateFreeRotateCommand(TopBar TopBarControl, ImageWnd ImageWndControl)
     {
         // This handler also runs when the pointer is clicked during a rotation. It cancels only
         // once rotate-free is no longer checked, so the click that starts the rotation does not
@@ -497,7 +509,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// ガンマ調整の切替
     /// </summary>
-    private void OnImageGammaTopChecked(object sender, RoutedEventArgs e)
+    private void UpdateGammaCommand(TopBar TopBarControl, ImageWnd ImageWndControl)
     {
         // Gamma follows the checked state of its own button rather than being toggled.
         ImageWndControl.SetValue(ImageView.IsGammaEnabledProperty, TopBarControl.IsChecked("ID_IMAGE_GAMMA"));
@@ -532,7 +544,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// ウィンドウ・レベル ROI をクリックした場合
     /// </summary>
-    private void OnWindowRoiTopChecked(object sender, RoutedEventArgs e)
+    private void UpdateRoiWindowCommand(TopBar TopBarControl, ImageWnd ImageWndControl)
     {
         // Window-level ROI follows the button's checked state.
         ImageWndControl.SetValue(ImageView.IsWindowRoiEnabledProperty, TopBarControl.IsChecked("ID_WINDOW_ROI"));
@@ -541,7 +553,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// ウィンドウ・レベル変更 をクリックした場合
     /// </summary>
-    private void OnWindowLevelTopChecked(object sender, RoutedEventArgs e)
+    private void UpdateWindowCommand(TopBar TopBarControl, ImageWnd ImageWndControl)
     {
         // Window-level change follows the button's checked state.
         ImageWndControl.SetValue(ImageView.IsWindowLevelEnabledProperty, TopBarControl.IsChecked("ID_IMAGE_WINDOW"));
@@ -550,7 +562,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// 拡大/詳細モードをクリック
     /// </summary>
-    private void OnImageMagnifyTopChecked(object sender, RoutedEventArgs e)
+    private void OnImageMagnifyTopChecked(TopBar TopBarControl, ImageWnd ImageWndControl)
     {
         // The magnifier follows the button's checked state.
         ImageWndControl.SetValue(ImageView.IsMagnifyEnabledProperty, TopBarControl.IsChecked("ID_IMAGE_MAGNIFY"));

@@ -408,19 +408,6 @@ public partial class MainWindow : Window
         }
     }
 
-    private sealed class ServerCommand
-    {
-        public string name;
-        public MainWindow.bv monitor;
-        public ServerCommand()
-        {
-        }
-        internal async void Select()
-        {
-            await monitor.apv(name);
-        }
-    }
-
     private sealed partial class cg
     {
         public DicomDisplayImage image;

@@ -11,7 +11,7 @@ public partial class MainWindow : Window
         {
             // Forwards to the image control with this wrapper's own image, so the preset applies
             // only to that image.
-            return auk.ImageWndControl.ApplyPresetWindowAsync(image, center, width);
+            return monitor.ImageWndControl.ApplyPresetWindowAsync(image, center, width);
         }
     }
 

@@ -24,6 +24,8 @@ public sealed class EnStudy : System.ComponentModel.INotifyPropertyChanged
     public string AzureAccountName { get; set; } = "";
     public string AzureAccountKey { get; set; } = "";
     public string AzureContainerName { get; set; } = "";
+    /// <summary>Blob service address; empty means the account's public host.</summary>
+    public string AzureEndpoint { get; set; } = "";
 
     //no need to save
     public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;

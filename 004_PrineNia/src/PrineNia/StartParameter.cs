@@ -217,6 +217,7 @@ namespace PrineNia
                     study.AzureAccountName = Text(azure, "AccountName").Trim();
                     study.AzureAccountKey = Text(azure, "AccountKey").Trim();
                     study.AzureContainerName = Text(azure, "ContainerName").Trim();
+                    study.AzureEndpoint = Text(azure, "Endpoint").Trim();
                     XElement infoNode = studyNode.Element("Info");
                     // Dates are expected as 8 digits, e.g. "20240131" becomes "2024/01/31"; any
                     // other length gives "".

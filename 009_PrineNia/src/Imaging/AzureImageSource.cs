@@ -104,7 +104,7 @@ static class AzureImageSource
         var container = clients.GetValue(study, value =>
         {
             return new BlobServiceClient(
-                new Uri("https://" + value.AzureAccountName + ".blob.core.windows.net"),
+                new Uri(value.AzureEndpoint.Length > 0 ? value.AzureEndpoint : "https://" + value.AzureAccountName + ".blob.core.windows.net"),
                 new StorageSharedKeyCredential(value.AzureAccountName, value.AzureAccountKey), new BlobClientOptions(BlobClientOptions.ServiceVersion.V2026_02_06)
                     {
                         Retry =
