@@ -25,7 +25,7 @@ public sealed class PrineNiaAzureTests : IDisposable
     public PrineNiaAzureTests()
     {
         var info = new ProcessStartInfo("azurite-blob") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = dir };
-        foreach (var arg in new[] { "--blobHost", "127.0.0.1", "--blobPort", port.ToString(), "--inMemoryPersistence", "--silent", "--disableTelemetry", "--location", dir })
+        foreach (var arg in new[] { "--blobHost", "127.0.0.1", "--blobPort", port.ToString(), "--inMemoryPersistence", "--silent", "--disableTelemetry" })
             info.ArgumentList.Add(arg);
         info.Environment["AZURITE_ACCOUNTS"] = $"{account}:{key}";
         azurite = Process.Start(info)!;
@@ -52,7 +52,8 @@ public sealed class PrineNiaAzureTests : IDisposable
     public void ReadsImageFromBlobStorageAndReportsMissingBlob()
     {
         string endpoint = $"http://127.0.0.1:{port}/{account}";
-        var container = new BlobServiceClient(new Uri(endpoint), new StorageSharedKeyCredential(account, key)).GetBlobContainerClient("images");
+        var container = new BlobServiceClient(new Uri(endpoint), new StorageSharedKeyCredential(account, key),
+            new BlobClientOptions(BlobClientOptions.ServiceVersion.V2026_02_06)).GetBlobContainerClient("images");
         container.Create();
         string file = Dcmtk.Make(dir, "ct", Dcmtk.Dump, "+te");
         container.GetBlobClient("1.2.826.0.1.3680043.2.1125.1.1.dcm").Upload(file);

@@ -47,7 +47,7 @@ public sealed class PrineNiaDicomReadTests : IDisposable
             """);
         WorkspaceXml.Save(workspace, WorkspaceXml.Document([palette]));
         var loaded = WorkspaceXml.Read(workspace);
-        Assert.True(XNode.DeepEquals(palette, Assert.Single(loaded.Root!.Elements("Palette"))));
+        Assert.True(XNode.DeepEquals(palette, XElement.Parse(Assert.Single(loaded.Root!.Elements("Palette")).ToString())));
         // A pane linked to a pane right of it is refused before anything is written.
         palette.Elements("Pane").First().SetAttributeValue("link", "1");
         string refused = Path.Combine(dir, "other", "Workspace.xml");

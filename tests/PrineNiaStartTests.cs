@@ -108,6 +108,8 @@ public sealed class PrineNiaStartTests : IDisposable
         Assert.Throws<ArgumentException>(() => LaunchOptions.Parse(["/size=0,10"]));
     }
 
+    // Synchronous on purpose: the owner releases its mutex on the thread that took it.
+#pragma warning disable xUnit1031
     [Fact]
     public void SecondResidentStartHandsItsArgumentsToTheFirst()
     {
@@ -132,6 +134,7 @@ public sealed class PrineNiaStartTests : IDisposable
         Assert.True(received.Task.Wait(TimeSpan.FromSeconds(30)));
         Assert.Equal(options.Arguments(), received.Task.Result);
     }
+#pragma warning restore xUnit1031
 
     [Fact]
     public async Task LicenceServerRefusalIsRaisedAndAnUnreachableServerIsRecorded()

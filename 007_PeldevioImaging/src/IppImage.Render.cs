@@ -30,7 +30,12 @@ public sealed partial class IppImage
             (width, height) = (source.PixelWidth, source.PixelHeight);
             stride = (width * channels + 3) & ~3;
         }
-        else return;
+        else
+        {
+            // Sources without pixels (a DrawingImage) are drawn as Image draws them.
+            if (Source is { } drawing) dc.DrawImage(drawing, new Rect(size));
+            return;
+        }
 
         // Device pixels per local unit: the transform to the root visual, and to the device when
         // the control is shown (a print view that is never shown renders at RasterScale alone).

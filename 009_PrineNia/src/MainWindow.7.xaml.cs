@@ -408,6 +408,21 @@ public partial class MainWindow : Window
         }
     }
 
+#if false // Left out of the build: nothing creates it, and bv has no member apv.
+    private sealed class ServerCommand
+    {
+        public string name;
+        public MainWindow.bv monitor;
+        public ServerCommand()
+        {
+        }
+        internal async void Select()
+        {
+            await monitor.apv(name);
+        }
+    }
+#endif
+
     private sealed partial class cg
     {
         public DicomDisplayImage image;
