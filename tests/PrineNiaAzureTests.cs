@@ -34,11 +34,15 @@ public sealed class PrineNiaAzureTests : IDisposable
         azurite.BeginOutputReadLine();
         azurite.BeginErrorReadLine();
         var until = DateTime.UtcNow.AddSeconds(60);
-        while (true)
+        try
         {
-            try { using var c = new TcpClient(); c.Connect("127.0.0.1", port); return; }
-            catch (SocketException) when (DateTime.UtcNow < until && !azurite.HasExited) { Thread.Sleep(200); }
+            while (true)
+            {
+                try { using var c = new TcpClient(); c.Connect("127.0.0.1", port); return; }
+                catch (SocketException) when (DateTime.UtcNow < until && !azurite.HasExited) { Thread.Sleep(200); }
+            }
         }
+        catch { Dispose(); throw; }
     }
 
     public void Dispose()

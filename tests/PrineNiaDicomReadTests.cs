@@ -13,19 +13,16 @@ public sealed class PrineNiaDicomReadTests : IDisposable
     readonly string dir = Dcmtk.TempDir();
     public void Dispose() => Directory.Delete(dir, true);
 
-    string Image(string name, int series, int instance, int acquisition, double z) =>
-        Dcmtk.Make(dir, name, Dcmtk.Dump + $"""
-
-            (0020,0011) IS [{series}]
-            (0020,0012) IS [{acquisition}]
-            (0020,0013) IS [{instance}]
-            (0020,0032) DS [0\0\{z}]
-            """, "+te");
-
     [Fact]
     public void ReadsMetadataForDisplay()
     {
-        var metadata = DicomImageLoader.ReadMetadata(Image("ct", 3, 4, 5, -7.5));
+        var metadata = DicomImageLoader.ReadMetadata(Dcmtk.Make(dir, "ct", Dcmtk.Dump + """
+
+            (0020,0011) IS [3]
+            (0020,0012) IS [5]
+            (0020,0013) IS [4]
+            (0020,0032) DS [0\0\-7.5]
+            """, "+te"));
         Assert.Equal((2, 2, "CT"), (metadata.Rows, metadata.Columns, metadata.Modality));
         Assert.Equal(("1.2.826.0.1.3680043.2.1125.1.2", "1.2.826.0.1.3680043.2.1125.1.3", "1.2.826.0.1.3680043.2.1125.1.1"),
             (metadata.StudyUid, metadata.SeriesUid, metadata.SopInstanceUid));

@@ -370,9 +370,9 @@ public partial class MainWindow : DarkWindow
         MagnifyTool.IsSelected = tool == "Magnify";
     }
 
-    private void Fit_Click(object sender, RoutedEventArgs e) => display?.TransformState.SetSizing(ImageSizingMode.FitBestFit);
+    private void Fit_Click(object sender, RoutedEventArgs e) => display?.TransformState.SetSizing(ImageSizingMode.Fit);
 
-    private void ActualSize_Click(object sender, RoutedEventArgs e) => display?.TransformState.SetSizing(ImageSizingMode.ActualSize);
+    private void ActualSize_Click(object sender, RoutedEventArgs e) => display?.TransformState.SetSizing(ImageSizingMode.Pixel);
 
     private async void Reset_Click(object sender, RoutedEventArgs e)
     {
