@@ -27,7 +27,7 @@ internal sealed class ResidentSession : IDisposable
 
     public ResidentSession(string name)
     {
-        string owner = WindowsIdentity.GetCurrent().User?.Value ?? Environment.UserName;
+        string owner = (OperatingSystem.IsWindows() ? WindowsIdentity.GetCurrent().User?.Value : null) ?? Environment.UserName;
         // The pipe name is a hash of user, login session and name, so each user and session gets
         // its own instance, and the name holds no raw account text.
         string suffix = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(owner + "|" + Process.GetCurrentProcess().SessionId + "|" + name)));

@@ -17,9 +17,14 @@ namespace PrineNia.ApplicationServices;
 public static class Localization
 {
     internal static TranslationSource Source { get; } = new();
-    private static readonly ResourceManager Resources = new("Peldevio.UI.Resources.Strings", typeof(Peldevio.UI.DialogStrings).Assembly);
+    // Kept apart from the WPF members so that reading a text does not run their set-up.
+    private static class Strings
+    {
+        internal static readonly ResourceManager Resources = new("Peldevio.UI.Resources.Strings", typeof(Peldevio.UI.DialogStrings).Assembly);
+        internal static string Language = DefaultLanguage;
+    }
     public const string DefaultLanguage = "ko-KR";
-    public static string CurrentLanguage { get; private set; } = DefaultLanguage;
+    public static string CurrentLanguage { get => Strings.Language; private set => Strings.Language = value; }
     private static FontFamily uiFont = new("맑은 고딕");
     private static bool fontsInitialized;
     public static string FontFamilyName => CurrentLanguage == "ko-KR" ? "맑은 고딕" : "MS UI Gothic";
@@ -135,12 +140,12 @@ public static class Localization
     public static string Text(string key, string? fallback = null)
     {
         var culture = CultureInfo.GetCultureInfo(CurrentLanguage);
-        var value = Resources.GetString(key, culture);
+        var value = Strings.Resources.GetString(key, culture);
         // An icon title without its own resource falls back to the menu title,
         // without its shortcut suffix.
         if (value is null && key.StartsWith("IconTitle.", StringComparison.Ordinal))
         {
-            value = Resources.GetString("MenuTitle." + key[10..], culture);
+            value = Strings.Resources.GetString("MenuTitle." + key[10..], culture);
             if (value is not null)
             {
                 // The shortcut suffix is cut at the last "(", so "Zoom (Z)" becomes "Zoom".
