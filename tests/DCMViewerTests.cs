@@ -12,11 +12,10 @@ public sealed class DCMViewerTests
 {
     static readonly string File = Path.Combine(BunnyHome.Path, "SYTEREL", "DCMViewer", "Settings.xml");
 
-    static void Write(string text)
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(File)!);
-        System.IO.File.WriteAllText(File, text);
-    }
+    // Reading File sets XDG_DATA_HOME through BunnyHome before any test runs.
+    public DCMViewerTests() => Directory.CreateDirectory(Path.GetDirectoryName(File)!);
+
+    static void Write(string text) => System.IO.File.WriteAllText(File, text);
 
     [Fact]
     public void SettingsSaveAndLoadTheFile()

@@ -88,6 +88,40 @@ static class Dcmtk
         return info;
     }
 
+    /// <summary>
+    /// dcmprscp on a free port as the printer PRINTSCP, storing what it prints under dir/db.
+    /// </summary>
+    public static Peer PrintScp(string dir)
+    {
+        int port = FreePort();
+        Directory.CreateDirectory(Path.Combine(dir, "db"));
+        File.WriteAllText(Path.Combine(dir, "print.cfg"), $"""
+            [[GENERAL]]
+            [DATABASE]
+            Directory = db
+            [PRINT]
+            Directory = spool
+            [[COMMUNICATION]]
+            [PRINTSCP]
+            Aetitle = PRINTSCP
+            Description = test printer
+            Hostname = localhost
+            Port = {port}
+            Type = LOCALPRINTER
+            DisplayFormat = 1,1\1,2\2,2
+            FilmDestination = MAGAZINE\PROCESSOR
+            FilmSizeID = 8INX10IN\14INX17IN
+            MagnificationType = REPLICATE\BILINEAR
+            MediumType = PAPER\CLEAR FILM\BLUE FILM
+            SupportsTrim = true
+            MaxDensity = 320
+            MinDensity = 20
+            MaxPDU = 32768
+            Supports12Bit = true
+            """);
+        return new Peer("dcmprscp", port, dir, "-c", "print.cfg", "-p", "PRINTSCP");
+    }
+
     /// <summary>A dcmtk server on 127.0.0.1, killed on Dispose.</summary>
     public sealed class Peer : IDisposable
     {
@@ -105,6 +139,7 @@ static class Dcmtk
             {
                 try { using var c = new TcpClient(); c.Connect(IPAddress.Loopback, port); return; }
                 catch (SocketException) when (DateTime.UtcNow < until && !process.HasExited) { Thread.Sleep(100); }
+                catch { Dispose(); throw; }
             }
         }
         public void Dispose() { try { process.Kill(true); process.WaitForExit(5000); } catch (InvalidOperationException) { } process.Dispose(); }

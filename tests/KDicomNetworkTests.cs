@@ -101,35 +101,11 @@ public class KDicomNetworkTests : IDisposable
     [Fact]
     public async Task PrintsFilmOnDcmprscp()
     {
-        int port = Dcmtk.FreePort();
-        Directory.CreateDirectory(Path.Combine(dir, "db"));
-        File.WriteAllText(Path.Combine(dir, "print.cfg"), $"""
-            [[GENERAL]]
-            [DATABASE]
-            Directory = db
-            [PRINT]
-            Directory = spool
-            [[COMMUNICATION]]
-            [PRINTSCP]
-            Aetitle = PRINTSCP
-            Description = test printer
-            Hostname = localhost
-            Port = {port}
-            Type = LOCALPRINTER
-            DisplayFormat = 1,1\1,2\2,2
-            FilmDestination = MAGAZINE\PROCESSOR
-            FilmSizeID = 8INX10IN\14INX17IN
-            MagnificationType = REPLICATE\BILINEAR
-            MediumType = PAPER\CLEAR FILM\BLUE FILM
-            MaxDensity = 320
-            MinDensity = 20
-            MaxPDU = 32768
-            Supports12Bit = true
-            """);
-        peers.Add(new Dcmtk.Peer("dcmprscp", port, dir, "-c", "print.cfg", "-p", "PRINTSCP"));
+        var peer = Dcmtk.PrintScp(dir);
+        peers.Add(peer);
 
         await using var socket = Client("PRINTSCP", KDicomNetworkUID.GrayscalePrint);
-        await socket.ConnectAsync("127.0.0.1", port, timeout.Token);
+        await socket.ConnectAsync("127.0.0.1", peer.Port, timeout.Token);
         var print = new KDicomPrint(socket);
         int films = 0, images = 0;
         print.FilmCompleted += _ => films++;

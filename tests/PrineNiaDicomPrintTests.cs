@@ -24,31 +24,8 @@ public sealed class PrineNiaDicomPrintTests : IDisposable
     [Fact]
     public async Task VerifiesAndPrintsOnDcmprscpAndReportsAMissingPrinter()
     {
-        int port = Dcmtk.FreePort(), nobody = Dcmtk.FreePort();
-        Directory.CreateDirectory(Path.Combine(dir, "db"));
-        File.WriteAllText(Path.Combine(dir, "print.cfg"), $"""
-            [[GENERAL]]
-            [DATABASE]
-            Directory = db
-            [PRINT]
-            Directory = spool
-            [[COMMUNICATION]]
-            [PRINTSCP]
-            Aetitle = PRINTSCP
-            Description = test printer
-            Hostname = localhost
-            Port = {port}
-            Type = LOCALPRINTER
-            DisplayFormat = 1,1\1,2\2,2
-            FilmDestination = MAGAZINE\PROCESSOR
-            FilmSizeID = 8INX10IN\14INX17IN
-            MagnificationType = REPLICATE\BILINEAR
-            MediumType = PAPER\CLEAR FILM\BLUE FILM
-            SupportsTrim = true
-            MaxDensity = 320
-            MinDensity = 20
-            MaxPDU = 32768
-            """);
+        using var peer = Dcmtk.PrintScp(dir);
+        int port = peer.Port, nobody = Dcmtk.FreePort();
         File.WriteAllText(Path.Combine(dir, "PrinterAE.xml"), $"""
             <PrinterAEList>
               <AE title="PRINTSCP">
@@ -60,7 +37,6 @@ public sealed class PrineNiaDicomPrintTests : IDisposable
               <AE title="NOPRINTER"><Network><IP>127.0.0.1</IP><Port>{nobody}</Port></Network></AE>
             </PrinterAEList>
             """);
-        using var peer = new Dcmtk.Peer("dcmprscp", port, dir, "-c", "print.cfg", "-p", "PRINTSCP");
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
         var printers = DicomPrinter.Load(Path.Combine(dir, "PrinterAE.xml"));
         Assert.Equal(["PRINTSCP", "NOPRINTER"], printers.Select(p => p.Title));

@@ -24,17 +24,6 @@ public class PrineNiaImagingTests
     }
 
     [Fact]
-    public void SortOrderNumbersAreTheStoredStartParameterSortTypes()
-    {
-        Assert.Equal((int)SortType.SeriesNumberImageNumberAcquisitionNumber, (int)ImageSortOrder.SeriesImageAcquisition);
-        Assert.Equal((int)SortType.SeriesNumberAcquisitionNumberImageNumber, (int)ImageSortOrder.SeriesAcquisitionImage);
-        Assert.Equal((int)SortType.InstanceTime, (int)ImageSortOrder.InstanceTime);
-        Assert.Equal((int)SortType.SlicePosition, (int)ImageSortOrder.SlicePosition);
-        Assert.Equal((int)SortType.EchoTime, (int)ImageSortOrder.EchoTime);
-        Assert.Equal((int)SortType.SopInstanceUid, (int)ImageSortOrder.SopInstanceUid);
-    }
-
-    [Fact]
     public void ColorTableReadsShortAndLongEntriesAndRejectsEmptyFiles()
     {
         var dir = Dcmtk.TempDir();
@@ -51,7 +40,7 @@ public class PrineNiaImagingTests
     }
 
     [Fact]
-    public async Task WorkQueueRunsWorkWithoutAToken()
+    public async Task WorkQueueRunsWorkAndRefusesCancelledWork()
     {
         Assert.Equal(42, await DicomWorkQueue.RunAsync(() => 42).WaitAsync(TimeSpan.FromSeconds(30)));
         using var cancelled = new CancellationTokenSource();

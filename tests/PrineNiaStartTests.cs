@@ -108,6 +108,32 @@ public sealed class PrineNiaStartTests : IDisposable
         Assert.Throws<ArgumentException>(() => LaunchOptions.Parse(["/size=0,10"]));
     }
 
+    [Fact]
+    public void StartSettingsAreReadFromTheFoldersTheStartXmlNames()
+    {
+        // As App.ReadSettings runs it: the start XML names the user and client folders and the
+        // font; the files there are read, a broken one is reported and leaves the defaults.
+        string user = Directory.CreateDirectory(Path.Combine(dir, "user")).FullName;
+        string client = Directory.CreateDirectory(Path.Combine(dir, "client")).FullName;
+        File.WriteAllText(Path.Combine(user, "UserSetting.xml"), """<Setting><Preference><SingleMeasure value="0"/></Preference></Setting>""");
+        File.WriteAllText(Path.Combine(client, "ClientSetting.xml"), "<Setting>");
+        var parameter = new StartParameter();
+        Assert.True(parameter.Read(Xml("folders.xml", $"""
+            <ViewerParameter>
+              <UserSettings><DirectoryPath>{user}</DirectoryPath></UserSettings>
+              <ClientSettings><DirectoryPath>{client}</DirectoryPath></ClientSettings>
+              <Font><Name>Meiryo</Name></Font>
+            </ViewerParameter>
+            """)));
+        var settings = new PrineNiaSettings(dir);
+
+        var warnings = StartupSettings.Load(settings, parameter);
+
+        Assert.False(settings.GetPrefSingleMeasure());
+        Assert.Equal("Meiryo", settings.GetFontFace());
+        Assert.StartsWith(Path.Combine(client, "ClientSetting.xml") + ": ", Assert.Single(warnings));
+    }
+
     // Synchronous on purpose: the owner releases its mutex on the thread that took it.
 #pragma warning disable xUnit1031
     [Fact]

@@ -272,7 +272,9 @@ public static class KDicomFrameDecoder
     }
 
     /// <summary>
-    /// JPEG 2000 Part 1 through Sdcb.SimdCodecs.Jpeg2000, for J2K codestreams and JP2 files.
+    /// JPEG 2000 Part 1 through Sdcb.SimdCodecs.Jpeg2000, for J2K codestreams and JP2 files. The codec
+    /// undoes the component transform, so YBR_RCT and YBR_ICT frames come out as RGB: those
+    /// photometrics name the compressed components only (PS3.3 C.7.6.3.1.2).
     /// </summary>
     private static void Jpeg2000(KDicomDataset ds, byte[] data, Span<byte> target)
     {

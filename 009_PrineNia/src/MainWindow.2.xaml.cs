@@ -95,7 +95,7 @@ public partial class MainWindow : Window
         {
             // The id is built from the tuple, for example (2, 3) gives "ID_VIEWLAYOUT_2X3"; a menu
             // id outside this list has no handler.
-            topBar.RegisterCommand($"ID_VIEWLAYOUT_{rows}X{columns}", () => imageWnd.SetViewLayout(rows, columns));
+            topBar.RegisterCommand($"ID_VIEWLAYOUT_{rows}X{columns}", new ViewLayoutCommand { rows = rows, columns = columns, monitor = monitor }.Apply);
         }
 
         topBar.RegisterCommand("ID_VIEWLAYOUT_ALL", imageWnd.SetAllViewLayout);
@@ -104,7 +104,7 @@ public partial class MainWindow : Window
         {
             // Image layouts have their own size set, for example (3, 3) gives
             // "ID_IMAGELAYOUT_3X3", distinct from the view layout ids.
-            topBar.RegisterCommand($"ID_IMAGELAYOUT_{rows}X{columns}", () => imageWnd.SetImageLayoutRect(rows, columns));
+            topBar.RegisterCommand($"ID_IMAGELAYOUT_{rows}X{columns}", new ImageLayoutCommand { rows = rows, columns = columns, monitor = monitor }.Apply);
         }
 
         topBar.CommandMenuOpening += monitor.CheckLayoutCommand;
@@ -169,23 +169,22 @@ public partial class MainWindow : Window
         topBar.RegisterCommand("ID_TOOL_DICOMPRINT", PrintDicom);
         topBar.CommandMenuOpening += UpdateDicomPrintCommand;
         topBar.CommandMenuOpening += monitor.UpdateMirroredCommand;
-        topBar.RegisterCommand("ID_IMAGE_INVERSE", () => imageWnd.SetInvertColors(!imageWnd.InvertColors));
+        topBar.RegisterCommand("ID_IMAGE_INVERSE", () => OnImageInvertTopClick(imageWnd));
         topBar.RegisterCommand("ID_ZOOM_ZOOMIN", imageWnd.ZoomIn);
         topBar.RegisterCommand("ID_ZOOM_ZOOMOUT", imageWnd.ZoomOut);
-        // NaN selects real-size scaling, as opposed to 1, which maps one image pixel to one screen
-        // pixel.
-        topBar.RegisterCommand("ID_ZOOM_REALSIZE", () => imageWnd.SetImageScale(double.NaN));
-        topBar.RegisterCommand("ID_ZOOM_PIXELSIZE", () => imageWnd.SetImageScale(1));
-        topBar.RegisterCommand("ID_ZOOM_FITTOSCREEN", imageWnd.FitToWindow);
+        // Real size uses the monitor's physical pixel size, pixel size maps one image pixel to one
+        // screen pixel.
+        topBar.RegisterCommand("ID_ZOOM_REALSIZE", () => OnImageSizingPhysicalTopClick(imageWnd));
+        topBar.RegisterCommand("ID_ZOOM_PIXELSIZE", () => OnImageSizingPixelTopClick(imageWnd));
+        topBar.RegisterCommand("ID_ZOOM_FITTOSCREEN", () => OnImageSizingFitTopClick(imageWnd));
         topBar.RegisterCommand("ID_TOOL_PREFERENCE", () => OpenSettingsWindow(PrefArea.Measurement));
-        // Negative degrees rotate left and positive rotate right, in 90-degree steps.
-        topBar.RegisterCommand("ID_IMAGE_ROTATELEFT", () => imageWnd.RotateImage(-90));
-        topBar.RegisterCommand("ID_IMAGE_ROTATERIGHT", () => imageWnd.RotateImage(90));
-        // The first flag flips vertically and the second horizontally.
-        topBar.RegisterCommand("ID_IMAGE_FLIPVERTICALLY", () => imageWnd.FlipImage(true, false));
-        topBar.RegisterCommand("ID_IMAGE_FLIPHORIZONTALLY", () => imageWnd.FlipImage(false, true));
-        topBar.RegisterCommand("ID_VIEW_FULLSCREEN", () => SetImageFullScreen(!imageFullScreen));
-        topBar.RegisterCommand("ID_EDIT_SELECTALL", imageWnd.SelectAll);
+        // Left and right turn the images by 90 degrees.
+        topBar.RegisterCommand("ID_IMAGE_ROTATELEFT", () => OnImageRotateLeftTopClick(imageWnd));
+        topBar.RegisterCommand("ID_IMAGE_ROTATERIGHT", () => OnImageRotateRightTopClick(imageWnd));
+        topBar.RegisterCommand("ID_IMAGE_FLIPVERTICALLY", () => OnImageFlipVTopClick(imageWnd));
+        topBar.RegisterCommand("ID_IMAGE_FLIPHORIZONTALLY", () => OnImageFlipHTopClick(imageWnd));
+        topBar.RegisterCommand("ID_VIEW_FULLSCREEN", OnImageFullScreenTopClick);
+        topBar.RegisterCommand("ID_EDIT_SELECTALL", () => OnImageSelectAllTopClick(imageWnd));
 
         // Sort menu mapping
         sortCommands = new Dictionary<string, ImageSortOrder>
@@ -199,23 +198,22 @@ public partial class MainWindow : Window
         };
         foreach (var pair in sortCommands)
         {
-            topBar.RegisterCommand(pair.Key, () => imageWnd.SetActiveImageSortOrder(pair.Value));
+            topBar.RegisterCommand(pair.Key, new SortImagesAction { pair = pair, view = monitor }.Run);
         }
 
-        topBar.RegisterCommand("ID_SORT_ASCENDING", () => imageWnd.SetActiveImageSortDirection(true));
-        topBar.RegisterCommand("ID_SORT_DESCENDING", () => imageWnd.SetActiveImageSortDirection(false));
+        topBar.RegisterCommand("ID_SORT_ASCENDING", () => OnImageSortAscendingTopClick(imageWnd));
+        topBar.RegisterCommand("ID_SORT_DESCENDING", () => OnImageSortDescendingTopClick(imageWnd));
         topBar.CommandMenuOpening += UpdateSortCommands;
         imageWnd.ActiveImageChanged += UpdateSortCommands;
         imageWnd.CineStateChanged += UpdateSortCommands;
         // Sets the sort check marks for the image that is active at startup.
         UpdateSortCommands();
 
-        topBar.RegisterCommand("ID_DISPLAY_COPYSERIES", () => imageWnd.CopyActiveSeries());
+        topBar.RegisterCommand("ID_DISPLAY_COPYSERIES", () => OnDisplayCopySeriesTopClick(imageWnd));
         topBar.RegisterCommand("ID_DISPLAY_SHIFTLEFT", imageWnd.ShiftLeft);
-        // The task returned by ChangeSeries is discarded, so the command returns before the series
-        // change completes.
-        topBar.RegisterCommand("ID_DISPLAY_PREVIOUSSERIES", () => _ = imageWnd.ChangeSeries(-1));
-        topBar.RegisterCommand("ID_DISPLAY_NEXTSERIES", () => _ = imageWnd.ChangeSeries(1));
+        // The handlers are async void, so the command returns before the series change completes.
+        topBar.RegisterCommand("ID_DISPLAY_PREVIOUSSERIES", () => OnDisplayPreviousSeriesTopClick(imageWnd));
+        topBar.RegisterCommand("ID_DISPLAY_NEXTSERIES", () => OnDisplayNextSeriesTopClick(imageWnd));
         topBar.CommandMenuOpening += UpdateSeriesCommand;
         imageWnd.CineStateChanged += UpdateSeriesCommand;
         topBar.CommandMenuOpening += UpdateSeriesCommands;
@@ -227,11 +225,11 @@ public partial class MainWindow : Window
         imageWnd.CineStateChanged += UpdateSeriesCommand;
         topBar.CommandMenuOpening += UpdateSeriesCommands;
         imageWnd.CineStateChanged += UpdateSeriesCommands;
-        topBar.RegisterCommand("ID_EDIT_DESELECTALL", imageWnd.DeselectAll);
-        topBar.RegisterCommand("ID_EDIT_HIDEIMAGE", imageWnd.SetSelectedImageVisible);
-        topBar.RegisterCommand("ID_EDIT_RESETHIDE", imageWnd.ResetHiddenImages);
+        topBar.RegisterCommand("ID_EDIT_DESELECTALL", () => OnImageSelectNoneTopClick(imageWnd));
+        topBar.RegisterCommand("ID_EDIT_HIDEIMAGE", () => OnAddImageTopClick(imageWnd));
+        topBar.RegisterCommand("ID_EDIT_RESETHIDE", () => OnCloseImageTopClick(imageWnd));
         topBar.RegisterCommand("ID_IMAGE_POINTER", () => imageWnd.SetActiveMouseAction(MouseAction.Pointer));
-        topBar.RegisterCommand("ID_DISPLAY_FASTPAGING", () => imageWnd.SetFastPaging(!imageWnd.FastPaging));
+        topBar.RegisterCommand("ID_DISPLAY_FASTPAGING", () => OnDisplayFastPagingTopClick(topBar, imageWnd));
         topBar.CommandStateChanged += () => UpdateChangeCommand(topBar, imageWnd);
         topBar.RegisterCommand("ID_IMAGE_ZOOM", () => imageWnd.SetActiveMouseAction(MouseAction.Zoom));
         topBar.RegisterCommand("ID_IMAGE_MAGNIFY", () => imageWnd.SetActiveMouseAction(MouseAction.Magnify));

@@ -85,7 +85,7 @@ public partial class MainWindow : Window
         TopBarControl.SetCommandState("ID_TOOL_WINDOWPRINT", ImageWndControl.ActiveImage != null);
     }
 
-    private async void OnImageInvertTopClick(object sender, RoutedEventArgs e)
+    private async void OnImageInvertTopClick(ImageWnd ImageWndControl)
     {
         try
         {
@@ -101,17 +101,17 @@ public partial class MainWindow : Window
     /// <summary>
     /// 拡大縮小の元になる画像サイズを設定します。
     /// </summary>
-    private void OnImageSizingPhysicalTopClick(object sender, RoutedEventArgs e)
+    private void OnImageSizingPhysicalTopClick(ImageWnd ImageWndControl)
     {
         ImageWndControl.SetImageSizing(ImageSizingMode.Physical);
     }
 
-    private void OnImageSizingPixelTopClick(object sender, RoutedEventArgs e)
+    private void OnImageSizingPixelTopClick(ImageWnd ImageWndControl)
     {
         ImageWndControl.SetImageSizing(ImageSizingMode.Pixel);
     }
 
-    private void OnImageSizingFitTopClick(object sender, RoutedEventArgs e)
+    private void OnImageSizingFitTopClick(ImageWnd ImageWndControl)
     {
         ImageWndControl.SetImageSizing(ImageSizingMode.Fit);
     }
@@ -201,32 +201,32 @@ public partial class MainWindow : Window
         UpdateLicenseTitle();
     }
 
-    private void OnImageRotateRightTopClick(object sender, RoutedEventArgs e)
+    private void OnImageRotateRightTopClick(ImageWnd ImageWndControl)
     {
-        // False rotates right and true rotates left.
-        ImageWndControl.RotateImages(false);
-    }
-
-    private void OnImageRotateLeftTopClick(object sender, RoutedEventArgs e)
-    {
+        // True turns clockwise (right) and false counter-clockwise (left).
         ImageWndControl.RotateImages(true);
     }
 
-    private void OnImageFlipHTopClick(object sender, RoutedEventArgs e)
+    private void OnImageRotateLeftTopClick(ImageWnd ImageWndControl)
     {
-        // True flips horizontally and false flips vertically.
-        ImageWndControl.FlipImages(true);
+        ImageWndControl.RotateImages(false);
     }
 
-    private void OnImageFlipVTopClick(object sender, RoutedEventArgs e)
+    private void OnImageFlipHTopClick(ImageWnd ImageWndControl)
     {
+        // True flips vertically (top to bottom) and false horizontally (left to right).
         ImageWndControl.FlipImages(false);
+    }
+
+    private void OnImageFlipVTopClick(ImageWnd ImageWndControl)
+    {
+        ImageWndControl.FlipImages(true);
     }
 
     /// <summary>
     /// フルスクリーン表示の切替
     /// </summary>
-    private void OnImageFullScreenTopClick(object sender, RoutedEventArgs e)
+    private void OnImageFullScreenTopClick()
     {
         // Toggles against the current full-screen flag.
         SetImageFullScreen(!imageFullScreen);
@@ -235,7 +235,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// 画像選択操作 (すべて選択)
     /// </summary>
-    private void OnImageSelectAllTopClick(object sender, RoutedEventArgs e)
+    private void OnImageSelectAllTopClick(ImageWnd ImageWndControl)
     {
         // True selects every image; the select-none handler passes false.
         ImageWndControl.SelectAllImages(true);
@@ -257,29 +257,29 @@ public partial class MainWindow : Window
         this.TopBarControl.SetCommandState("ID_SORT_DESCENDING", canSort, ImageWndControl.SortDescending);
     }
 
-    private async void OnImageSortAscendingTopClick(object sender, RoutedEventArgs e)
+    private async void OnImageSortAscendingTopClick(ImageWnd ImageWndControl)
     {
         // A null key is passed with the direction flag, false for ascending and true for
         // descending.
         await ImageWndControl.SortImagesAsync(null, false);
     }
 
-    private async void OnImageSortDescendingTopClick(object sender, RoutedEventArgs e)
+    private async void OnImageSortDescendingTopClick(ImageWnd ImageWndControl)
     {
         await ImageWndControl.SortImagesAsync(null, true);
     }
 
-    private async void OnDisplayCopySeriesTopClick(object sender, RoutedEventArgs e)
+    private async void OnDisplayCopySeriesTopClick(ImageWnd ImageWndControl)
     {
         await ImageWndControl.CopySeriesAsync();
     }
 
-    private async void OnDisplayPreviousSeriesTopClick(object sender, RoutedEventArgs e)
+    private async void OnDisplayPreviousSeriesTopClick(ImageWnd ImageWndControl)
     {
         await ImageWndControl.PreviousSeriesAsync();
     }
 
-    private async void OnDisplayNextSeriesTopClick(object sender, RoutedEventArgs e)
+    private async void OnDisplayNextSeriesTopClick(ImageWnd ImageWndControl)
     {
         await ImageWndControl.NextSeriesAsync();
     }
@@ -313,7 +313,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// 画像選択操作 (すべて選択解除)
     /// </summary>
-    private void OnImageSelectNoneTopClick(object sender, RoutedEventArgs e)
+    private void OnImageSelectNoneTopClick(ImageWnd ImageWndControl)
     {
         ImageWndControl.SelectAllImages(false);
     }
@@ -321,7 +321,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// 画像を非表示にする
     /// </summary>
-    private async void OnAddImageTopClick(object sender, RoutedEventArgs e)
+    private async void OnAddImageTopClick(ImageWnd ImageWndControl)
     {
         // True hides the selected images; the other handler passes false to show them again.
         await ImageWndControl.SetImagesHiddenAsync(true);
@@ -330,7 +330,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// 画像の非表示を解除する
     /// </summary>
-    private async void OnCloseImageTopClick(object sender, RoutedEventArgs e)
+    private async void OnCloseImageTopClick(ImageWnd ImageWndControl)
     {
         await ImageWndControl.SetImagesHiddenAsync(false);
     }

@@ -99,41 +99,27 @@ EXPORT int ippiConvert_32f16u_C1R(const float *src, int srcStep, uint16_t *dst, 
 }
 
 /* Each sample, cut to its low `bits` bits, indexes a table of 2^bits output bytes. */
-EXPORT int ippiLUTPalette_16u8u_C1R(const uint16_t *src, int srcStep, uint8_t *dst, int dstStep, IppiSize size,
-    const uint8_t *table, int bits)
-{
-    int s = check_plane(src, srcStep, size, size.width * 2);
-    if (!s) s = check_plane(dst, dstStep, size, size.width);
-    if (s) return s;
-    if (!table) return StsNullPtrErr;
-    if (bits < 1 || bits > 16) return StsOutOfRangeErr;
-    unsigned mask = (1u << bits) - 1;
-    for (int y = 0; y < size.height; y++)
-    {
-        const uint16_t *a = ROW(const uint16_t, src, srcStep, y);
-        uint8_t *b = ROW(uint8_t, dst, dstStep, y);
-        for (int x = 0; x < size.width; x++) b[x] = table[a[x] & mask];
-    }
-    return StsNoErr;
+#define LUT(name, type, maxBits)                                                                          \
+EXPORT int name(const type *src, int srcStep, uint8_t *dst, int dstStep, IppiSize size,                   \
+    const uint8_t *table, int bits)                                                                       \
+{                                                                                                         \
+    int s = check_plane(src, srcStep, size, size.width * (int)sizeof(type));                              \
+    if (!s) s = check_plane(dst, dstStep, size, size.width);                                              \
+    if (s) return s;                                                                                      \
+    if (!table) return StsNullPtrErr;                                                                     \
+    if (bits < 1 || bits > (maxBits)) return StsOutOfRangeErr;                                            \
+    unsigned mask = (1u << bits) - 1;                                                                     \
+    for (int y = 0; y < size.height; y++)                                                                 \
+    {                                                                                                     \
+        const type *a = ROW(const type, src, srcStep, y);                                                 \
+        uint8_t *b = ROW(uint8_t, dst, dstStep, y);                                                       \
+        for (int x = 0; x < size.width; x++) b[x] = table[a[x] & mask];                                   \
+    }                                                                                                     \
+    return StsNoErr;                                                                                      \
 }
 
-EXPORT int ippiLUTPalette_8u_C1R(const uint8_t *src, int srcStep, uint8_t *dst, int dstStep, IppiSize size,
-    const uint8_t *table, int bits)
-{
-    int s = check_plane(src, srcStep, size, size.width);
-    if (!s) s = check_plane(dst, dstStep, size, size.width);
-    if (s) return s;
-    if (!table) return StsNullPtrErr;
-    if (bits < 1 || bits > 8) return StsOutOfRangeErr;
-    unsigned mask = (1u << bits) - 1;
-    for (int y = 0; y < size.height; y++)
-    {
-        const uint8_t *a = ROW(const uint8_t, src, srcStep, y);
-        uint8_t *b = ROW(uint8_t, dst, dstStep, y);
-        for (int x = 0; x < size.width; x++) b[x] = table[a[x] & mask];
-    }
-    return StsNoErr;
-}
+LUT(ippiLUTPalette_16u8u_C1R, uint16_t, 16)
+LUT(ippiLUTPalette_8u_C1R, uint8_t, 8)
 
 /* ---- resize ----
  * Square-pixel model: source pixel i covers [i, i+1) and lands on [i*factor+shift, (i+1)*factor+shift)

@@ -1,5 +1,4 @@
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Media;
 using Peldevio.UI;
 
@@ -10,25 +9,14 @@ namespace PrineNia.Controls;
 /// </summary>
 public partial class ColorChooser : DialogWindow
 {
-    static readonly Color[] palette =
-    [
-        Colors.White, Colors.Silver, Colors.Gray, Colors.Black, Colors.Red, Colors.Maroon, Colors.Yellow, Colors.Olive,
-        Colors.Lime, Colors.Green, Colors.Cyan, Colors.Teal, Colors.Blue, Colors.Navy, Colors.Magenta, Colors.Purple,
-        Colors.Orange, Colors.Pink, Colors.SkyBlue, Colors.YellowGreen,
-    ];
-
     public Color SelectedColor { get; private set; }
 
     ColorChooser(Color initial)
     {
         InitializeComponent();
         WindowPresetDialog.ConfigureWindow(this);
-        foreach (var color in palette)
-        {
-            var swatch = new Button { Width = 24, Height = 24, Margin = new Thickness(0, 0, 4, 4), Background = new SolidColorBrush(color), ToolTip = color.ToString() };
-            swatch.Click += (_, _) => SetColor(color);
-            Palette.Children.Add(swatch);
-        }
+        // The swatches are the annotation colour palette's.
+        Palette.ColorSelected += SetColor;
         SetColor(initial);
     }
 
@@ -54,6 +42,7 @@ public partial class ColorChooser : DialogWindow
         if (Red == null || Green == null || Blue == null || Preview == null) return;
         SelectedColor = Color.FromRgb((byte)Red.Value, (byte)Green.Value, (byte)Blue.Value);
         Preview.Background = new SolidColorBrush(SelectedColor);
+        Palette.SelectedColor = SelectedColor;
     }
 
     void Ok_Click(object sender, RoutedEventArgs e) => DialogResult = true;

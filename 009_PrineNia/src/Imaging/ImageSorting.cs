@@ -2,6 +2,16 @@ using System;
 
 namespace PrineNia.Imaging;
 
+#if false // Left out of the build: ImageSortOrder.cs holds the numbers the start parameter's SortType stores.
+public enum ImageSortOrder
+{
+	Unsorted = 0,
+	SeriesImageAcquisition = 1, SeriesAcquisitionImage = 2,
+	InstanceTime = 3, EchoTime = 4, SopInstanceUid = 5,
+	SlicePosition = 6
+}
+#endif
+
 public static class ImageSorting
 {
 	public static int Compare(DicomMetadata left, int leftFrame, DicomMetadata right, int rightFrame, ImageSortOrder order)

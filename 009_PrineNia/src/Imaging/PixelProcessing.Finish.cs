@@ -19,13 +19,13 @@ internal static partial class PixelProcessing
         foreach (var kind in steps) Filter(bytes, width, height, channels, kind);
         if (inverted || gamma != 1)
         {
-            // Inversion first, then the gamma curve out = 255 * (in / 255)^gamma, the same curve
-            // KDicomCurveKind.Gamma applies.
+            // Inversion first, then GammaCorrection's curve.
+            var curve = gamma == 1 ? null : GammaCorrection.Table(gamma);
             var table = new byte[256];
             for (var i = 0; i < 256; i++)
             {
                 var value = inverted ? 255 - i : i;
-                table[i] = gamma == 1 ? (byte)value : (byte)Math.Clamp(Math.Round(Math.Pow(value / 255d, gamma) * 255), 0, 255);
+                table[i] = curve?[value] ?? (byte)value;
             }
             // The alpha byte of four-byte pixels is left as it is.
             for (var i = 0; i < bytes.Length; i++)
