@@ -103,26 +103,33 @@ namespace PrineNia.Controls
             double millimetres = limit >= 5 * power ? 5 * power : limit >= 2 * power ? 2 * power : power;
             double length = millimetres * perMillimetre;
             double x = ActualWidth - 12, top = (ActualHeight - length) / 2;
-            rulerCanvas.Children.Add(new Line { X1 = x, Y1 = top, X2 = x, Y2 = top + length, Stroke = Foreground, StrokeThickness = 1 });
+            // The bar follows the view's text colour, which SetImage may set after drawing; the
+            // label inherits it.
+            Line Stroke(Line line)
+            {
+                line.SetBinding(Shape.StrokeProperty, new Binding(nameof(Foreground)) { Source = this });
+                return line;
+            }
+            rulerCanvas.Children.Add(Stroke(new Line { X1 = x, Y1 = top, X2 = x, Y2 = top + length, StrokeThickness = 1 }));
             for (int i = 0; i <= 10; i++)
             {
                 double y = top + length * i / 10;
                 // The ends and the middle get long ticks.
                 double tick = i % 5 == 0 ? 8 : 4;
-                rulerCanvas.Children.Add(new Line { X1 = x - tick, Y1 = y, X2 = x, Y2 = y, Stroke = Foreground, StrokeThickness = 1 });
+                rulerCanvas.Children.Add(Stroke(new Line { X1 = x - tick, Y1 = y, X2 = x, Y2 = y, StrokeThickness = 1 }));
             }
             var label = new TextBlock
             {
                 Text = millimetres >= 10
                     ? (millimetres / 10).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + " cm"
-                    : millimetres.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + " mm",
-                Foreground = Foreground
+                    : millimetres.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + " mm"
             };
             Localization.BindImageFontSize(label, TextBlock.FontSizeProperty);
+            // Added before measuring, so the size counts the font it inherits.
+            rulerCanvas.Children.Add(label);
             label.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
             Canvas.SetLeft(label, x - 10 - label.DesiredSize.Width);
             Canvas.SetTop(label, top + (length - label.DesiredSize.Height) / 2);
-            rulerCanvas.Children.Add(label);
         }
 
         public ImageView()

@@ -459,7 +459,7 @@ public partial class ImageWnd : UserControl
 		ApplyImageOrientation((view, source, scope) => view.ZoomIn(source, scope));
 	}
 
-	public Task SetColorLutAsync(ColorLookupTable lut)
+	public Task SetColorLutAsync(ColorLookupTable? lut)
 	{
 		var tasks = new List<Task>();
 		ApplyImageOrientation((view, source, scope) => tasks.Add(view.SetColorLutAsync(source, scope, lut)));

@@ -27,8 +27,6 @@ public partial class ImageWnd
         }
     }
 
-    public void SetImageLayoutRect(int rows, int columns) => RunCommand(() => SetActiveImageLayoutAsync(rows, columns));
-
     /// <summary>
     /// Applies the colour table of a .lut file, given by its path below the program folder with or
     /// without the extension. An empty name takes the colour table off.
@@ -42,58 +40,13 @@ public partial class ImageWnd
             if (!path.EndsWith(".lut", StringComparison.OrdinalIgnoreCase)) path += ".lut";
             lut = ColorLookupTable.Read(path);
         }
-        return SetColorLutAsync(lut!);
+        return SetColorLutAsync(lut);
     });
 
     public void ApplyImageFilter(ImageFilterKind filter) => RunCommand(() => ApplyFilterAsync(filter));
 
     /// <summary>Takes the last filter step off again.</summary>
     public void Undo() => RunCommand(() => ApplyFilterAsync(null));
-
-    public bool InvertColors => ActiveImage?.WindowState.Inverted ?? false;
-
-    /// <summary>
-    /// Inverting toggles, so the images are inverted only when their state differs from the one
-    /// asked for.
-    /// </summary>
-    public void SetInvertColors(bool inverted)
-    {
-        if (inverted != InvertColors) RunCommand(InvertImagesAsync);
-    }
-
-    /// <summary>
-    /// NaN shows the images at their real size; any other scale shows one image pixel per screen
-    /// pixel.
-    /// </summary>
-    public void SetImageScale(double scale) => SetImageSizing(double.IsNaN(scale) ? ImageSizingMode.Physical : ImageSizingMode.Pixel);
-    public void FitToWindow() => SetImageSizing(ImageSizingMode.Fit);
-
-    /// <summary>Positive degrees turn clockwise, negative counter-clockwise, a quarter turn each.</summary>
-    public void RotateImage(int degrees) => RotateImages(degrees > 0);
-
-    public void FlipImage(bool vertical, bool horizontal)
-    {
-        if (vertical) FlipImages(true);
-        if (horizontal) FlipImages(false);
-    }
-
-    public void SelectAll() => SelectAllImages(true);
-    public void DeselectAll() => SelectAllImages(false);
-
-    public void SetActiveImageSortOrder(ImageSortOrder order) => RunCommand(() => SortImagesAsync(order));
-    public void SetActiveImageSortDirection(bool ascending) => RunCommand(() => SortImagesAsync(null, !ascending));
-
-    public Task CopyActiveSeries() => CopySeriesAsync();
-
-    /// <summary>A negative direction goes to the previous series, any other to the next.</summary>
-    public Task ChangeSeries(int direction) => direction < 0 ? PreviousSeriesAsync() : NextSeriesAsync();
-
-    /// <summary>Hides the selected images.</summary>
-    public void SetSelectedImageVisible() => RunCommand(() => SetImagesHiddenAsync(true));
-    public void ResetHiddenImages() => RunCommand(() => SetImagesHiddenAsync(false));
-
-    public bool FastPaging => (bool)GetValue(ImageView.IsFastPagingEnabledProperty);
-    public void SetFastPaging(bool enabled) => SetValue(ImageView.IsFastPagingEnabledProperty, enabled);
 
     /// <summary>
     /// The main window keeps the settings of every tool (MainWindow.5-8: ImageWndScope.Apply*Mode,

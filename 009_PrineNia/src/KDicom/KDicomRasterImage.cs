@@ -56,6 +56,8 @@ internal sealed class KDicomRasterImage : IDisposable
         // For JPEG process 70 with three channels the pixels are treated as interleaved RGB,
         // whatever the stored photometric value says.
         if (KDicomFrameDecoder.UsesJpeg70(ds) && channels == 3) { photo = "RGB"; planar = 0; }
+        // The JPEG 2000 decoder undoes the component transform, so these frames arrive as RGB.
+        if (photo is "YBR_RCT" or "YBR_ICT") photo = "RGB";
         // HighBit must lie within the allocated bits and leave room for BitsStored bits below it,
         // which Sample depends on when it shifts.
         if (bits is not (1 or 8 or 16 or 32 or 64) || channels is not (1 or 3) || stored < 1 || stored > bits || high < stored - 1 || high >= bits)
