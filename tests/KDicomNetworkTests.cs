@@ -90,7 +90,7 @@ public class KDicomNetworkTests : IDisposable
         {
             var ds = r.Dataset!;
             found.Add((ds.GetElement(0x0010, 0x0010)!.GetValueString(0),
-                ds.GetElement(0x0040, 0x0009, ds.GetElement(0x0040, 0x0100)!.Children[0])!.GetValueSH()));
+                ds.GetElement(0x0040, 0x0009, ds.GetElement(0x0040, 0x0100)!.Children[0])!.GetValueSH(0)));
             return Task.CompletedTask;
         }, timeout.Token);
         Assert.Equal(0, final.Status);

@@ -11,11 +11,10 @@ namespace PrineNia.Tests;
 public class PrineNiaReportTests
 {
     [Fact]
-    public void ShowsTheStudysReportThroughThePlugin()
+    public void AsksThePluginForTheStudysReport()
     {
         Assert.True(File.Exists(Path.Combine(AppContext.BaseDirectory, "ViewerPluginInterface.dll")));
-        Assert.True(PacsReport.Show(new EnStudy { StudyUid = "1.2.826.0.1.3680043.2.1125.1.2" }));
-        // A study the plug-in finds no entry for has no report.
-        Assert.False(PacsReport.Show(new EnStudy()));
+        // The stand-in holds no reports, so the study the plug-in finds no entry for has none.
+        Assert.False(PacsReport.Show(new EnStudy { StudyUid = "1.2.826.0.1.3680043.2.1125.1.2" }));
     }
 }

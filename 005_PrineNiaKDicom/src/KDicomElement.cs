@@ -313,43 +313,43 @@ public sealed class KDicomElement : IDisposable
     Children.Clear(); parent = null;
   }
 
-  public string GetValueAE(int vm = 0) => GetValueString(vm);
-  public string GetValueCS(int vm = 0) => GetValueString(vm);
-  public string GetValueDS(int vm = 0) => GetValueString(vm);
-  public string GetValueIS(int vm = 0) => GetValueString(vm);
+  public string GetValueAE(int vm) => GetValueString(vm);
+  public string GetValueCS(int vm) => GetValueString(vm);
+  public string GetValueDS(int vm) => GetValueString(vm);
+  public string GetValueIS(int vm) => GetValueString(vm);
   public string GetValueLO(int vm = 0) => GetValueString(vm);
-  public string GetValueLT(int vm = 0) => GetValueString(vm);
-  public string GetValueSH(int vm = 0) => GetValueString(vm);
-  public string GetValueST(int vm = 0) => GetValueString(vm);
+  public string GetValueLT(int vm) => GetValueString(vm);
+  public string GetValueSH(int vm) => GetValueString(vm);
+  public string GetValueST(int vm) => GetValueString(vm);
   public string GetValueUI(int vm = 0) => GetValueString(vm);
-  public string GetValueUT(int vm = 0) => GetValueString(vm);
-  public string GetValueUC(int vm = 0) => GetValueString(vm);
+  public string GetValueUT(int vm) => GetValueString(vm);
+  public string GetValueUC(int vm) => GetValueString(vm);
   public ReadOnlySpan<byte> GetValueOB() => GetValue();
   public ReadOnlySpan<ushort> GetValueOW() => System.Runtime.InteropServices.MemoryMarshal.Cast<byte, ushort>(GetValue());
-  public ushort GetValueUS(int vm = 0)
+  public ushort GetValueUS(int vm)
   {
     // An empty value reads as 0 instead of throwing, but any index past the end still throws.
     if (GetValue().IsEmpty) return 0;
     var raw = GetValueBinary(vm, sizeof(ushort));
     return bigEndian ? BinaryPrimitives.ReadUInt16BigEndian(raw) : BinaryPrimitives.ReadUInt16LittleEndian(raw);
   }
-  public short GetValueSS(int vm = 0) => (short)GetValueUS(vm);
-  public uint GetValueUL(int vm = 0)
+  public short GetValueSS(int vm) => (short)GetValueUS(vm);
+  public uint GetValueUL(int vm)
   {
     if (GetValue().IsEmpty) return 0;
     var raw = GetValueBinary(vm, sizeof(uint));
     return bigEndian ? BinaryPrimitives.ReadUInt32BigEndian(raw) : BinaryPrimitives.ReadUInt32LittleEndian(raw);
   }
-  public int GetValueSL(int vm = 0) => (int)GetValueUL(vm);
-  public float GetValueFL(int vm = 0) => BitConverter.Int32BitsToSingle(GetValueSL(vm));
-  public double GetValueFD(int vm = 0)
+  public int GetValueSL(int vm) => (int)GetValueUL(vm);
+  public float GetValueFL(int vm) => BitConverter.Int32BitsToSingle(GetValueSL(vm));
+  public double GetValueFD(int vm)
   {
     if (GetValue().IsEmpty) return 0;
     var raw = GetValueBinary(vm, sizeof(double));
     return BitConverter.Int64BitsToDouble(bigEndian ? BinaryPrimitives.ReadInt64BigEndian(raw) :
       BinaryPrimitives.ReadInt64LittleEndian(raw));
   }
-  public KD_TAG GetValueAT(int vm = 0)
+  public KD_TAG GetValueAT(int vm)
   {
     // Unlike the other numeric getters, an empty value throws here rather than returning a
     // default.
@@ -366,7 +366,7 @@ public sealed class KDicomElement : IDisposable
     start < 0 || start + count > text.Length ||
     !int.TryParse(text.AsSpan(start, count), NumberStyles.Integer, CultureInfo.InvariantCulture, out int result)
     ? 0 : result;
-  public KD_AS GetValueAS(int vm = 0)
+  public KD_AS GetValueAS(int vm)
   {
     string text = GetValueString(vm);
     if (text.Length == 0) return new KD_AS(0, KD_AS_ENUM.YEAR);
@@ -377,15 +377,15 @@ public sealed class KDicomElement : IDisposable
   /// <summary>
   /// Dots are removed so the older "YYYY.MM.DD" form reads like "YYYYMMDD".
   /// </summary>
-  public KD_DA GetValueDA(int vm = 0) { string t = GetValueString(vm).Replace(".", ""); return new KD_DA(Number(t, 0, 4), Number(t, 4, 2), Number(t, 6, 2)); }
+  public KD_DA GetValueDA(int vm) { string t = GetValueString(vm).Replace(".", ""); return new KD_DA(Number(t, 0, 4), Number(t, 4, 2), Number(t, 6, 2)); }
   private static KD_TM ParseTime(string text)
   {
     int dot = text.IndexOf('.');
     return new(Number(text, 0, 2), Number(text, 2, 2), Number(text, 4, 2),
       dot < 0 ? 0 : Number(text, dot + 1, Math.Min(6, text.Length - dot - 1)));
   }
-  public KD_TM GetValueTM(int vm = 0) => ParseTime(GetValueString(vm).Replace(":", ""));
-  public KD_DT GetValueDT(int vm = 0)
+  public KD_TM GetValueTM(int vm) => ParseTime(GetValueString(vm).Replace(":", ""));
+  public KD_DT GetValueDT(int vm)
   {
     // The first + or - starts the offset, for example "-0500" gives sign -1, 5 hours and 0
     // minutes.
@@ -401,7 +401,7 @@ public sealed class KDicomElement : IDisposable
     string P(int i) => i < parts.Length ? parts[i] : "";
     return new() { family = P(0), given = P(1), middle = P(2), prefix = P(3), suffix = P(4) };
   }
-  public KD_PN GetValuePN(int vm = 0)
+  public KD_PN GetValuePN(int vm)
   {
     var groups = GetValueString(vm).Split('=');
     var result = ParsingPN(groups[0]); result.multi = groups.Length > 1;

@@ -130,9 +130,6 @@ public partial class MainWindow : Window
         FrameworkElement? page = area switch
         {
             PrefArea.Measurement => dlg.ImageSettingsTab,
-            PrefArea.Toolbar => dlg.ToolbarSettingsTab,
-            PrefArea.Overlay => dlg.OverlaySettingsTab,
-            PrefArea.Mouse => dlg.MouseSettingsTab,
             _ => null
         };
         if (page?.Parent is TabItem tab) tab.IsSelected = true;

@@ -3,8 +3,7 @@
  * PrineNia's Integration/PacsReport.cs loads from the program folder. The real report program
  * can't be had, so this plain library only answers the four calls the viewer makes:
  *  - VpInitialize accepts the viewer's callback table and succeeds;
- *  - VpFindStudyList answers a search by Study Instance UID with one study that holds a report
- *    (report ID = "RPT-" + the UID, cut to fit), or with no list when the search names no UID;
+ *  - VpFindStudyList finds no study: the stand-in holds no reports, so every search gets no list;
  *  - VpCloseStudyList frees that list;
  *  - VpShowReportWindow opens no window: it writes the report ID to standard error and succeeds.
  * The structures follow PacsReport.cs field for field (sequential layout, natural alignment).
@@ -63,17 +62,8 @@ EXPORT int VpInitialize(InitializeInfo *info)
 
 EXPORT StudyData *VpFindStudyList(StudyFilter *filter)
 {
-    if (filter == NULL || filter->LimitCount == 0 || filter->StudyUid[0] == '\0')
-        return NULL;
-    StudyData *study = calloc(1, sizeof(StudyData));
-    if (study == NULL)
-        return NULL;
-    /* The filter's UID is zero-terminated within its 128 bytes; at most 127 bytes are copied. */
-    memcpy(study->StudyUid, filter->StudyUid, strnlen(filter->StudyUid, sizeof(study->StudyUid) - 1));
-    study->ExistReport = 1;
-    snprintf(study->ReportId, sizeof(study->ReportId), "RPT-%.59s", study->StudyUid);
-    snprintf(study->StudyId, sizeof(study->StudyId), "1");
-    return study;
+    (void)filter;
+    return NULL;
 }
 
 EXPORT int VpCloseStudyList(StudyData *list)

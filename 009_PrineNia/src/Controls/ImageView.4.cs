@@ -271,6 +271,43 @@ namespace PrineNia.Controls { public sealed partial class ImageView : UserContro
         magnifyFrameTimer.Tick += RenderMagnifyFrame;
         magnifySurface = new MagnifySurface(this) { IsHitTestVisible = false, Visibility = Visibility.Collapsed };
         root.Children.Add(magnifySurface);
+#if false // The same handlers as OnMagnify* in ImageView.9, which are the ones built (MagnifySurface has no IsMouseOverLens).
+        PreviewMouseLeftButtonDown += (_, e) =>
+        {
+            if (!magnifySurface.IsMouseOverLens(e.GetPosition(magnifySurface))) return;
+            Focus(); e.Handled = true;
+            if (!CaptureMouse()) return;
+            magnifyDragging = true;
+            // The cursor is hidden during the drag and the previous one is restored in EndMagnify.
+            magnifyPreviousCursor = Cursor;
+            Cursor = Cursors.None;
+            magnifySurface.Visibility = Visibility.Visible;
+            RequestMagnifyUpdate();
+        };
+        PreviewMouseMove += (_, e) =>
+        {
+            // Any move without the left button pressed ends the magnifier, even if no drag is
+            // active.
+            if (e.LeftButton != MouseButtonState.Pressed) { EndMagnify(); return; }
+            if (!magnifyDragging) return;
+            e.Handled = true;
+            RequestMagnifyUpdate();
+        };
+        PreviewMouseLeftButtonUp += (_, e) =>
+        {
+            if (!magnifyDragging) return;
+            e.Handled = true;
+            EndMagnify();
+        };
+        LostMouseCapture += (_, _) => EndMagnify();
+        Unloaded += (_, _) => EndMagnify();
+        IsVisibleChanged += (_, _) => { if (!IsVisible) EndMagnify(); };
+        SizeChanged += (_, _) =>
+        {
+            if (magnifyDragging) RequestMagnifyUpdate();
+            else magnifySurface?.Update();
+        };
+#else
         // The handlers live in ImageView.9: the lens starts on a press while the magnify tool is
         // on, follows the pointer, and ends when the button is released or the view goes away.
         PreviewMouseLeftButtonDown += OnMagnifyMouseDown;
@@ -281,6 +318,7 @@ namespace PrineNia.Controls { public sealed partial class ImageView : UserContro
         Unloaded += (_, _) => EndMagnify();
         IsVisibleChanged += OnMagnifyVisibilityChanged;
         SizeChanged += OnMagnifySizeChanged;
+#endif
     }
 
     private void RequestMagnifyUpdate()

@@ -14,39 +14,22 @@ public partial class ImageWnd
     public int ColumnCount => LayoutColumns;
 
     /// <summary>
-    /// Runs a command's work from a menu click, which cannot await it. A cancelled command ends
-    /// quietly; any other failure is shown to the user.
+    /// Applies the colour table of a .lut file, given by its path below the program folder. An
+    /// empty name takes the colour table off. Menu clicks cannot await, so TopBar.Run shows a
+    /// failure to the user.
     /// </summary>
-    private async void RunCommand(Func<Task> command)
-    {
-        try { await command(); }
-        catch (OperationCanceledException) { }
-        catch (Exception exception)
-        {
-            MessageBox.Show(Window.GetWindow(this), exception.Message, "PrineNia", MessageBoxButton.OK, MessageBoxImage.Error);
-        }
-    }
-
-    /// <summary>
-    /// Applies the colour table of a .lut file, given by its path below the program folder with or
-    /// without the extension. An empty name takes the colour table off.
-    /// </summary>
-    public void SetColorLutFile(string file) => RunCommand(() =>
+    public void SetColorLutFile(string file) => TopBar.Run(() =>
     {
         ColorLookupTable? lut = null;
         if (file.Length > 0 && Application.Current is App app)
-        {
-            string path = Path.Combine(app.Settings.ApplicationDirectory, file);
-            if (!path.EndsWith(".lut", StringComparison.OrdinalIgnoreCase)) path += ".lut";
-            lut = ColorLookupTable.Read(path);
-        }
+            lut = ColorLookupTable.Read(Path.Combine(app.Settings.ApplicationDirectory, file));
         return SetColorLutAsync(lut);
     });
 
-    public void ApplyImageFilter(ImageFilterKind filter) => RunCommand(() => ApplyFilterAsync(filter));
+    public void ApplyImageFilter(ImageFilterKind filter) => TopBar.Run(() => ApplyFilterAsync(filter));
 
     /// <summary>Takes the last filter step off again.</summary>
-    public void Undo() => RunCommand(() => ApplyFilterAsync(null));
+    public void Undo() => TopBar.Run(() => ApplyFilterAsync(null));
 
     /// <summary>
     /// The main window keeps the settings of every tool (MainWindow.5-8: ImageWndScope.Apply*Mode,

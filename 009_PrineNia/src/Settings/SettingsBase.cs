@@ -463,7 +463,6 @@ namespace PrineNia.Settings
                 "LARGE" => MonitorResourceSize.Large,
                 "3M" => MonitorResourceSize.ThreeMegapixel,
                 "5M" => MonitorResourceSize.FiveMegapixel,
-                "4K" => MonitorResourceSize.FourKDisplay,
                 _ => MonitorResourceSize.Default,
             };
         }
