@@ -1,12 +1,15 @@
 using System.Xml.Linq;
 using DCMViewer;
+using PrineNia.Imaging;
+using PrineNia.KDicom;
 using Xunit;
 
 namespace PrineNia.Tests;
 
 /// <summary>
 /// DCMViewer's settings file under LocalApplicationData, which BunnyHome points at a temporary
-/// folder. Apply needs WPF and is left out.
+/// folder, and the overlay definition its start loads from beside the program. Apply needs WPF and
+/// is left out.
 /// </summary>
 public sealed class DCMViewerTests
 {
@@ -50,5 +53,22 @@ public sealed class DCMViewerTests
             ViewerSettings.Load();
             Assert.Equal(new ViewerSettings("Arial", 10, 10), ViewerSettings.Current);
         }
+    }
+
+    [Fact]
+    public void StartOverlayDefinitionGivesPatientCornerText()
+    {
+        // As App.OnStartup reads it; the build copies DefaultSettings beside DCMViewer and the tests.
+        TextOverlay overlay = new();
+        Assert.True(overlay.Read(Path.Combine(AppContext.BaseDirectory, "DefaultSettings", "Overlay.xml")), overlay.LastError);
+        string dir = Dcmtk.TempDir();
+        try
+        {
+            using var file = KDicomFile.OpenMapped(Dcmtk.Make(dir, "ct", Dcmtk.Dump, "+te"));
+            var text = overlay.Build(TextOverlay.Snapshot(file.Dataset), true);
+            Assert.Contains("ID: ID42", text.LeftTop);
+            Assert.Contains("Doe", text.LeftTop);
+        }
+        finally { Directory.Delete(dir, true); }
     }
 }

@@ -126,13 +126,17 @@ static class Dcmtk
     public sealed class Peer : IDisposable
     {
         readonly Process process;
+        readonly System.Text.StringBuilder output = new();
         public int Port { get; }
+        /// <summary>What the server has logged so far.</summary>
+        public string Output { get { lock (output) return output.ToString(); } }
         public Peer(string tool, int port, string workDir, params string[] args)
         {
             Port = port;
             var info = Info(tool, args); info.WorkingDirectory = workDir;
             process = Process.Start(info)!;
-            process.OutputDataReceived += (_, _) => { }; process.ErrorDataReceived += (_, _) => { };
+            process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+            process.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
             process.BeginOutputReadLine(); process.BeginErrorReadLine();
             var until = DateTime.UtcNow.AddSeconds(20);
             while (true)

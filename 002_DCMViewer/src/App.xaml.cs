@@ -1,4 +1,6 @@
+using System.IO;
 using System.Windows;
+using PrineNia.Imaging;
 
 namespace DCMViewer;
 
@@ -10,6 +12,11 @@ public partial class App : Application
         base.OnStartup(e);
         ViewerSettings.Load();
         ViewerSettings.Current.Apply();
+        // The corner text comes from the overlay definition beside the program; when it can't be
+        // read, images still open without it.
+        TextOverlay overlay = new();
+        if (overlay.Read(Path.Combine(AppContext.BaseDirectory, "DefaultSettings", "Overlay.xml")))
+            DicomImageLoader.OverlayOptions = DicomImageLoader.OverlayOptions with { Definition = overlay };
         var window = new MainWindow();
         MainWindow = window;
         window.Show();

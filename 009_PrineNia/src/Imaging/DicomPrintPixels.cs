@@ -38,16 +38,16 @@ namespace PrineNia.Imaging
                 }
             }
             // The box is created with 16 allocated bits. Bits Stored and High Bit are then
-            // rewritten to 12 and 11 inside the first item of the pixel matrix sequence, so the
-            // printer reads only the low 12 bits.
+            // rewritten to 12 and 11 where they stand inside the first item of the pixel matrix
+            // sequence, so the item keeps its tag order and the printer reads only the low 12 bits.
             var ds = KDicomPrint.CreateImageBox(position, (ushort)width, (ushort)height, bytes, bits == 8 ? 8 : 16, polarity);
             if (bits == 12)
             {
             var matrix = ds.GetElement(0x2020, 0x0110).Children[0];
-            ds.DeleteElement(0x0028, 0x0101, matrix);
-            ds.AddElement(0x0028, 0x0101, matrix).AddValueUS(12);
-            ds.DeleteElement(0x0028, 0x0102, matrix);
-            ds.AddElement(0x0028, 0x0102, matrix).AddValueUS(11);
+            ds.GetElement(0x0028, 0x0101, matrix).FreeMem();
+            ds.GetElement(0x0028, 0x0101, matrix).AddValueUS(12);
+            ds.GetElement(0x0028, 0x0102, matrix).FreeMem();
+            ds.GetElement(0x0028, 0x0102, matrix).AddValueUS(11);
             }
             ds.AddElement(0x2010, 0x0060).AddValueCS(magnification);
             return ds;
