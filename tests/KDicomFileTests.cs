@@ -195,6 +195,19 @@ public class KDicomFileTests : IDisposable
         Assert.Equal((ushort)0xfff, file.Dataset.Find(KDicomTag.PixelData)!.GetValueUS(3));
     }
 
+    [Fact]
+    public void ReadsUndefinedLengthUnSequenceItemsAsImplicit()
+    {
+        string path = Dcmtk.Make(dir, "un", Dcmtk.Dump.Split("(6002")[0], "+te");
+        // A private sequence stored as UN with undefined length; its item holds (0008,0100) SH
+        // encoded implicit little endian, as the standard has it.
+        using (var f = File.Open(path, FileMode.Append))
+            f.Write(Convert.FromHexString("29001010554E0000FFFFFFFF" + "FEFF00E0FFFFFFFF" + "080000010400000041424320"
+                + "FEFF0DE000000000" + "FEFFDDE000000000"));
+        using var file = KDicomFile.OpenMapped(path);
+        Assert.Equal("ABC", file.Dataset.Find(new KDicomTag(0x0029, 0x1010))!.Children[0].Children[0].GetValueSH(0));
+    }
+
     [Theory]
     [InlineData("+tb", KD_TRANSFER_SYNTAX.EXPLICIT_LITTLE)]
     [InlineData("+te", KD_TRANSFER_SYNTAX.IMPLICIT_LITTLE)]

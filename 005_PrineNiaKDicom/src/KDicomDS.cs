@@ -463,7 +463,7 @@ public sealed partial class KDicomDS : IDisposable, IKDicomValueContext
         if (sequence)
         {
             long childEnd = length == uint.MaxValue ? end : checked(input.Position + length);
-            bool childExplicit = explicitVr;
+            bool childExplicit = explicitVr && !(!item && length == uint.MaxValue && element.GetchVR() == "UN");
             // Items read as implicit little endian are probed for an explicit VR header, because
             // nested content may have been written explicitly. If the probe sees a known VR and a
             // length that fits inside the item, the children are parsed as explicit; otherwise the
