@@ -113,7 +113,7 @@ public sealed class KDicomElement : IDisposable
   /// <summary>
   /// A maxVM of -1 means no upper bound.
   /// </summary>
-  public bool CheckVM() => maxVM == -1 || vm < maxVM;
+  public bool CheckVM() => vm <= 0 || vm >= minVM && (maxVM == -1 || vm <= maxVM);
   private void EnsureAlive() => ObjectDisposedException.ThrowIf(disposed, this);
 
   public ReadOnlySpan<byte> GetValue()
@@ -325,7 +325,14 @@ public sealed class KDicomElement : IDisposable
   public string GetValueUT(int vm) => GetValueString(vm);
   public string GetValueUC(int vm) => GetValueString(vm);
   public ReadOnlySpan<byte> GetValueOB() => GetValue();
-  public ReadOnlySpan<ushort> GetValueOW() => System.Runtime.InteropServices.MemoryMarshal.Cast<byte, ushort>(GetValue());
+  public ReadOnlySpan<ushort> GetValueOW()
+  {
+    var words = System.Runtime.InteropServices.MemoryMarshal.Cast<byte, ushort>(GetValue());
+    if (bigEndian != BitConverter.IsLittleEndian) return words;
+    var result = new ushort[words.Length];
+    BinaryPrimitives.ReverseEndianness(words, result);
+    return result;
+  }
   public ushort GetValueUS(int vm)
   {
     // An empty value reads as 0 instead of throwing, but any index past the end still throws.
@@ -381,8 +388,10 @@ public sealed class KDicomElement : IDisposable
   private static KD_TM ParseTime(string text)
   {
     int dot = text.IndexOf('.');
-    return new(Number(text, 0, 2), Number(text, 2, 2), Number(text, 4, 2),
-      dot < 0 ? 0 : Number(text, dot + 1, Math.Min(6, text.Length - dot - 1)));
+    int digits = dot < 0 ? 0 : Math.Min(6, text.Length - dot - 1);
+    int fraction = dot < 0 ? 0 : Number(text, dot + 1, digits);
+    for (int i = digits; i < 6; i++) fraction *= 10;
+    return new(Number(text, 0, 2), Number(text, 2, 2), Number(text, 4, 2), fraction);
   }
   public KD_TM GetValueTM(int vm) => ParseTime(GetValueString(vm).Replace(":", ""));
   public KD_DT GetValueDT(int vm)
@@ -476,9 +485,9 @@ public sealed class KDicomElement : IDisposable
     int M = value.min is >= 0 and <= 59 ? value.min : 0;
     int S = value.sec is >= 0 and <= 59 ? value.sec : 0;
     // Values out of range become 0, and a zero fraction is left off entirely.
-    int F = value.fraction is >= 0 and <= 9999 ? value.fraction : 0;
+    int F = value.fraction is >= 0 and <= 999999 ? value.fraction : 0;
     string text = FormattableString.Invariant($"{H:00}{M:00}{S:00}");
-    if (F != 0) text += FormattableString.Invariant($".{F:0000}");
+    if (F != 0) text += FormattableString.Invariant($".{F:000000}");
     return AddValueString(text, 16, 32);
   }
   public bool AddValueDT(KD_DT value)
