@@ -501,7 +501,11 @@ public partial class StorageView : UserControl, IDisposable
     {
         if (sender is not Button { Tag: LayoutChoice choice }) return;
         LayoutPopup.IsOpen = false;
-        await SetImageLayoutAsync(choice.Rows, choice.Columns);
+        try { await SetImageLayoutAsync(choice.Rows, choice.Columns); }
+        catch (Exception exception)
+        {
+            NLog.LogManager.GetCurrentClassLogger().Warn(exception, "Could not change DICOM image layout.");
+        }
     }
 
     private void LayoutChoice_Enter(object sender, MouseEventArgs e)
@@ -598,7 +602,12 @@ public partial class StorageView : UserControl, IDisposable
             // An empty slot is filled first. Once none is left, the slot that was filled least
             // recently is replaced.
             var slot = slots.FirstOrDefault(s => s.Path is null) ?? slots.MinBy(s => s.Order)!;
-            await ShowFileCoreAsync(currentPath, slot);
+            try { await ShowFileCoreAsync(currentPath, slot); }
+            catch
+            {
+                recentPaths.Remove(currentPath);
+                throw;
+            }
         }
         finally { imageGate.Release(); }
     }
