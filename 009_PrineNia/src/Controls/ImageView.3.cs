@@ -438,8 +438,6 @@ namespace PrineNia.Controls
                 }
                 if (settings.ShowWindow)
                 {
-                    if (value.Metadata?.Mammography == null)
-                        AddText(bottom, value.WindowText);
                     // The window text is bound rather than copied, so it follows window-level
                     // changes after the image is shown.
                     var windowText = new TextBlock { TextAlignment = bottom.HorizontalAlignment == HorizontalAlignment.Left ? TextAlignment.Left : TextAlignment.Right };
