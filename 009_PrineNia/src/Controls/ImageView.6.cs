@@ -126,8 +126,8 @@ public sealed partial class ImageView : UserControl
             // it to the top and 3 and 4 to the bottom. Any other value leaves it centred.
             state.X = options.Align switch
             {
-                1 or 3 => (size.Width - rotatedWidth) / 2,
-                2 or 4 => (rotatedWidth - size.Width) / 2,
+                1 or 3 => (rotatedWidth - size.Width) / 2,
+                2 or 4 => (size.Width - rotatedWidth) / 2,
                 _ => 0,
             };
             state.Y = options.Align switch
@@ -243,8 +243,8 @@ public sealed partial class ImageView : UserControl
             return;
         JpegLsInstruction.Prepare(source.Frames[source.Frame], point.Value);
         var clone = source.FullModifiedImage.DeepClone();
-        // The clone is disposed only when the modified image is the source image itself.
-        using var _ = source.FullModifiedImage == source.SourceImage ? clone as IProcessImage : null;
+        // The clone is always a new copy and is disposed when sampling ends.
+        using var _ = clone as IProcessImage;
         int x = (int)point.Value.X;
         int y = (int)point.Value.Y;
         string value;
