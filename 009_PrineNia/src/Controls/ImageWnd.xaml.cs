@@ -219,7 +219,17 @@ public partial class ImageWnd : UserControl
 		viewStudies[target] = series.Study;
 		if (previousStudy is not null && !PeerWindows.Any(window => window.viewStudies.Values.Contains(previousStudy))) studyMarks.Close(previousStudy);
 		int mark = studyMarks.Open(series.Study);
-		await target.OpenAsync(series.Images, series.ImageLayoutY, series.ImageLayoutX, lifetimeToken, mark);
+		try
+		{
+			await target.OpenAsync(series.Images, series.ImageLayoutY, series.ImageLayoutX, lifetimeToken, mark);
+		}
+		catch (OperationCanceledException) { }
+		catch (Exception exception)
+		{
+			if (!lifetimeToken.IsCancellationRequested)
+				MessageBox.Show(Window.GetWindow(this), exception.Message, "PrineNia",
+					MessageBoxButton.OK, MessageBoxImage.Error);
+		}
 	}
 
 	/// <summary>
