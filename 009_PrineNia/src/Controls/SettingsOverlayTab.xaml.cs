@@ -206,6 +206,11 @@ namespace PrineNia.Controls
                 return;
             }
 
+            if ((string?)selected.Element.Attribute("cr") != "0")
+            {
+                selected.Element.ElementsBeforeSelf().LastOrDefault()?.SetAttributeValue("cr", "1");
+            }
+
             selected.Element.Remove();
             editor.Changed();
             RefreshPreview();
