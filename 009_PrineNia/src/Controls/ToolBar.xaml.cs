@@ -38,7 +38,11 @@ public partial class ToolBar : UserControl {
             return;
         definitions = ToolbarConfiguration.Select(menu.Definitions);
         comboSelection.Clear();
-        presets = WindowPresets.Read(Path.Combine(settings.GetPathUserSetting(), "WindowPreset.xml"));
+        try {
+            presets = WindowPresets.Read(Path.Combine(settings.GetPathUserSetting(), "WindowPreset.xml"));
+        } catch (Exception ex) when (ex is IOException or System.Xml.XmlException or FormatException or OverflowException) {
+            MessageBox.Show($"{Localization.Text("Message.PresetLoadFailed")}\n{ex.Message}", "PrineNia");
+        }
         BuildButtons();
     }
 
