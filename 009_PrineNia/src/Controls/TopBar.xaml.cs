@@ -366,7 +366,7 @@ public partial class TopBar : UserControl
             InputGestureText = source.InputGestureText,
         };
         item.SetResourceReference(FrameworkElement.StyleProperty, "ToolbarChoiceItem");
-        foreach (var child in source.Items.OfType<MenuItem>())
+        foreach (var child in source.Items.OfType<MenuItem>().Where(c => c.Header is not AnnotationColorPalette))
             item.Items.Add(CopyMenuItem(child, popup));
         // Only copies of command items get actions; submenu copies just hold their copied
         // children.
