@@ -93,7 +93,7 @@ public partial class ViewWnd : UserControl
     private readonly Dictionary<EnImage, ImageTransformState> pendingOrientations = [];
     private Frame[] visibleFrames = [];
     private readonly LatestRenderRequest renderRequests = new();
-    private readonly Dictionary<Frame, CachedDisplay> displayCache = [];
+    private readonly Dictionary<Frame, CachedDisplay> displayCache = new(ReferenceEqualityComparer.Instance);
     private bool displaySuspended;
     private CancellationTokenSource? loading;
     private readonly SemaphoreSlim rendering = new(1, 1);
