@@ -28,7 +28,10 @@ public sealed class DicomDisplayImage : INotifyPropertyChanged, IDisposable
     internal void AttachView()
     {
         Interlocked.Increment(ref viewers);
+        if (!detached) return;
         detached = false;
+        // Settings may have changed while no view was attached, so the bitmap is rendered again.
+        _ = RefreshAsync();
     }
     /// <summary>
     /// Retiring with views still attached defers disposal to the last DetachView.
