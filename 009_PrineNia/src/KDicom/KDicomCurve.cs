@@ -66,17 +66,17 @@ public static class KDicomLutGenerator
             if (value <= min) return 0;
             if (value >= max) return 255;
             var normalized = (value - min) / width;
-            // A MONOCHROME1 image evaluates the spline directly; otherwise it is evaluated
-            // mirrored, as 1 - f(1 - x), because the caller inverts MONOCHROME1 output afterwards.
-            return Clip((monochrome1 ? spline.Evaluate(normalized) : 1 - spline.Evaluate(1 - normalized)) * 255);
+            // A MONOCHROME1 image evaluates the spline mirrored, as 1 - f(1 - x), because the caller
+            // inverts MONOCHROME1 output afterwards; otherwise it is evaluated directly.
+            return Clip((monochrome1 ? 1 - spline.Evaluate(1 - normalized) : spline.Evaluate(normalized)) * 255);
         }
         var linear = Linear(value, center, width);
         // Without a curve the plain linear window result is returned.
         if (curve == null) return linear;
         var parameter = curve.Parameter;
-        // Log is skipped for signed data and falls through to linear; DicomSigmoid uses the raw
-        // value, not the rescaled one, against center and width.
-        return curve.Kind switch { KDicomCurveKind.Log when !signed => Clip(Math.Pow(linear, 1 / (1 + 2 * parameter)) / (Math.Pow(255, 1 / (1 + 2 * parameter)) / 255)), KDicomCurveKind.Exp => Clip(Math.Pow(linear / 255d, 1 + 2 * parameter) * 255), KDicomCurveKind.Sigmoid => Clip(255 * (1 + Math.Exp(-(0.03 + parameter / 50) * 127)) / (1 + Math.Exp(-(0.03 + parameter / 50) * (linear - 128)))), KDicomCurveKind.Gamma => Clip(Math.Pow(linear / 255d, parameter) * 255), KDicomCurveKind.DicomSigmoid => Clip(255 / (1 + Math.Exp(-4 * (raw - center) / width))), _ => linear };
+        // Log is skipped for signed data and falls through to linear; DicomSigmoid uses the
+        // rescaled value, not the raw one, against center and width.
+        return curve.Kind switch { KDicomCurveKind.Log when !signed => Clip(Math.Pow(linear, 1 / (1 + 2 * parameter)) / (Math.Pow(255, 1 / (1 + 2 * parameter)) / 255)), KDicomCurveKind.Exp => Clip(Math.Pow(linear / 255d, 1 + 2 * parameter) * 255), KDicomCurveKind.Sigmoid => Clip(255 * (1 + Math.Exp(-(0.03 + parameter / 50) * 127)) / (1 + Math.Exp(-(0.03 + parameter / 50) * (linear - 128)))), KDicomCurveKind.Gamma => Clip(Math.Pow(linear / 255d, parameter) * 255), KDicomCurveKind.DicomSigmoid => Clip(255 / (1 + Math.Exp(-4 * (value - center) / width))), _ => linear };
     }
     /// <summary>
     /// A NaN becomes 0 so that a bad curve evaluation yields black instead of an undefined cast.
