@@ -268,7 +268,13 @@ public partial class MainWindow : Window
         internal async void LoadThumbnails(EnStudy study)
         {
             monitor.aoo.UpdatePatientInfo(monitor.pane, study, parameter.AtPatientMask);
-            await monitor.ThumbWndControl.LoadStudyAsync(study, monitor.aoo.lifetime.Token);
+            try
+            {
+                await monitor.ThumbWndControl.LoadStudyAsync(study, monitor.aoo.lifetime.Token);
+            }
+            catch (OperationCanceledException)
+            {
+            }
         }
 
         internal async void OpenStudy(EnStudy study)
