@@ -66,6 +66,8 @@ public sealed class PrineNiaStartTests : IDisposable
         Assert.Same(study, p.MainStudy);
         Assert.Equal("1.2.4", p.PreviousStudy?.StudyUid);
         Assert.Equal(("Doe^John", "2024/01/31", 7), (study.PatientName, study.StudyDate, study.StudyId));
+        // PatientMask False hides the patient's identity, in the window title too.
+        Assert.DoesNotContain("ID42", PrineNia.ViewModels.PatientInfo.FormatTitle(study, p.AtPatientMask, 0));
         var series = Assert.Single(study.Series);
         Assert.Equal((2, SortDirection.Ascending), (series.ImageLayoutX, series.SortDirection));
         Assert.Equal(["1.2.3.1.1", "1.2.3.1.2"], series.Images.Select(i => i.InstanceUid));

@@ -10,9 +10,8 @@ public sealed record PatientInfo(string Name,string Id,string StudyDate,string D
     public static string FormatTitle(EnStudy? study,bool showPatientIdentity,int format)
     {
         if(study is null) return "PrineNia";
-        string id=study.PatientId;
-        // When identity is hidden, only the name is masked; the patient ID still shows in the
-        // title.
+        string id=showPatientIdentity?study.PatientId:"******";
+        // When identity is hidden, the name and the patient ID are masked in the title.
         string name=showPatientIdentity?study.PatientName:"******";
         // Example: ID P01, age 45Y and sex F give "P01(45Y,F)".
         string meta=$"{id}({study.Age},{study.Sex})";
