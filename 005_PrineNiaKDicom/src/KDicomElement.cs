@@ -501,10 +501,10 @@ public sealed class KDicomElement : IDisposable
   public bool AddValuePN(KD_PN value)
   {
     // Trailing empty components are trimmed, so "Doe^John^^^" is stored as "Doe^John".
-    static string co(params string[] parts) => string.Join('^', parts).TrimEnd('^');
-    string text = co(value.family, value.given, value.middle, value.prefix, value.suffix);
-    if (value.multi) text += "=" + co(value.family2, value.given2, value.middle2, value.prefix2, value.suffix2) +
-      "=" + co(value.family3, value.given3, value.middle3, value.prefix3, value.suffix3);
+    static string JoinComponents(params string[] parts) => string.Join('^', parts).TrimEnd('^');
+    string text = JoinComponents(value.family, value.given, value.middle, value.prefix, value.suffix);
+    if (value.multi) text += "=" + JoinComponents(value.family2, value.given2, value.middle2, value.prefix2, value.suffix2) +
+      "=" + JoinComponents(value.family3, value.given3, value.middle3, value.prefix3, value.suffix3);
     // Trailing '=' is trimmed so empty second and third groups leave no separators.
     return AddValueString(text.TrimEnd('='), -1, 32);
   }

@@ -53,7 +53,7 @@ public partial class MainWindow : Window
         topBar.RegisterCommand("ID_VIEW_CINEMODE", () => TopBar.Run(async () =>
         {
             await imageWnd.ToggleCineModeAsync();
-            monitor.aos();
+            monitor.UpdateCineCommands();
         }));
         foreach (var id in cineCommands)
         {
@@ -62,11 +62,11 @@ public partial class MainWindow : Window
             topBar.RegisterCommand(id, new CineCommand { id = id, monitor = monitor }.Execute);
         }
 
-        imageWnd.CineStateChanged += monitor.aos;
+        imageWnd.CineStateChanged += monitor.UpdateCineCommands;
         imageWnd.VisibleStudiesChanged += UpdateLicenseTitle;
-        topBar.CommandMenuOpening += monitor.aos;
+        topBar.CommandMenuOpening += monitor.UpdateCineCommands;
         // Sets the initial enabled and checked states before any menu opens or cine state changes.
-        monitor.aos();
+        monitor.UpdateCineCommands();
         imageWnd.AddHandler(ImageView.MeasurementCompletedEvent, new RoutedEventHandler(OnMeasurementCompleted));
 
         // Only the first pane initialized becomes the active monitor; later panes leave it

@@ -15,7 +15,7 @@ namespace PrineNia;
 /// </summary>
 public partial class MainWindow : Window
 {
-    private sealed partial class bv
+    private sealed partial class PaneContext
     {
         internal void EnableAngleDrawing()
         {
@@ -80,7 +80,7 @@ public partial class MainWindow : Window
             }
             // Stack mode is pushed to every monitor pane, not just this one, so all windows agree
             // with the single saved setting.
-            foreach (MonitorPane pane in aoo.monitorPanes)
+            foreach (MonitorPane pane in owner.monitorPanes)
             {
                 pane.ImageWndControl.SetValue(ViewWnd.StackModeProperty, show);
                 if (show)
@@ -99,7 +99,7 @@ public partial class MainWindow : Window
             // the new state stays in effect for this session.
             if (!app.Settings.SaveUserSettings())
             {
-                MessageBox.Show(aoo, ApplicationServices.Localization.Text("Message.StackSaveFailed") + "\n" + app.Settings.LastError, "PrineNia");
+                MessageBox.Show(owner, ApplicationServices.Localization.Text("Message.StackSaveFailed") + "\n" + app.Settings.LastError, "PrineNia");
             }
         }
 
@@ -113,7 +113,7 @@ public partial class MainWindow : Window
                 // never both saved as on.
                 app.Settings.SetDisplayStack(false);
             }
-            foreach (MonitorPane pane in aoo.monitorPanes)
+            foreach (MonitorPane pane in owner.monitorPanes)
             {
                 pane.ImageWndControl.SetValue(ViewWnd.PageModeProperty, enabled);
                 if (enabled)
@@ -130,7 +130,7 @@ public partial class MainWindow : Window
             }
             if (!app.Settings.SaveUserSettings())
             {
-                MessageBox.Show(aoo, ApplicationServices.Localization.Text("Message.PageModeSaveFailed") + "\n" + app.Settings.LastError, "PrineNia");
+                MessageBox.Show(owner, ApplicationServices.Localization.Text("Message.PageModeSaveFailed") + "\n" + app.Settings.LastError, "PrineNia");
             }
         }
 
@@ -143,7 +143,7 @@ public partial class MainWindow : Window
             ImageWndControl.SetSplitBarsVisible(show);
             if (!app.Settings.SaveUserSettings())
             {
-                MessageBox.Show(aoo, ApplicationServices.Localization.Text("Message.SplitSaveFailed") + "\n" + app.Settings.LastError, "PrineNia");
+                MessageBox.Show(owner, ApplicationServices.Localization.Text("Message.SplitSaveFailed") + "\n" + app.Settings.LastError, "PrineNia");
             }
         }
 
@@ -154,7 +154,7 @@ public partial class MainWindow : Window
             ImageWndControl.SetScrollBarsVisible(show);
             if (!app.Settings.SaveUserSettings())
             {
-                MessageBox.Show(aoo, ApplicationServices.Localization.Text("Message.ScrollbarSaveFailed") + "\n" + app.Settings.LastError, "PrineNia");
+                MessageBox.Show(owner, ApplicationServices.Localization.Text("Message.ScrollbarSaveFailed") + "\n" + app.Settings.LastError, "PrineNia");
             }
         }
 
@@ -167,7 +167,7 @@ public partial class MainWindow : Window
             app.Settings.SetOverlayRuler(show);
             if (!app.Settings.SaveUserSettings())
             {
-                MessageBox.Show(aoo, ApplicationServices.Localization.Text("Message.RulerSaveFailed") + "\n" + app.Settings.LastError, "PrineNia");
+                MessageBox.Show(owner, ApplicationServices.Localization.Text("Message.RulerSaveFailed") + "\n" + app.Settings.LastError, "PrineNia");
             }
         }
 
@@ -176,7 +176,7 @@ public partial class MainWindow : Window
             bool show = TopBarControl.IsChecked("ID_DISPLAY_MEASURE");
             // Measurements follow one global setting, so every pane's view and toolbar check state
             // are updated together.
-            foreach (MonitorPane pane in aoo.monitorPanes)
+            foreach (MonitorPane pane in owner.monitorPanes)
             {
                 pane.ImageWndControl.SetValue(ImageView.IsAnnotationVisibleProperty, show);
                 pane.TopBarControl.SetCommandState("ID_DISPLAY_MEASURE", true, show);
@@ -184,7 +184,7 @@ public partial class MainWindow : Window
             app.Settings.SetOverlayAnno(show);
             if (!app.Settings.SaveUserSettings())
             {
-                MessageBox.Show(aoo, ApplicationServices.Localization.Text("Message.MeasurementSaveFailed") + "\n" + app.Settings.LastError, "PrineNia");
+                MessageBox.Show(owner, ApplicationServices.Localization.Text("Message.MeasurementSaveFailed") + "\n" + app.Settings.LastError, "PrineNia");
             }
         }
 
@@ -195,7 +195,7 @@ public partial class MainWindow : Window
             app.Settings.SetOverlayText(show);
             if (!app.Settings.SaveUserSettings())
             {
-                MessageBox.Show(aoo, ApplicationServices.Localization.Text("Message.ImageInfoSaveFailed") + "\n" + app.Settings.LastError, "PrineNia");
+                MessageBox.Show(owner, ApplicationServices.Localization.Text("Message.ImageInfoSaveFailed") + "\n" + app.Settings.LastError, "PrineNia");
             }
         }
 
@@ -205,14 +205,14 @@ public partial class MainWindow : Window
             app.Settings.SetOverlayShutter(show);
             // Shutters are updated on all panes so the toolbar checks stay consistent with the
             // shared setting.
-            foreach (MonitorPane pane in aoo.monitorPanes)
+            foreach (MonitorPane pane in owner.monitorPanes)
             {
                 pane.ImageWndControl.SetValue(ImageView.IsShutterVisibleProperty, show);
                 pane.TopBarControl.SetCommandState("ID_DISPLAY_SHUTTER", true, show);
             }
             if (!app.Settings.SaveUserSettings())
             {
-                MessageBox.Show(aoo, app.Settings.LastError, "PrineNia", MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show(owner, app.Settings.LastError, "PrineNia", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -227,7 +227,7 @@ public partial class MainWindow : Window
             ImageWndControl.RefreshScoutLines();
             if (!app.Settings.SaveUserSettings())
             {
-                MessageBox.Show(aoo, ApplicationServices.Localization.Text("Message.ScoutSaveFailed") + "\n" + app.Settings.LastError, "PrineNia");
+                MessageBox.Show(owner, ApplicationServices.Localization.Text("Message.ScoutSaveFailed") + "\n" + app.Settings.LastError, "PrineNia");
             }
         }
     }
@@ -235,7 +235,7 @@ public partial class MainWindow : Window
     private sealed class CineCommand
     {
         public string id;
-        public MainWindow.bv monitor;
+        public MainWindow.PaneContext monitor;
         public CineCommand()
         {
         }
@@ -248,7 +248,7 @@ public partial class MainWindow : Window
             await monitor.ImageWndControl.ExecuteCineAsync(id);
             // Runs only after the cine command finishes, so follow-up work sees the updated image
             // state.
-            monitor.aos();
+            monitor.UpdateCineCommands();
         }
     }
 
@@ -257,7 +257,7 @@ public partial class MainWindow : Window
         public StartParameter parameter;
         public bool opened;
         public CancellationToken initialLoadToken;
-        public MainWindow.bv monitor;
+        public MainWindow.PaneContext monitor;
         public StudyLoadContext()
         {
         }
@@ -267,10 +267,10 @@ public partial class MainWindow : Window
         /// </summary>
         internal async void LoadThumbnails(EnStudy study)
         {
-            monitor.aoo.UpdatePatientInfo(monitor.pane, study, parameter.AtPatientMask);
+            monitor.owner.UpdatePatientInfo(monitor.pane, study, parameter.AtPatientMask);
             try
             {
-                await monitor.ThumbWndControl.LoadStudyAsync(study, monitor.aoo.lifetime.Token);
+                await monitor.ThumbWndControl.LoadStudyAsync(study, monitor.owner.lifetime.Token);
             }
             catch (OperationCanceledException)
             {
@@ -279,12 +279,12 @@ public partial class MainWindow : Window
 
         internal async void OpenStudy(EnStudy study)
         {
-            monitor.aoo.UpdatePatientInfo(monitor.pane, study, parameter.AtPatientMask);
+            monitor.owner.UpdatePatientInfo(monitor.pane, study, parameter.AtPatientMask);
             // Cancellation from window lifetime shutdown is expected and swallowed; other
             // exceptions still propagate.
             try
             {
-                await monitor.ImageWndControl.OpenStudyAsync(study, monitor.aoo.lifetime.Token);
+                await monitor.ImageWndControl.OpenStudyAsync(study, monitor.owner.lifetime.Token);
             }
             catch (OperationCanceledException)
             {
@@ -295,7 +295,7 @@ public partial class MainWindow : Window
         {
             // Nothing is merged once the window is shutting down, and an empty list would make
             // studies[0] below invalid.
-            if (studies.Count == 0 || monitor.aoo.lifetime.IsCancellationRequested)
+            if (studies.Count == 0 || monitor.owner.lifetime.IsCancellationRequested)
             {
                 return;
             }
@@ -315,7 +315,7 @@ public partial class MainWindow : Window
                 }
             }
 
-            foreach (MonitorPane pane in monitor.aoo.monitorPanes)
+            foreach (MonitorPane pane in monitor.owner.monitorPanes)
             {
                 // The pane that triggered the merge selects the first merged study; other panes
                 // keep their current study.
@@ -323,15 +323,15 @@ public partial class MainWindow : Window
             }
             // The thumbnail list is closed and cleared after merging, since its contents no longer
             // match the study list.
-            monitor.aoo.thumbnailListWindow?.Close();
-            monitor.aoo.thumbnailListWindow = null;
+            monitor.owner.thumbnailListWindow?.Close();
+            monitor.owner.thumbnailListWindow = null;
         }
 
         internal async void OpenInitial()
         {
             // Guards against opening twice: once per window at startup, once per context, and not
             // after the initial load is cancelled.
-            if (monitor.aoo.startupOpened || opened || initialLoadToken.IsCancellationRequested)
+            if (monitor.owner.startupOpened || opened || initialLoadToken.IsCancellationRequested)
             {
                 return;
             }
@@ -366,7 +366,7 @@ public partial class MainWindow : Window
             load.monitor.app.Settings.SetDisplaySync((int)value);
             if (!load.monitor.app.Settings.SaveUserSettings())
             {
-                MessageBox.Show(load.monitor.aoo, ApplicationServices.Localization.Text("Message.SyncSaveFailed") + "\n" + load.monitor.app.Settings.LastError, "PrineNia");
+                MessageBox.Show(load.monitor.owner, ApplicationServices.Localization.Text("Message.SyncSaveFailed") + "\n" + load.monitor.app.Settings.LastError, "PrineNia");
             }
         }
     }
@@ -388,7 +388,7 @@ public partial class MainWindow : Window
     {
         public int rows;
         public int columns;
-        public MainWindow.bv monitor;
+        public MainWindow.PaneContext monitor;
         public ViewLayoutCommand()
         {
         }
@@ -403,7 +403,7 @@ public partial class MainWindow : Window
     {
         public int rows;
         public int columns;
-        public MainWindow.bv monitor;
+        public MainWindow.PaneContext monitor;
         public ImageLayoutCommand()
         {
         }
@@ -414,11 +414,11 @@ public partial class MainWindow : Window
         }
     }
 
-#if false // Left out of the build: nothing creates it, and bv has no member apv.
+#if false // Left out of the build: nothing creates it, and PaneContext has no member apv.
     private sealed class ServerCommand
     {
         public string name;
-        public MainWindow.bv monitor;
+        public MainWindow.PaneContext monitor;
         public ServerCommand()
         {
         }
@@ -429,11 +429,11 @@ public partial class MainWindow : Window
     }
 #endif
 
-    private sealed partial class cg
+    private sealed partial class ImagePresetAction
     {
         public DicomDisplayImage image;
-        public MainWindow.bv monitor;
-        public cg()
+        public MainWindow.PaneContext monitor;
+        public ImagePresetAction()
         {
         }
     }

@@ -5,7 +5,7 @@ namespace PrineNia;
 
 public partial class MainWindow : Window
 {
-    private sealed partial class cg
+    private sealed partial class ImagePresetAction
     {
         public Task ApplyPresetWindowAsync(double center, double width)
         {
@@ -18,7 +18,7 @@ public partial class MainWindow : Window
     private sealed class SortImagesAction
     {
         public global::System.Collections.Generic.KeyValuePair<string, global::PrineNia.Imaging.ImageSortOrder> pair = default!;
-        public global::PrineNia.MainWindow.bv view = default!;
+        public global::PrineNia.MainWindow.PaneContext view = default!;
 
 
         /// <summary>
@@ -33,7 +33,7 @@ public partial class MainWindow : Window
     private sealed class LineToolAction
     {
         public global::PrineNia.Imaging.AreaShape shape;
-        public global::PrineNia.MainWindow.bv view = default!;
+        public global::PrineNia.MainWindow.PaneContext view = default!;
 
 
         /// <summary>
@@ -70,7 +70,7 @@ public partial class MainWindow : Window
     private sealed class RoiToolAction
     {
         public global::PrineNia.Imaging.AreaShape shape;
-        public global::PrineNia.MainWindow.bv view = default!;
+        public global::PrineNia.MainWindow.PaneContext view = default!;
 
 
         /// <summary>

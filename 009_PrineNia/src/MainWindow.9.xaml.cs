@@ -24,9 +24,9 @@ public partial class MainWindow
     /// One monitor pane's controls with the window and application they belong to; the commands
     /// registered for that pane run on these.
     /// </summary>
-    private sealed partial class bv
+    private sealed partial class PaneContext
     {
-        public MainWindow aoo = null!;
+        public MainWindow owner = null!;
         public App app = null!;
         public MonitorPane pane = null!;
         public int monitorIndex;
@@ -38,7 +38,7 @@ public partial class MainWindow
         /// Brings the cine commands in line with the image window: stepping and playing need a
         /// playable series, stop needs a running playback.
         /// </summary>
-        internal void aos()
+        internal void UpdateCineCommands()
         {
             bool cine = ImageWndControl.CanCine;
             TopBarControl.SetCommandState("ID_VIEW_CINEMODE", ImageWndControl.CanToggleCineMode, ImageWndControl.IsCineMode);
@@ -69,12 +69,12 @@ public partial class MainWindow
 
         internal void UpdateWorkspaceCommands()
         {
-            bool ready = aoo.WorkspaceReady;
+            bool ready = owner.WorkspaceReady;
             foreach (var id in new[] { "ID_FILE_LOADWORKSPACE", "ID_FILE_SAVEWORKSPACE", "ID_FILE_RESETWORKSPACE" })
                 TopBarControl.SetCommandState(id, ready);
             // Loading and saving annotations share one busy flag and need an open study.
-            bool annotations = !aoo.savingAnnotations &&
-                aoo.monitorPanes.Any(p => p.ImageWndControl.OpenAnnotationStudies.Any());
+            bool annotations = !owner.savingAnnotations &&
+                owner.monitorPanes.Any(p => p.ImageWndControl.OpenAnnotationStudies.Any());
             TopBarControl.SetCommandState("ID_FILE_LOADANNOTATION", annotations);
             TopBarControl.SetCommandState("ID_FILE_SAVEANNOTATION", annotations);
         }
@@ -89,7 +89,7 @@ public partial class MainWindow
             bool enabled = image?.SupportsColorLut == true;
             string? current = image?.ColorLutName;
             TopBarControl.SetCommandState("ID_COLORLUT_NONE", enabled, current is null);
-            foreach (var lut in aoo.colorLuts)
+            foreach (var lut in owner.colorLuts)
                 TopBarControl.SetCommandState($"ID_COLORLUT_FILE:{lut}", enabled,
                     string.Equals(current, lut, StringComparison.OrdinalIgnoreCase));
         }
@@ -114,7 +114,7 @@ public partial class MainWindow
         /// </summary>
         internal void ShowWindowPresets()
         {
-            var presets = new cg { image = ImageWndControl.ActiveImage, monitor = this };
+            var presets = new ImagePresetAction { image = ImageWndControl.ActiveImage, monitor = this };
             TopBarControl.UpdateVoiMenu(presets.image, ImageWndControl.ApplyVoiLutAsync, presets.ApplyPresetWindowAsync);
         }
 
@@ -125,24 +125,24 @@ public partial class MainWindow
         internal void OpenWindowPreset()
         {
             if (ImageWndControl.ActiveImage is not { } image) return;
-            var presets = new cg { image = image, monitor = this };
+            var presets = new ImagePresetAction { image = image, monitor = this };
             try
             {
                 new WindowPresetDialog(image, Path.Combine(app.Settings.GetPathUserSetting(), "WindowPreset.xml"),
-                    presets.ApplyPresetWindowAsync, ImageWndControl.ResetWindowAsync) { Owner = aoo }.ShowDialog();
-                foreach (MonitorPane other in aoo.monitorPanes)
+                    presets.ApplyPresetWindowAsync, ImageWndControl.ResetWindowAsync) { Owner = owner }.ShowDialog();
+                foreach (MonitorPane other in owner.monitorPanes)
                     other.ToolBarControl.ReloadConfiguration();
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Xml.XmlException or FormatException)
             {
-                MessageBox.Show(aoo, ex.Message, "PrineNia", MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show(owner, ex.Message, "PrineNia", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
         internal void OpenTagViewWindow()
         {
             if (ImageWndControl.ActiveImage?.SourceImage is not { } image) return;
-            new DicomInfoWindow(image) { Owner = aoo }.ShowDialog();
+            new DicomInfoWindow(image) { Owner = owner }.ShowDialog();
         }
 
         /// <summary>
@@ -156,12 +156,12 @@ public partial class MainWindow
             try
             {
                 if (!PacsReport.Show(study))
-                    MessageBox.Show(aoo, Localization.Text("Report.NotFound", "No report exists for this study."),
+                    MessageBox.Show(owner, Localization.Text("Report.NotFound", "No report exists for this study."),
                         "PrineNia", MessageBoxButton.OK, MessageBoxImage.Information);
             }
             catch (Exception ex) when (ex is InvalidOperationException or DllNotFoundException or EntryPointNotFoundException)
             {
-                MessageBox.Show(aoo, ex.Message, "PrineNia", MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show(owner, ex.Message, "PrineNia", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
     }
@@ -171,9 +171,9 @@ public partial class MainWindow
         public ImageWnd ImageWndControl = null!;
     }
 
-    private bv PaneCommands(MonitorPane pane) => new()
+    private PaneContext PaneCommands(MonitorPane pane) => new()
     {
-        aoo = this,
+        owner = this,
         app = (Application.Current as App)!,
         pane = pane,
         monitorIndex = pane.DataContext is int index ? index : 1,
@@ -272,7 +272,7 @@ public partial class MainWindow
     /// </summary>
     internal void ApplyImageTool(ImageWnd imageWnd, MouseAction action)
     {
-        bv monitor = PaneOf(imageWnd) is { } pane ? PaneCommands(pane) : new bv { aoo = this, TopBarControl = TopBarControl, ImageWndControl = imageWnd };
+        PaneContext monitor = PaneOf(imageWnd) is { } pane ? PaneCommands(pane) : new PaneContext { owner = this, TopBarControl = TopBarControl, ImageWndControl = imageWnd };
         TopBar topBar = monitor.TopBarControl;
         var scope = new ImageWndScope { ImageWndControl = imageWnd };
         if (action is MouseAction.Magnify or MouseAction.GammaCorrection or MouseAction.WindowLevel or MouseAction.RoiWindowing)
@@ -309,7 +309,7 @@ public partial class MainWindow
     /// </summary>
     internal void ApplyImageTool(ImageWnd imageWnd, AreaShape shape, bool roi)
     {
-        var monitor = new bv { aoo = this, ImageWndControl = imageWnd };
+        var monitor = new PaneContext { owner = this, ImageWndControl = imageWnd };
         if (roi) new RoiToolAction { shape = shape, view = monitor }.Run();
         else new LineToolAction { shape = shape, view = monitor }.Run();
     }

@@ -50,13 +50,13 @@ namespace PrineNia
             Columns.ItemsSource = Rows.ItemsSource = Enumerable.Range(1, 9).ToArray();
             Columns.SelectedItem = Math.Clamp(settings.GetPrintLayoutH(true), 1, 9);
             Rows.SelectedItem = Math.Clamp(settings.GetPrintLayoutV(true), 1, 9);
-            si(Copies, settings.GetPrintCopy(true));
-            si(LeftMargin, settings.GetPrintMarginLeft(true));
-            si(TopMargin, settings.GetPrintMarginTop(true));
-            si(RightMargin, settings.GetPrintMarginRight(true));
-            si(BottomMargin, settings.GetPrintMarginBottom(true));
-            si(PrintFont, settings.GetPrintFontSize(true));
-            si(LineSize, settings.GetPrintLineSize(true));
+            WriteNumber(Copies, settings.GetPrintCopy(true));
+            WriteNumber(LeftMargin, settings.GetPrintMarginLeft(true));
+            WriteNumber(TopMargin, settings.GetPrintMarginTop(true));
+            WriteNumber(RightMargin, settings.GetPrintMarginRight(true));
+            WriteNumber(BottomMargin, settings.GetPrintMarginBottom(true));
+            WriteNumber(PrintFont, settings.GetPrintFontSize(true));
+            WriteNumber(LineSize, settings.GetPrintLineSize(true));
             Info.IsChecked = settings.GetPrintShowInfo(true) != 0;
             Annotations.IsChecked = settings.GetPrintShowAnno(true) != 0;
             Ruler.IsChecked = settings.GetPrintShowRuler(true) != 0;
@@ -64,7 +64,7 @@ namespace PrineNia
             Zoom.SelectedIndex = Math.Clamp(settings.GetPrintZoom(true), 0, 2);
             Align.ItemsSource = new[] { "Center", "RightTop", "LeftTop", "RightBottom", "LeftBottom" }.Select(k => Localization.Text("PrintDialog." + k)).ToArray();
             Align.SelectedIndex = Math.Clamp(settings.GetPrintZoomAlign(true), 0, 4);
-            si(Ratio, settings.GetPrintZoomRatio(true));
+            WriteNumber(Ratio, settings.GetPrintZoomRatio(true));
             CallingAE.Text = settings.GetCallingAETitle();
             // Restores the last printer, clamped into the list, or no selection when the list is
             // empty.
@@ -82,10 +82,10 @@ namespace PrineNia
         /// Every text field is range-checked here and throws with a localized message, which Guard
         /// or the print handler shows.
         /// </summary>
-        private PaperPrintOptions Options() => new(Range.SelectedIndex, sk(Copies, 1, 100), (int)Columns.SelectedItem, (int)Rows.SelectedItem,
-            sk(LeftMargin, 0, 500), sk(TopMargin, 0, 500), sk(RightMargin, 0, 500), sk(BottomMargin, 0, 500), 0,
-            Info.IsChecked == true, Annotations.IsChecked == true, Ruler.IsChecked == true, sk(PrintFont, 1, 100), sk(LineSize, 1, 15),
-            Zoom.SelectedIndex, sk(Ratio, 1, 2000), Align.SelectedIndex, "", "");
+        private PaperPrintOptions Options() => new(Range.SelectedIndex, ReadInteger(Copies, 1, 100), (int)Columns.SelectedItem, (int)Rows.SelectedItem,
+            ReadInteger(LeftMargin, 0, 500), ReadInteger(TopMargin, 0, 500), ReadInteger(RightMargin, 0, 500), ReadInteger(BottomMargin, 0, 500), 0,
+            Info.IsChecked == true, Annotations.IsChecked == true, Ruler.IsChecked == true, ReadInteger(PrintFont, 1, 100), ReadInteger(LineSize, 1, 15),
+            Zoom.SelectedIndex, ReadInteger(Ratio, 1, 2000), Align.SelectedIndex, "", "");
         private void Save(PaperPrintOptions o)
         {
             settings.SetPrintRange(true, o.Range); settings.SetPrintCopy(true, o.Copies);
@@ -296,11 +296,11 @@ namespace PrineNia
         }
 
         /// <summary>
-        /// Writes in the current culture to match the int.TryParse in sk, which uses the current
+        /// Writes in the current culture to match the int.TryParse in ReadInteger, which uses the current
         /// culture as well.
         /// </summary>
-        internal static void si(TextBox box, double value) => box.Text = value.ToString(CultureInfo.CurrentCulture);
-        internal static int sk(TextBox box, int min, int max)
+        internal static void WriteNumber(TextBox box, double value) => box.Text = value.ToString(CultureInfo.CurrentCulture);
+        internal static int ReadInteger(TextBox box, int min, int max)
         {
             if (!int.TryParse(box.Text, out int value) || value < min || value > max) throw new InvalidOperationException(String.Format(Localization.Text("Message.IntegerRange"), min, max));
             return value;

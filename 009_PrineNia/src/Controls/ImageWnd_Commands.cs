@@ -33,7 +33,7 @@ public partial class ImageWnd
 
     /// <summary>
     /// The main window keeps the settings of every tool (MainWindow.5-8: ImageWndScope.Apply*Mode,
-    /// bv.EnableAngleDrawing, Button*_Click, LineToolAction, RoiToolAction); these commands hand
+    /// PaneContext.EnableAngleDrawing, Button*_Click, LineToolAction, RoiToolAction); these commands hand
     /// the choice to its ApplyImageTool overloads for a MouseAction, an area shape (roi true for
     /// an ROI), a text kind and a marking kind.
     /// </summary>
