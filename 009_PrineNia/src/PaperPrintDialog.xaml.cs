@@ -67,7 +67,7 @@ public partial class PaperPrintDialog : Peldevio.UI.DialogWindow
       if (Enum.TryParse(settings.GetValueString("PaperPrint", "MediaName"), out System.Printing.PageMediaSizeName media))
         printer.PrintTicket.PageMediaSize = new System.Printing.PageMediaSize(media);
       else if (settings.GetPrintPaperWidth() > 0 && settings.GetPrintPaperHeight() > 0)
-        printer.PrintTicket.PageMediaSize = new System.Printing.PageMediaSize(settings.GetPrintPaperWidth() * 3.7795275590551185, settings.GetPrintPaperHeight() * 3.7795275590551185);
+        printer.PrintTicket.PageMediaSize = new System.Printing.PageMediaSize(settings.GetPrintPaperWidth() * PaperPrintOptions.Millimeter, settings.GetPrintPaperHeight() * PaperPrintOptions.Millimeter);
       else
         printer.PrintTicket.PageMediaSize = new System.Printing.PageMediaSize(System.Printing.PageMediaSizeName.ISOA4);
       PrinterName.Text = printer.PrintQueue?.FullName ?? "";
@@ -134,7 +134,7 @@ public partial class PaperPrintDialog : Peldevio.UI.DialogWindow
     if (images.Count == 0) throw new System.InvalidOperationException(Localization.Text("Message.NoSelectedImage"));
     // A4 fallback in 1/96-inch units: 210 mm × 3.7795 ≈ 793.7 and 297 mm × 3.7795 ≈ 1122.5. It is
     // used when the print system throws.
-    var paper = new Size(210 * 3.7795275590551185, 297 * 3.7795275590551185);
+    var paper = new Size(210 * PaperPrintOptions.Millimeter, 297 * PaperPrintOptions.Millimeter);
     var area = new Rect(paper);
     try
     {
@@ -257,8 +257,8 @@ public partial class PaperPrintDialog : Peldevio.UI.DialogWindow
     settings.SetValueString("PaperPrint", "MediaName", ticket.PageMediaSize?.PageMediaSizeName?.ToString() ?? "");
     // Stored back in millimetres, the inverse of the load-time conversion. A ticket with no media
     // size stores 0, and loading treats 0 as "not set".
-    settings.SetPrintPaperWidth((ticket.PageMediaSize?.Width ?? 0) / 3.7795275590551185);
-    settings.SetPrintPaperHeight((ticket.PageMediaSize?.Height ?? 0) / 3.7795275590551185);
+    settings.SetPrintPaperWidth((ticket.PageMediaSize?.Width ?? 0) / PaperPrintOptions.Millimeter);
+    settings.SetPrintPaperHeight((ticket.PageMediaSize?.Height ?? 0) / PaperPrintOptions.Millimeter);
     if (!settings.SaveClientSettings()) throw new System.InvalidOperationException(settings.LastError);
   }
 
@@ -304,7 +304,7 @@ public partial class PaperPrintDialog : Peldevio.UI.DialogWindow
           new Typeface(Localization.FontFamilyName), options.FontSize, Brushes.Black, 1);
         // The header sits above the top margin and the footer below the bottom margin. Margins are
         // in millimetres, converted to WPF units.
-        var y = footer ? PageSize.Height - options.Bottom * 3.7795275590551185 : options.Top * 3.7795275590551185;
+        var y = footer ? PageSize.Height - options.Bottom * PaperPrintOptions.Millimeter : options.Top * PaperPrintOptions.Millimeter;
         var textY = footer ? y + 2 : y - formatted.Height - 2;
         // Clipped to the imageable area, so a long caption is cut off rather than printed off the
         // page.
