@@ -222,7 +222,7 @@ public sealed partial class ImageView : UserControl
         probeCanvas.Children.Clear();
     }
 
-#if OLDER_PIXEL_API // ProbeMouse (ImageView.11) is the current form of this repeat.
+#if OLDER_PIXEL_API // ProbeMouse (ImageView.RoiAndProbe) is the current form of this repeat.
     internal async Task SampleProbe(Point mouse)
     {
         if (display == null || display.FrameCount <= 0)
@@ -429,7 +429,7 @@ public sealed partial class ImageView : UserControl
         return "—";
     }
 
-#if OLDER_PIXEL_API // CalculateRoiAsync (ImageView.11) is the current form of this repeat.
+#if OLDER_PIXEL_API // CalculateRoiAsync (ImageView.RoiAndProbe) is the current form of this repeat.
     private async void CalculateRoiLabel(DicomDisplayImage source, LineAnnotation annotation)
     {
         calculatingRoi = true;

@@ -271,7 +271,7 @@ namespace PrineNia.Controls { public sealed partial class ImageView : UserContro
         magnifyFrameTimer.Tick += RenderMagnifyFrame;
         magnifySurface = new MagnifySurface(this) { IsHitTestVisible = false, Visibility = Visibility.Collapsed };
         root.Children.Add(magnifySurface);
-#if false // The same handlers as OnMagnify* in ImageView.9, which are the ones built (MagnifySurface has no IsMouseOverLens).
+#if false // The same handlers as OnMagnify* in ImageView.PropertiesAndEvents, which are the ones built (MagnifySurface has no IsMouseOverLens).
         PreviewMouseLeftButtonDown += (_, e) =>
         {
             if (!magnifySurface.IsMouseOverLens(e.GetPosition(magnifySurface))) return;
@@ -308,7 +308,7 @@ namespace PrineNia.Controls { public sealed partial class ImageView : UserContro
             else magnifySurface?.Update();
         };
 #else
-        // The handlers live in ImageView.9: the lens starts on a press while the magnify tool is
+        // The handlers live in ImageView.PropertiesAndEvents: the lens starts on a press while the magnify tool is
         // on, follows the pointer, and ends when the button is released or the view goes away.
         PreviewMouseLeftButtonDown += OnMagnifyMouseDown;
         PreviewMouseMove += OnMagnifyMouseMove;
