@@ -32,7 +32,8 @@ public partial class ImageWnd
     public void Undo() => TopBar.Run(() => ApplyFilterAsync(null));
 
     /// <summary>
-    /// The main window keeps the settings of every tool (MainWindow.DrawingButtons, MeasurementModes, PaneCommands, ToolActions: ImageWndScope.Apply*Mode,
+    /// The main window keeps the settings of every tool (MainWindow.DrawingButtons,
+    /// MeasurementModes, PaneCommands, ToolActions: ImageWndScope.Apply*Mode,
     /// PaneContext.EnableAngleDrawing, Button*_Click, LineToolAction, RoiToolAction); these commands hand
     /// the choice to its ApplyImageTool overloads for a MouseAction, an area shape (roi true for
     /// an ROI), a text kind and a marking kind.
