@@ -4,7 +4,7 @@ using PrineNia.Imaging;
 
 namespace PrineNia.Tests;
 
-/// <summary>007's resampler and window/level through the ipl70 replacement (stubs/ipl70), and 006's measurement rules that run without WPF types.</summary>
+/// <summary>Peldevio.Imaging's resampler and window/level through the ipl70 replacement (stubs/ipl70), and PrineNia.Imaging's measurement rules that run without WPF types.</summary>
 public class ImagingLibrariesTests
 {
     static byte[] Resample(byte[] source, int width, int height, int channels, int outputWidth, int outputHeight,
@@ -71,7 +71,7 @@ public class ImagingLibrariesTests
     [Fact]
     public void MeasurementsUsePixelSpacingOnlyWhenItIsTwoPositiveFiniteValues()
     {
-        // 006's geometry runs on WPF's Point and Vector, which do not load here; its spacing rule does.
+        // PrineNia.Imaging's geometry runs on WPF's Point and Vector, which do not load here; its spacing rule does.
         Assert.True(AreaMeasurement.HasSpacing([0.5, 0.25]));
         Assert.False(AreaMeasurement.HasSpacing(null));
         Assert.False(AreaMeasurement.HasSpacing([0.5]));

@@ -1,10 +1,10 @@
 /*
  * ipl70 replacement: a small native stand-in for the imaging library "ipl70.dll" that
- * Peldevio.Imaging binds in 007_PeldevioImaging/src/IplNative.cs. No registry serves that library,
+ * Peldevio.Imaging binds in Peldevio.Imaging/src/IplNative.cs. No registry serves that library,
  * so this file does the real arithmetic of exactly the 11 entry points IplNative declares
  * (resize with its scratch-buffer size, set, add/multiply by a constant, 32f to 16u convert,
  * 8u and 16u to 8u palette lookup), with the same argument lists and status convention
- * (0 success, negative error). The 007 project builds it with gcc on Linux into
+ * (0 success, negative error). The Peldevio.Imaging project builds it with gcc on Linux into
  * libipl70.dll.so, a name .NET probes for DllImport("ipl70.dll"), and copies it beside the binaries.
  */
 #include <math.h>

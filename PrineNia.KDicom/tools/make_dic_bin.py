@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-"""Makes 005_PrineNiaKDicom/dic.bin, the data dictionary KDicomQuery reads, from DCMTK's text
+"""Makes PrineNia.KDicom/dic.bin, the data dictionary KDicomQuery reads, from DCMTK's text
 dictionary (Debian package libdcmtk17: /usr/share/libdcmtk17/dicom.dic).
 
 Usage: python3 tools/make_dic_bin.py [dicom.dic] [dic.bin]
