@@ -38,12 +38,19 @@ public partial class ToolBar : UserControl {
             return;
         definitions = ToolbarConfiguration.Select(menu.Definitions);
         comboSelection.Clear();
+        ReadPresets();
+        BuildButtons();
+    }
+
+    /// <summary>
+    /// A preset file that can't be read is reported and leaves the presets as they were.
+    /// </summary>
+    void ReadPresets() {
         try {
-            presets = WindowPresets.Read(Path.Combine(settings.GetPathUserSetting(), "WindowPreset.xml"));
+            presets = WindowPresets.Read(Path.Combine(settings!.GetPathUserSetting(), "WindowPreset.xml"));
         } catch (Exception ex) when (ex is IOException or System.Xml.XmlException or FormatException or OverflowException) {
             MessageBox.Show($"{Localization.Text("Message.PresetLoadFailed")}\n{ex.Message}", "PrineNia");
         }
-        BuildButtons();
     }
 
     /// <summary>
@@ -82,11 +89,7 @@ public partial class ToolBar : UserControl {
         images = imageWnd;
         settings = viewerSettings;
         definitions = ToolbarConfiguration.Select(menu.Definitions);
-        try {
-            presets = WindowPresets.Read(Path.Combine(settings.GetPathUserSetting(), "WindowPreset.xml"));
-        } catch (Exception ex) when (ex is IOException or System.Xml.XmlException or FormatException or OverflowException) {
-            MessageBox.Show($"{Localization.Text("Message.PresetLoadFailed")}\n{ex.Message}", "PrineNia");
-        }
+        ReadPresets();
         // Subscribed here and never removed, so Initialize is meant to run once per toolbar.
         menu.CommandStateChanged += RefreshStates;
         images.ActiveImageChanged += RefreshPresets;
