@@ -143,9 +143,9 @@ public partial class WorklistView : UserControl
         // the form still holds the values of the last generated record.
         BirthDate.Text = DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         Physician.Text = "John Doe";
-        // ReadForm runs each generated record through the normal validation before its UID is
-        // replaced with a fresh one. Nothing is saved unless all 10 records pass.
-        for (var i = 0; i < 10; i++) { PatientName.Text = firstNames[Random.Shared.Next(firstNames.Length)] + " " + lastNames[Random.Shared.Next(lastNames.Length)]; PatientId.Text = Unique(patientIds); Accession.Text = Unique(accessions); Sex.SelectedIndex = Random.Shared.Next(3); StudyUid.Text = WorklistItem.NewUid(); generated.Add(ReadForm() with { StudyInstanceUid = WorklistItem.NewUid() }); }
+        // ReadForm runs each generated record, with a fresh UID, through the normal validation.
+        // Nothing is saved unless all 10 records pass.
+        for (var i = 0; i < 10; i++) { PatientName.Text = firstNames[Random.Shared.Next(firstNames.Length)] + " " + lastNames[Random.Shared.Next(lastNames.Length)]; PatientId.Text = Unique(patientIds); Accession.Text = Unique(accessions); Sex.SelectedIndex = Random.Shared.Next(3); StudyUid.Text = WorklistItem.NewUid(); generated.Add(ReadForm()); }
         // The saved order is the generated batch followed by the existing items. The reverse
         // insert below reproduces that same order in the grid.
         WorklistStore.Save(generated.Concat(items));
