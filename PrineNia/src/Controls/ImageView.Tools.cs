@@ -308,8 +308,9 @@ namespace PrineNia.Controls { public sealed partial class ImageView : UserContro
             else magnifySurface?.Update();
         };
 #else
-        // The handlers live in ImageView.PropertiesAndEvents: the lens starts on a press while the magnify tool is
-        // on, follows the pointer, and ends when the button is released or the view goes away.
+        // The handlers live in ImageView.PropertiesAndEvents: the lens starts on a press while the
+        // magnify tool is on, follows the pointer, and ends when the button is released or the
+        // view goes away.
         PreviewMouseLeftButtonDown += OnMagnifyMouseDown;
         PreviewMouseMove += OnMagnifyMouseMove;
         PreviewMouseLeftButtonUp += OnMagnifyMouseUp;
