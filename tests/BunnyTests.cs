@@ -165,6 +165,11 @@ public sealed class BunnyTests : IDisposable
         // The wildcard ignores case, the upper date bound is inclusive, and the final response is a success.
         Assert.Equal(["SMITH^JOHN", "smith^zoe"], names);
         Assert.Contains("Final Find Response (Success)", output);
+
+        // The physician is the requesting physician, (0032,1032), as the item documents.
+        using var filled = new KDicomDS();
+        WorklistService.Fill(filled, Item("SMITH^JOHN", new DateTime(2024, 1, 15)) with { Physician = "DOE^JANE" });
+        Assert.Equal("DOE^JANE", filled.GetElement(0x0032, 0x1032)?.GetValueString(0));
     }
 
     [Fact]

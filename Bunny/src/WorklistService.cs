@@ -22,12 +22,12 @@ public static class WorklistService
     private static readonly Field[] PatientFields =
     [
         new(0x0008, 0x0050, KD_VR_ENUM.SH, i => i.AccessionNumber),
-        new(0x0008, 0x0090, KD_VR_ENUM.PN, i => i.Physician),
         new(0x0010, 0x0010, KD_VR_ENUM.PN, i => i.Name),
         new(0x0010, 0x0020, KD_VR_ENUM.LO, i => i.PatientId),
         new(0x0010, 0x0030, KD_VR_ENUM.DA, i => i.BirthDate?.ToString("yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture) ?? ""),
         new(0x0010, 0x0040, KD_VR_ENUM.CS, i => i.Sex),
         new(0x0020, 0x000d, KD_VR_ENUM.UI, i => i.StudyInstanceUid),
+        new(0x0032, 0x1032, KD_VR_ENUM.PN, i => i.Physician),
         new(0x0032, 0x1060, KD_VR_ENUM.LO, i => i.ProcedureDescription),
         new(0x0038, 0x0300, KD_VR_ENUM.LO, i => i.PatientLocation),
         new(0x0038, 0x0400, KD_VR_ENUM.LO, i => i.InstitutionResidence),
